@@ -1,0 +1,16 @@
+using Xamarin.Forms;
+using Xamarin.Forms.Xaml;
+
+namespace RalriZa.Pages
+{
+	public partial class GooglePage : ContentPage
+	{
+		/// <summary>
+		/// Unlike most pages here, it keeps its navigation bar and adds no padding.
+		/// </summary>
+		public GooglePage()
+		{
+			InitializeComponent();
+		}
+	}
+}

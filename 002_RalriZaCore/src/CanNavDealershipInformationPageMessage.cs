@@ -1,0 +1,17 @@
+using MvvmCross.Plugins.Messenger;
+
+namespace RalriZa.Core
+{
+    /// <summary>
+    /// IsClosed carries the constructor's IsVMClosed value unchanged.
+    /// </summary>
+    public class CanNavDealershipInformationPageMessage : MvxMessage
+    {
+        public CanNavDealershipInformationPageMessage(object sender, bool IsVMClosed) : base(sender)
+        {
+            IsClosed = IsVMClosed;
+        }
+
+        public bool IsClosed { get; private set; }
+    }
+}

@@ -1,0 +1,16 @@
+using MvvmCross.Plugins.Messenger;
+namespace RalriZa.Core
+{
+    /// <summary>
+    /// IsClosed carries the constructor's IsVMClosed value unchanged.
+    /// </summary>
+    public class CanNavPDFPageMessage : MvxMessage
+    {
+        public CanNavPDFPageMessage(object sender, bool IsVMClosed) : base(sender)
+        {
+            IsClosed = IsVMClosed;
+        }
+
+        public bool IsClosed { get; private set; }
+    }
+}

@@ -1,0 +1,14 @@
+using MvvmCross.Core.ViewModels;
+
+namespace RalriZa.Core.ViewModels
+{
+	/// <summary>
+	/// Empty view model with no state or commands of its own.
+	/// </summary>
+	class LinkedinViewModel : ViewModelBase
+	{
+		public LinkedinViewModel ()
+		{
+		}
+	}
+}
