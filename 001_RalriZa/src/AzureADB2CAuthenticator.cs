@@ -3,11 +3,9 @@ using System;
 using Xamarin.Forms;
 
 using RalriZa.Core.Entities;
-using RalriZa.Core.Envoys;
 using RalriZa.Core.Helpers;
 using FFImageLoading.Forms;
 using RalriZa.Templates;
-using RalriZa.Extensions;
 using RalriZa.Core.Services;
 using MvvmCross.Platform;
 using Cheesebaron.MvxPlugins.Settings.Interfaces;
@@ -48,7 +46,7 @@ namespace RalriZa
                                                                     Constants.AuthorizeURL,
                                                                     Constants.RedirectURL,
                                                                     Constants.Parameter);
-                        _Instance.OAuthSettings.TokenUrl = Constants.TokenURL;
+                        _Instance.OAuthSettings.TokenUrl = Mvx.Resolve<ISettings>().GetValue<string>("TokenUrl", Constants.TokenURL);
 
                         // Registering the settings under IOAuthSettings lets code resolved through
                         // Mvx share this same object.

@@ -1,6 +1,4 @@
-using RalriZaClient;
 using Xamarin.Forms;
-using RalriZaClient.Responses;
 using RalriZa.Core.ViewModels;
 
 namespace RalriZa

@@ -3,7 +3,6 @@ using RalriZa.Core.ViewModels;
 using MvvmCross.Platform;
 using MvvmCross.Plugins.Messenger;
 using RalriZa.Core;
-using RalriZa.Core.Enum;
 
 namespace RalriZa
 {

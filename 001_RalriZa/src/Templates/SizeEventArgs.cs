@@ -3,9 +3,7 @@ using RalriZa.Core.Services;
 
 using RalriZa.Core.Helpers;
 using RalriZa.Core.Entities;
-using RalriZa.Core.Envoys;
 
-using RalriZa.Extensions;
 
 namespace RalriZa.Templates
 {

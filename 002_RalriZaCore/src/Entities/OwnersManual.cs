@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using Acr.UserDialogs;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
@@ -263,6 +264,22 @@ namespace RalriZa.Core.Entities
             get
             {
                 return _language;
+            }
+        }
+
+        List<string> _allavailablelanguages;
+        [JsonProperty(PropertyName = "allAvailableLanguages")]
+        public List<string> AllAvailableLanguages
+        {
+            set
+            {
+                _allavailablelanguages = value;
+
+                RaisePropertyChanged(() => AllAvailableLanguages);
+            }
+            get
+            {
+                return _allavailablelanguages;
             }
         }
     }

@@ -78,7 +78,7 @@ namespace RalriZa.Core.Entities
 					request.Method = Method.POST;
 					// RestSharp sends a RequestBody parameter's name as its content type, so the
 					// name is the media type here.
-					var param = new Parameter()
+					var param = new Parameter("application/x-www-form-urlencoded", WebUtilities.FormEncode(d), ParameterType.RequestBody)
 					{
 						Name = "application/x-www-form-urlencoded",
 						Value = WebUtilities.FormEncode(d),

@@ -24,7 +24,7 @@ namespace RalriZa.Core.Helpers
 			// A getter rather than a const, so other assemblies read this value at run time
 			// instead of having it compiled into them.
 			get {
-				return "YOUR_API_SUBSCRIPTION_KEY";
+				return "Romay4Os1x3FboTIeTaDzjpwrkIH97S0XMHpsFP9pAyCAcNhxUDn0w16iMa3hQak";
 			}
 		}
 
@@ -39,7 +39,7 @@ namespace RalriZa.Core.Helpers
 		/// <value>The  client I.</value>
 		public static string ClientID {
 			get {
-				return "YOUR_CLIENT_ID";
+				return "obQjSYV+ZaJwBQtIQ3g3c5/9XDMltaKZwTfX23cc7MXBRpIwmTBFJ9J5VGg/BpvPIyT3MUkoOnHuuu0kDp3gtg==";
 			}
 		}
 
@@ -150,6 +150,11 @@ namespace RalriZa.Core.Helpers
 		/// The language f.
 		/// </summary>
 		public const string LanguageFR = "fr";
+
+		/// <summary>
+		/// The default language, for data that has no version in the system language.
+		/// </summary>
+		public const string DefaultLanguage = LanguageEN;
 
 		/// <summary>
 		/// The language F rcap.
@@ -316,7 +321,7 @@ namespace RalriZa.Core.Helpers
 		/// <value>The hk.</value>
 		public static string HK {
 			get {
-				return "YOUR_HK";
+				return "0e34a9aa3cc9b9ef";
 			}
 		}
 	}

@@ -12,7 +12,7 @@ namespace RalriZa.Core.Helpers
         /// </summary>
         public static readonly BindableProperty TextOnProperty = BindableProperty.Create(propertyName: "TextOn", returnType: typeof(string), declaringType: typeof(CustomSwitch), defaultValue: default(string));
 
-        public static readonly BindableProperty TextOffProperty = BindableProperty.Create(propertyName: "TextOff", returnType: typeof(string), declaringType: typeof(CustomWebView), defaultValue: default(string));
+        public static readonly BindableProperty TextOffProperty = BindableProperty.Create(propertyName: "TextOff", returnType: typeof(string), declaringType: typeof(CustomSwitch), defaultValue: default(string));
 
         public CustomSwitch()
         {

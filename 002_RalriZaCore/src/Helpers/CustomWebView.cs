@@ -37,5 +37,12 @@ namespace RalriZa.Core.Helpers
 			set { SetValue(UriProperty, value); }
 		}
 
+        public static readonly BindableProperty TitleProperty = BindableProperty.Create(propertyName: "Title", returnType: typeof(string), declaringType: typeof(CustomWebView), defaultValue: default(string));
+
+        public string Title
+        {
+            get { return (string)GetValue(TitleProperty); }
+            set { SetValue(TitleProperty, value); }
+        }
 	}
 }

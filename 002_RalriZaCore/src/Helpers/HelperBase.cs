@@ -823,6 +823,14 @@ namespace RalriZa.Core.Helpers
 
         public static bool HasLanguageChanged { get; set; } = false;
 
+        /// <summary>
+        /// The API base address: the setting "Url", else Constants.APIBaseURL.
+        /// </summary>
+        public static string Url
+        {
+            get { return Settings.GetValue<string>("Url", Constants.APIBaseURL); }
+        }
+
         private static string _apiSubscriptionKey = String.Empty;
         public static string APISubscriptionKey
         {

@@ -38,7 +38,7 @@ namespace RalriZa.Core.Services
 				return taskCompletionSource.Task;
 			}
 
-			var client = new RestClient("https://azureapi.carmaker.example/ralriza/api" + "/" + "CustomerService");
+			var client = new RestClient(HelperBase.Url + "/" + "CustomerService");
 			var request = RequestThrottle.Instance.Create(Method.GET);
 			request.AddHeader("Ocp-Apim-Subscription-Key", HelperBase.APISubscriptionKey);
 			if (HelperBase.SocialMediaToken != null)
@@ -148,7 +148,7 @@ namespace RalriZa.Core.Services
 				PersistUser();
 			});
 
-			var client = new RestClient("https://azureapi.carmaker.example/ralriza/api" + "/" + "CustomerService/update");
+			var client = new RestClient(HelperBase.Url + "/" + "CustomerService/update");
 			var request = new RestRequest(Method.PUT);
 			request.AddHeader("Ocp-Apim-Subscription-Key", HelperBase.APISubscriptionKey);
 			if (HelperBase.SocialMediaToken != null)
@@ -363,7 +363,7 @@ namespace RalriZa.Core.Services
 				Notes = notes
 			};
 
-			var client = new RestClient("https://azureapi.carmaker.example/ralriza/api" + "/" + "Case/Add");
+			var client = new RestClient(HelperBase.Url + "/" + "Case/Add");
 			var request = new RestRequest(Method.POST);
 			request.AddHeader("Ocp-Apim-Subscription-Key", HelperBase.APISubscriptionKey);
 			if (HelperBase.SocialMediaToken != null)

@@ -51,7 +51,7 @@ namespace RalriZa.Core.Services
                 return taskCompletionSource.Task;
             }
 
-            var client = new RestClient(string.Format("{0}/dealerservice/{1}", "https://azureapi.example/mobile/api", id));
+            var client = new RestClient(string.Format("{0}/dealerservice/{1}", HelperBase.Url, id));
             // Requests here come from RequestThrottle rather than plain RestRequest, so Complete
             // must run once per request after every branch below.
             var request = RequestThrottle.Instance.Create(Method.GET);
@@ -171,7 +171,7 @@ namespace RalriZa.Core.Services
                 SalesDealerId = salesDealerId
             };
 
-            var client = new RestClient(string.Format("{0}/PreferredDealerService", "https://azureapi.example/mobile/api"));
+            var client = new RestClient(string.Format("{0}/PreferredDealerService", HelperBase.Url));
             var request = new RestRequest(Method.POST);
 
             request.AddHeader("Ocp-Apim-Subscription-Key", HelperBase.APISubscriptionKey);

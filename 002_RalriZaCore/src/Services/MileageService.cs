@@ -54,7 +54,7 @@ namespace RalriZa.Core.Services
                 Mileage = vehicle.MileageInt
             };
 
-            var client = new RestClient(string.Format("{0}/MileageService", "https://azureapi.example/mobile/api"));
+            var client = new RestClient(string.Format("{0}/MileageService", HelperBase.Url));
             var request = new RestRequest(Method.POST);
 
             request.AddHeader("Ocp-Apim-Subscription-Key", HelperBase.APISubscriptionKey);
@@ -146,7 +146,7 @@ namespace RalriZa.Core.Services
         /// </summary>
         public async Task UpdateServerMileage(Vehicle vehicle, Action<string> failure)
         {
-            foreach (var serviceInterval in vehicle.ServiceIntervals)
+            foreach (var serviceInterval in vehicle.MileageIntervals)
             {
                 IRestResponse result = await SetMileage(vehicle, serviceInterval, (success) =>
                 {

@@ -62,7 +62,7 @@ namespace RalriZa.Core.Services
                 return taskCompletionSource.Task;
             }
 
-            var client = new RestClient($"https://api.vendor.example/app/api/OwnerManualService/{year}/{model}");
+            var client = new RestClient($"{HelperBase.Url}/OwnerManualService/{year}/{model}");
             var request = RequestThrottle.Instance.Create(Method.GET);
             request.AddHeader("Ocp-Apim-Subscription-Key", HelperBase.APISubscriptionKey);
             if (HelperBase.SocialMediaToken != null)

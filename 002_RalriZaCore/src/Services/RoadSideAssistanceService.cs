@@ -45,7 +45,7 @@ namespace RalriZa.Core.Services
 				return taskCompletionSource.Task;
 			}
 
-            var url = String.Format("{0}/RoadSideAssistanceService", "https://azureapi.example/portal/api");
+            var url = String.Format("{0}/RoadSideAssistanceService", HelperBase.Url);
 
             var client = new RestClient(url);
             var restRequest = RequestThrottle.Instance.Create(Method.GET);

@@ -1,5 +1,4 @@
 using RalriZa.Core.Entities;
-using RalriZa.Core.Enum;
 using RalriZa.Core.Helpers;
 using RalriZa.Core.Messages;
 using System;
@@ -42,7 +41,7 @@ namespace RalriZa.Core.Services
                 return taskCompletionSource.Task;
             }
 
-            var client = new RestClient(string.Format("{0}/SalutationService", "https://api.carmaker.example/app/api"));
+            var client = new RestClient(string.Format("{0}/SalutationService", HelperBase.Url));
             var request = RequestThrottle.Instance.Create(Method.GET);
             request
                 .AddHeader("Ocp-Apim-Subscription-Key", HelperBase.APISubscriptionKey);

@@ -262,7 +262,7 @@ namespace RalriZa.Core.ViewModels
 					Status = result;
 					_registrationservice.VIN = Vin.Trim().ToUpper();
 					response.success = true;
-				}, error: (code,message) =>
+				}, failure: (code,message) =>
 					{
 						//No errors, some app error occured
 						if (String.IsNullOrWhiteSpace(code) && String.IsNullOrEmpty(message))

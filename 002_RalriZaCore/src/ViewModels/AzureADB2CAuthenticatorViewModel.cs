@@ -1,7 +1,6 @@
 using System;
 using MvvmCross.Core.ViewModels;
 using RalriZa.Core.Services;
-using RalriZa.Resources;
 using RalriZa.Core.Entities;
 using Acr.UserDialogs;
 using MvvmCross.Platform;

@@ -3,8 +3,6 @@ using System.Linq;
 using System.Threading.Tasks;
 using RalriZa.Core.Entities;
 using RalriZa.Core.Helpers;
-using RalriZa.Core.Models;
-using RalriZa.Core.Models.Menu;
 using RalriZa.Core.Services;
 using MvvmCross.Core.Views;
 using MvvmCross.Core.ViewModels;

@@ -35,7 +35,7 @@ namespace RalriZa.Core.ViewModels
                     request.AddHeader("Authorization", token);
                     // The body is passed as a pre-serialized JSON string parameter, so RestSharp
                     // sends this text rather than serializing the object itself.
-                    Parameter bodyParameter = new Parameter()
+                    Parameter bodyParameter = new Parameter(null, JsonConvert.SerializeObject(data), ParameterType.RequestBody)
                     {
                         Type = ParameterType.RequestBody,
                         Value = JsonConvert.SerializeObject(data)

@@ -7,8 +7,6 @@ using Xamarin.Forms;
 using MvvmCross.Core.ViewModels;
 
 using RalriZa.Core.Services;
-using RalriZa.Core.Enums;
-using RalriZa.Core.Models;
 using RalriZa.Core.Entities;
 using System.Collections.ObjectModel;
 using RalriZa.Core.Helpers;

@@ -3,7 +3,6 @@ using System.Threading.Tasks;
 using MvvmCross.Core.ViewModels;
 using Acr.UserDialogs;
 using RalriZa.Core.Services;
-using VelreniaRestClient;
 
 namespace RalriZa.Core.ViewModels
 {

@@ -1,7 +1,6 @@
 using MvvmCross.Core.ViewModels;
 using Acr.UserDialogs;
 using RalriZa.Core.Services;
-using VelreniaRestClient;
 using MvvmCross.Plugins.Messenger;
 
 namespace RalriZa.Core.ViewModels

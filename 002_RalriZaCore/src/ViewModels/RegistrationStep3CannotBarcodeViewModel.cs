@@ -3,7 +3,6 @@ using Acr.UserDialogs;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Platform;
 using MvvmCross.Plugins.Messenger;
-using RalriZa.Core.Models;
 using System.Threading.Tasks;
 using RestSharp;
 using RalriZa.Core.Services;

@@ -9,7 +9,6 @@ using RalriZa.Core.Helpers;
 using RalriZa.Core.Entities;
 using MvvmCross.Core.ViewModels;
 using MvvmCross.Plugins.File;
-using RalriZa.Core.Models;
 using RestSharp;
 using MvvmCross.Plugins.Messenger;
 using RalriZa.Core.Messages;

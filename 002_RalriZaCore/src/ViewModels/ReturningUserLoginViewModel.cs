@@ -12,7 +12,6 @@ using MvvmCross.Plugins.Messenger;
 using RalriZa.Core.Services;
 using System.Collections.Generic;
 using RalriZa.Core.Helpers;
-using RalriZa.Core.Utilities;
 using Xamarin.Forms;
 
 namespace RalriZa.Core.ViewModels

@@ -49,7 +49,7 @@ namespace RalriZa.Core.ViewModels
                 
                     HelperBase.SetCulture(c);
                     var _dialogService = Mvx.Resolve<IUserDialogs>();
-                    _dialogService.Alert(Resources.Resources.languageChangedMessage);           
+                    _dialogService.Alert(Resources.languageChangedMessage);           
                 }
             }
 

@@ -115,13 +115,13 @@ namespace RalriZa.Core.ViewModels
 						    var errorMessage =
 						        string.Format(
 						            "{0} ({1}) - {2}",
-						            Resources.Resources.error,
+						            Resources.error,
 						            code,
 						            message);
 						    // Empty code and message are reported as a lost connection instead of
 						    // "error () - ".
 						    if (string.IsNullOrEmpty(code) && string.IsNullOrEmpty(message))
-						        response.errorMessage = Resources.Resources.connectionLost;
+						        response.errorMessage = Resources.connectionLost;
 						    else
 						        response.errorMessage = errorMessage;
 								
@@ -220,22 +220,22 @@ namespace RalriZa.Core.ViewModels
 
 		public string back
 		{
-			get { return Resources.Resources.back; }
+			get { return Resources.back; }
 		}
 
 		public string warrantyRecalls
 		{
-			get { return Resources.Resources.warrantyRecalls; }
+			get { return Resources.warrantyRecalls; }
 		}
 
 		public string contactServiceDealer
 		{
-			get { return Resources.Resources.contactServiceDealer; }
+			get { return Resources.contactServiceDealer; }
 		}
 
 		public string noMoreRecalls
 		{
-			get { return Resources.Resources.noRecalls; }
+			get { return Resources.noRecalls; }
 		}
 
 		private MvxCommand _goBack;
