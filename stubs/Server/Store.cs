@@ -594,7 +594,7 @@ namespace RalriZa.Stubs.Server
                 link.Image = bytes;
                 link.ImageType = contentType;
                 link.ImageVersion = ++_imageVersion;
-                link.ImageModified = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'") + "#" + link.ImageVersion;
+                link.ImageModified = DateTimeOffset.UtcNow.ToString("yyyy-MM-dd'T'HH:mm:ss.fffffff'Z'");
                 return new ImageInfo(customer.Id, link.Vin, link.ImageVersion, link.ImageType, link.ImageModified);
             }
         }

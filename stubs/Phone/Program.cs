@@ -1,0 +1,32 @@
+// The phone stand-in's command line: starts the back-end stand-in (unless --server is given) and the app.
+using System;
+using System.IO;
+using System.Threading.Tasks;
+using RalriZa.Stubs.Server;
+
+namespace RalriZa.Stubs.Phone
+{
+    public static class Program
+    {
+        public static async Task Main(string[] args)
+        {
+            string server = null, user = "driver", data = Path.Combine(Path.GetTempPath(), "ralriza-phone");
+            for (var i = 0; i + 1 < args.Length; i += 2)
+            {
+                switch (args[i])
+                {
+                    case "--server": server = args[i + 1]; break;
+                    case "--user": user = args[i + 1]; break;
+                    case "--data": data = args[i + 1]; break;
+                }
+            }
+            if (server == null)
+            {
+                var (_, baseUrl) = await BackEnd.StartAsync();
+                server = baseUrl;
+            }
+            var phone = Phone.Start(data, server, user);
+            Console.WriteLine(phone.CurrentPage?.GetType().Name);
+        }
+    }
+}
