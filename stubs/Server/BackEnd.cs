@@ -20,7 +20,7 @@
 //
 // API rules: Ocp-Apim-Subscription-Key must be present (any value), else 400. Authorization missing,
 // unknown or expired -> 401 (the only use of 401; Case/Add also works without a token). Success is 200
-// with a JSON object; every error is {"error":{"id","error","description"}} with 400/404/405/409.
+// with a JSON object; every error is {"error":{"id","error","description"}} with 400/404/405/409 (500 on a bug).
 // Accept-Language en|fr picks the language of texts. Manual PDFs (generated here) and uploaded pictures
 // are plain downloads at addresses built from the request's own host: .../files/manuals/{id}-{lang}.pdf
 // and .../files/images/{customerId}/{vin}/{version}.
@@ -132,9 +132,9 @@ namespace RalriZa.Stubs.Server
         public static WebApplication Build(string url = DefaultUrl, string seedPath = null, TimeSpan? tokenLifetime = null)
         {
             var uri = new Uri(url);
-            if (uri.Host != "127.0.0.1")
+            if (uri.Host != "127.0.0.1" && uri.Host != "localhost")
             {
-                throw new ArgumentException("The stand-in binds to 127.0.0.1 only.", nameof(url));
+                throw new ArgumentException("The stand-in binds to 127.0.0.1 only (give 127.0.0.1 or localhost).", nameof(url));
             }
             seedPath ??= Path.Combine(AppContext.BaseDirectory, "seed.json");
             var store = Store.Load(seedPath, tokenLifetime ?? TimeSpan.FromHours(1));

@@ -1,0 +1,53 @@
+// Shared set-up: one back-end stand-in for the test run, and the app started on the phone stand-in.
+using System;
+using System.IO;
+using System.Reflection;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Cheesebaron.MvxPlugins.Settings.Interfaces;
+using RalriZa.Core.Entities;
+using RalriZa.Core.Helpers;
+using RalriZa.Stubs.Phone;
+using RalriZa.Stubs.Server;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace RalriZa.Tests
+{
+    public static class Harness
+    {
+        private static readonly Lazy<(WebApplication app, string url)> Server =
+            new Lazy<(WebApplication, string)>(() => BackEnd.StartAsync().GetAwaiter().GetResult());
+
+        public static string ServerUrl => Server.Value.url;
+
+        public static Store Store => BackEnd.StoreOf(Server.Value.app);
+
+        public static string NewDataFolder() => Path.Combine(Path.GetTempPath(), "ralriza-tests", Guid.NewGuid().ToString("N"));
+
+        /// <summary>
+        /// Launches the app on the phone, as a new process would: the statics a launch sets up are cleared.
+        /// </summary>
+        public static Phone Launch(string dataFolder = null, string user = "driver")
+        {
+            foreach (var name in new[] { "_messenger", "_filesystem", "_settings", "_socialmediatoken" })
+            {
+                typeof(HelperBase).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            }
+            HelperBase.refreshingToken = false;
+            return Phone.Start(dataFolder ?? NewDataFolder(), ServerUrl, user);
+        }
+
+        /// <summary>Launches once, then stores a signed-in token for the user and the registration flag, and launches again.</summary>
+        public static Phone LaunchSignedIn(string user, bool registrationComplete)
+        {
+            var folder = NewDataFolder();
+            var phone = Launch(folder, user);
+            var tokens = SignIn.Tokens(AzureADB2CAuthenticator.Instance.OAuthSettings, user).GetAwaiter().GetResult();
+            HelperBase.SocialMediaToken = new SocialMediaToken { Token = tokens.id_token, RefreshToken = tokens.refresh_token };
+            MvvmCross.Platform.Mvx.Resolve<ISettings>().AddOrUpdateValue("RegistrationComplete", registrationComplete);
+            return Launch(folder, user);
+        }
+    }
+}
