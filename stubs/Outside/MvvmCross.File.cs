@@ -51,8 +51,18 @@ namespace MvvmCross.Plugins.File
 
         public void WriteFile(string path, IEnumerable<byte> contents)
         {
+            // Written beside and moved in place, so a reader never sees half a file.
             var fullPath = PrepareFolder(path);
-            System.IO.File.WriteAllBytes(fullPath, contents as byte[] ?? contents.ToArray());
+            var temporary = fullPath + "." + Guid.NewGuid().ToString("N");
+            System.IO.File.WriteAllBytes(temporary, contents as byte[] ?? contents.ToArray());
+            if (System.IO.File.Exists(fullPath))
+            {
+                System.IO.File.Replace(temporary, fullPath, null);
+            }
+            else
+            {
+                System.IO.File.Move(temporary, fullPath);
+            }
         }
 
         public void DeleteFile(string path)

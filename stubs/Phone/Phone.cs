@@ -2,13 +2,13 @@
 // stand-ins, the settings that point the app at a server, loading the application) and keeps the
 // device's state that the text screen and the tests work with.
 using System;
+using System.Collections.Generic;
+using System.Diagnostics;
 using System.IO;
-using System.Net.Http;
-using System.Threading.Tasks;
+using System.Linq;
+using System.Threading;
 using Cheesebaron.MvxPlugins.Settings;
-using MvvmCross.Core.Views;
-using MvvmCross.Forms.Presenters;
-using MvvmCross.Platform;
+using Plugin.Connectivity;
 using Xamarin.Forms;
 
 namespace RalriZa.Stubs.Phone
@@ -39,8 +39,8 @@ namespace RalriZa.Stubs.Phone
 
         public Application Application => Application.Current;
 
-        /// <summary>The page on top of the navigation stack.</summary>
-        public Page CurrentPage => Ui.Invoke(() => (Mvx.Resolve<IMvxViewPresenter>() as MvxFormsPagePresenter)?.CurrentPage);
+        /// <summary>The page on top: of the modal stack, else of the main page's navigation stack.</summary>
+        public Page CurrentPage => Ui.Invoke(Top);
 
         /// <summary>
         /// Starts the app on this phone: its files and settings in dataFolder, the back-end at serverUrl.
@@ -55,8 +55,12 @@ namespace RalriZa.Stubs.Phone
                     _platform = new PlatformServices(_ui);
                     Device.PlatformServices = _platform;
                     DependencyService.Register<SystemResources>();
+                    Devices.Register(_platform);
+                    _ui.Error = e => Devices.Say($"[error] {e}");
+                    DiagnosticListener.AllListeners.Subscribe(new HttpWatch());
                 }
             }
+            Devices.Reset();
 
             Directory.CreateDirectory(dataFolder);
             var settings = new JsonFileSettings(Path.Combine(dataFolder, "settings.json"));
@@ -79,8 +83,242 @@ namespace RalriZa.Stubs.Phone
                 Application.Current = app;
                 app.SendStart();
             });
-            Ui.Drain();
+            phone.Settle();
             return phone;
+        }
+
+        /// <summary>The screen as it is now: the page on top, the loading indicator and the open dialog.</summary>
+        public string Screen() => Ui.Invoke(() => TextScreen.Render(Top()));
+
+        /// <summary>
+        /// Runs one command line as the user would, waits until the app settles and returns what the phone did
+        /// ([dial], [share], [open], [?], [error] lines) followed by the screen.
+        /// </summary>
+        public string Do(string command)
+        {
+            var line = (command ?? "").Trim();
+            var space = line.IndexOf(' ');
+            var verb = (space < 0 ? line : line.Substring(0, space)).ToLowerInvariant();
+            var args = space < 0 ? "" : line.Substring(space + 1).Trim();
+            try
+            {
+                var message = Ui.Invoke(() => Run(verb, args));
+                if (message != null)
+                {
+                    Devices.Say(message);
+                }
+            }
+            catch (Exception e)
+            {
+                Devices.Say($"[error] {e}");
+            }
+            var screen = Settle();
+            return string.Join("\n", Devices.TakeEvents().Append(screen));
+        }
+
+        /// <summary>
+        /// Waits until the app settles: no HTTP request of this process in flight and the screen unchanged for
+        /// 300 ms (100 ms while a dialog, the scanner or the camera waits for the user, 1 s while the loading
+        /// indicator shows), and no busy indicator runs; at most 15 s.
+        /// Meanwhile it does the renderer's part (appearing pages, dialogs, web views). Returns the screen.
+        /// </summary>
+        public string Settle()
+        {
+            if (Ui.IsCurrent)
+            {
+                throw new InvalidOperationException("Settle waits for the UI thread: call it from another thread.");
+            }
+            var clock = Stopwatch.StartNew();
+            string last = null;
+            long since = 0;
+            while (true)
+            {
+                Ui.Drain();
+                var now = Ui.Invoke(() => { Sync(); return TextScreen.Render(Top()); });
+                if (now != last)
+                {
+                    last = now;
+                    since = clock.ElapsedMilliseconds;
+                }
+                else if (HttpWatch.InFlight == 0 && !now.Contains("[busy]") && clock.ElapsedMilliseconds - since >= (Devices.Dialogs.Length > 0 ? 100 : Devices.Loading != null ? 1000 : 300))
+                {
+                    return now;
+                }
+                if (clock.ElapsedMilliseconds > 15000)
+                {
+                    return now;
+                }
+                Thread.Sleep(20);
+            }
+        }
+
+        // The commands for dialogs, devices and navigation; the page's elements are handled by the screen.
+        private static string Run(string verb, string args)
+        {
+            var dialog = Devices.Top("alert", "confirm", "sheet");
+            switch (verb)
+            {
+                case "":
+                case "show":
+                case "quit":
+                    return null;
+                case "answer":
+                    if (dialog == null)
+                    {
+                        return "[?] no dialog is open";
+                    }
+                    var button = TextScreen.Find(dialog.Buttons, args, b => b);
+                    // An alert that asks nothing (one button at most) is dismissed by any "answer" or "answer OK".
+                    if (button == null && !(dialog.Kind == "alert" && dialog.Buttons.Length <= 1 && (args.Length == 0 || args.Equals("ok", StringComparison.OrdinalIgnoreCase))))
+                    {
+                        return $"[?] answer one of: {string.Join(" | ", dialog.Buttons)}";
+                    }
+                    Devices.Answer(dialog, button ?? dialog.Buttons.FirstOrDefault());
+                    return null;
+                case "scan":
+                case "photo":
+                    var device = Devices.Top(verb == "scan" ? "scanner" : "camera");
+                    if (device == null)
+                    {
+                        return $"[?] the {(verb == "scan" ? "scanner" : "camera")} is not open";
+                    }
+                    if (verb == "photo" && args.Length > 0 && !File.Exists(args))
+                    {
+                        return $"[?] no file {args}";
+                    }
+                    Devices.Answer(device, args.Length == 0 ? null : verb == "photo" ? Path.GetFullPath(args) : args);
+                    return null;
+                case "offline":
+                case "online":
+                    CrossConnectivity.Implementation.IsConnected = verb == "online";
+                    return null;
+                case "back":
+                    // Android's back key closes what is on top: a dialog, the scanner or camera, then the page.
+                    var top = Devices.Top();
+                    if (top != null)
+                    {
+                        Devices.Answer(top, null);
+                        return null;
+                    }
+                    var main = Application.Current?.MainPage;
+                    if (main != null && main.Navigation.ModalStack.Count > 0)
+                    {
+                        if (!main.Navigation.ModalStack.Last().SendBackButtonPressed())
+                        {
+                            main.Navigation.PopModalAsync();
+                        }
+                        return null;
+                    }
+                    return main == null || main.SendBackButtonPressed() ? null : "[back] nothing to go back to: the app would close";
+            }
+            var open = Devices.Top();
+            if (open != null)
+            {
+                return $"[?] the {open.Kind} is open: answer it first (or back)";
+            }
+            return TextScreen.Run(Top(), verb, args);
+        }
+
+        /// <summary>The page on top: of the modal stack, else of the main page (inside navigation pages).</summary>
+        private static Page Top()
+        {
+            var main = Application.Current?.MainPage;
+            var page = main?.Navigation.ModalStack.LastOrDefault() ?? main;
+            while (true)
+            {
+                switch (page)
+                {
+                    case IPageContainer<Page> container when container.CurrentPage != null: page = container.CurrentPage; break;
+                    case FlyoutPage flyout when flyout.Detail != null: page = flyout.Detail; break;
+                    default: return page;
+                }
+            }
+        }
+
+        private static Page _shownMain, _shownTop;
+
+        // The renderer's part: pages appear and disappear as they come on top, are laid out on a 360x640
+        // screen, may show their dialogs (IsPlatformEnabled), and their web views load.
+        private static void Sync()
+        {
+            var main = Application.Current?.MainPage;
+            var top = Top();
+            foreach (var page in new[] { main }.Concat(main?.Navigation.ModalStack ?? new Page[0]).Concat(main?.Navigation.NavigationStack ?? new Page[0]))
+            {
+                if (page != null)
+                {
+                    page.IsPlatformEnabled = true;
+                }
+            }
+            Guard(() =>
+            {
+                if (main != _shownMain)
+                {
+                    _shownMain?.SendDisappearing();
+                    _shownMain = main;
+                    _shownTop = top;
+                    main?.SendAppearing();
+                }
+                if (top != _shownTop)
+                {
+                    _shownTop?.SendDisappearing();
+                    _shownTop = top;
+                    top?.SendAppearing();
+                }
+            });
+            if (top != null && top.Width <= 0)
+            {
+                Guard(() => top.Layout(new Rectangle(0, 0, 360, 640)));
+            }
+            Guard(() => TextScreen.LoadWebViews(top));
+        }
+
+        private static void Guard(Action action)
+        {
+            try
+            {
+                action();
+            }
+            catch (Exception e)
+            {
+                Devices.Say($"[error] {e}");
+            }
+        }
+
+        /// <summary>Counts this process's HTTP requests in flight (HttpClient's diagnostic events).</summary>
+        private sealed class HttpWatch : IObserver<DiagnosticListener>, IObserver<KeyValuePair<string, object>>
+        {
+            private static int _inFlight;
+
+            public static int InFlight => Volatile.Read(ref _inFlight);
+
+            public void OnNext(DiagnosticListener listener)
+            {
+                if (listener.Name == "HttpHandlerDiagnosticListener")
+                {
+                    listener.Subscribe(this, name => name.StartsWith("System.Net.Http.HttpRequestOut", StringComparison.Ordinal));
+                }
+            }
+
+            public void OnNext(KeyValuePair<string, object> e)
+            {
+                if (e.Key == "System.Net.Http.HttpRequestOut.Start")
+                {
+                    Interlocked.Increment(ref _inFlight);
+                }
+                else if (e.Key == "System.Net.Http.HttpRequestOut.Stop")
+                {
+                    Interlocked.Decrement(ref _inFlight);
+                }
+            }
+
+            public void OnCompleted()
+            {
+            }
+
+            public void OnError(Exception error)
+            {
+            }
         }
     }
 }

@@ -33,7 +33,7 @@ namespace RalriZa.Stubs.Phone
                     }
                     catch (Exception e)
                     {
-                        Console.WriteLine($"[error] {e}");
+                        Error(e);
                     }
                 }
             }) { IsBackground = true, Name = "UI" };
@@ -41,6 +41,9 @@ namespace RalriZa.Stubs.Phone
         }
 
         public bool IsCurrent => Thread.CurrentThread == _thread;
+
+        /// <summary>What happens to an exception that posted work throws (an app crash on a phone).</summary>
+        public Action<Exception> Error { get; set; } = e => Console.WriteLine($"[error] {e}");
 
         public override void Post(SendOrPostCallback d, object state) => _queue.Add((d, state));
 

@@ -1,4 +1,5 @@
-// The phone stand-in's command line: starts the back-end stand-in (unless --server is given) and the app.
+// The phone stand-in's command line: starts the back-end stand-in (unless --server is given) and the app,
+// then shows the screen and runs the user's commands from standard input, one a line, until quit.
 using System;
 using System.IO;
 using System.Threading.Tasks;
@@ -26,7 +27,13 @@ namespace RalriZa.Stubs.Phone
                 server = baseUrl;
             }
             var phone = Phone.Start(data, server, user);
-            Console.WriteLine(phone.CurrentPage?.GetType().Name);
+            Console.WriteLine(phone.Do("show"));
+            string line;
+            while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
+            {
+                Console.WriteLine($"\n> {line}");
+                Console.WriteLine(phone.Do(line));
+            }
         }
     }
 }

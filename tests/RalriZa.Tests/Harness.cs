@@ -4,6 +4,7 @@ using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Cheesebaron.MvxPlugins.Settings;
 using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using RalriZa.Core.Entities;
 using RalriZa.Core.Helpers;
@@ -20,6 +21,8 @@ namespace RalriZa.Tests
         private static readonly Lazy<(WebApplication app, string url)> Server =
             new Lazy<(WebApplication, string)>(() => BackEnd.StartAsync().GetAwaiter().GetResult());
 
+        private static Phone _current;
+
         public static string ServerUrl => Server.Value.url;
 
         public static Store Store => BackEnd.StoreOf(Server.Value.app);
@@ -31,12 +34,16 @@ namespace RalriZa.Tests
         /// </summary>
         public static Phone Launch(string dataFolder = null, string user = "driver")
         {
+            _current?.Settle();
             foreach (var name in new[] { "_messenger", "_filesystem", "_settings", "_socialmediatoken" })
             {
                 typeof(HelperBase).GetField(name, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
             }
             HelperBase.refreshingToken = false;
-            return Phone.Start(dataFolder ?? NewDataFolder(), ServerUrl, user);
+            dataFolder = dataFolder ?? NewDataFolder();
+            // Every launch shares one key, so work a previous launch left running still reads its files.
+            new JsonFileSettings(Path.Combine(dataFolder, "settings.json")).AddOrUpdateValue("CryptoKey", "5f0c2a9d4e7b1c38");
+            return _current = Phone.Start(dataFolder, ServerUrl, user);
         }
 
         /// <summary>Launches once, then stores a signed-in token for the user and the registration flag, and launches again.</summary>

@@ -889,7 +889,11 @@ namespace RalriZa.Core.Services
                 await PopulateVehicleImage(vehicle);
             }
 
-            await SyncVehicleImages(vehiclelist);
+            // Signed out (the returning-user screen), only the cached pictures are shown.
+            if (HelperBase.IsLoggedIn())
+            {
+                await SyncVehicleImages(vehiclelist);
+            }
         }
 
         /// <summary>
