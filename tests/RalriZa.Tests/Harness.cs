@@ -32,7 +32,7 @@ namespace RalriZa.Tests
         /// <summary>
         /// Launches the app on the phone, as a new process would: the statics a launch sets up are cleared.
         /// </summary>
-        public static Phone Launch(string dataFolder = null, string user = "driver")
+        public static Phone Launch(string dataFolder = null, string user = "driver", string serverUrl = null)
         {
             _current?.Settle();
             foreach (var name in new[] { "_messenger", "_filesystem", "_settings", "_socialmediatoken" })
@@ -43,18 +43,28 @@ namespace RalriZa.Tests
             dataFolder = dataFolder ?? NewDataFolder();
             // Every launch shares one key, so work a previous launch left running still reads its files.
             new JsonFileSettings(Path.Combine(dataFolder, "settings.json")).AddOrUpdateValue("CryptoKey", "5f0c2a9d4e7b1c38");
-            return _current = Phone.Start(dataFolder, ServerUrl, user);
+            _current = Phone.Start(dataFolder, serverUrl ?? ServerUrl, user);
+            // The token address is read once per process; a launch on another server moves it there.
+            AzureADB2CAuthenticator.Instance.OAuthSettings.TokenUrl = (serverUrl ?? ServerUrl) + "/oauth2/v2.0/token";
+            return _current;
         }
 
         /// <summary>Launches once, then stores a signed-in token for the user and the registration flag, and launches again.</summary>
-        public static Phone LaunchSignedIn(string user, bool registrationComplete)
+        public static Phone LaunchSignedIn(string user, bool registrationComplete, string serverUrl = null)
         {
             var folder = NewDataFolder();
-            var phone = Launch(folder, user);
+            Launch(folder, user, serverUrl);
             var tokens = SignIn.Tokens(AzureADB2CAuthenticator.Instance.OAuthSettings, user).GetAwaiter().GetResult();
             HelperBase.SocialMediaToken = new SocialMediaToken { Token = tokens.id_token, RefreshToken = tokens.refresh_token };
             MvvmCross.Platform.Mvx.Resolve<ISettings>().AddOrUpdateValue("RegistrationComplete", registrationComplete);
-            return Launch(folder, user);
+            return Launch(folder, user, serverUrl);
+        }
+
+        /// <summary>A back-end of its own, freshly seeded, for a test that changes what others read.</summary>
+        public static (string url, Store store) NewServer()
+        {
+            var (app, url) = BackEnd.StartAsync().GetAwaiter().GetResult();
+            return (url, BackEnd.StoreOf(app));
         }
     }
 }
