@@ -1,12 +1,16 @@
 // Stand-in for the phone's display and touch screen (the Forms renderer's part): renders the page on top as
 // lines of text and runs the user's commands on its elements. Everything here runs on the UI thread.
+// It also stands in for the PDF viewer (the CustomWebView renderer): it shows the file at the view's Uri and its size.
 using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Runtime.CompilerServices;
 using System.Text.RegularExpressions;
+using MvvmCross.Platform;
+using MvvmCross.Plugins.File;
 using Plugin.Connectivity;
+using RalriZa.Core.Helpers;
 using Xamarin.Forms;
 
 namespace RalriZa.Stubs.Phone
@@ -100,6 +104,9 @@ namespace RalriZa.Stubs.Phone
                     {
                         Add(into, i, $"[image {SourceName(i.Source)}]", null, Taps(i).Any());
                     }
+                    return;
+                case CustomWebView pdf:
+                    Add(into, pdf, Pdf(pdf.Uri), null, false);
                     return;
                 case WebView w:
                     Add(into, w, $"[web {Url(w)}]", null, false);
@@ -213,6 +220,17 @@ namespace RalriZa.Stubs.Phone
             null => null,
             _ => "(picture)",
         };
+
+        // "[pdf <file> <bytes> bytes]" for a file of the app's file store, "(missing)" when it is not there.
+        private static string Pdf(string uri)
+        {
+            if (string.IsNullOrEmpty(uri))
+            {
+                return "[pdf]";
+            }
+            var path = Mvx.Resolve<IMvxFileStore>().NativePath(uri);
+            return File.Exists(path) ? $"[pdf {Path.GetFileName(uri)} {new FileInfo(path).Length} bytes]" : $"[pdf {uri} (missing)]";
+        }
 
         private static string Url(WebView w) => w.Source switch
         {

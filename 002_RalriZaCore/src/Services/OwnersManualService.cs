@@ -189,10 +189,13 @@ namespace RalriZa.Core.Services
             await GetOwnersManualsWithWebService(int.Parse(vehicle.ModelYear), vehicle.Model, (result) =>
             {
                 ownersManuals = result;
-                // Each manual is stamped with the current system language, which later picks the
-                // PDF file name.
+                // Each manual is stamped with the current system language, which picks the PDF
+                // file name that the background download writes.
                 foreach(OwnersManual ownersmanual in ownersManuals)
+                {
                     ownersmanual.Language = Constants.SystemLanguage();
+                    ownersmanual.FilePath = GetPDFFileName(vehicle.Vin, ownersmanual.Id.ToString(), ownersmanual.Language);
+                }
             }, (code, message) =>
             {
                 // An empty code and message means no connection; only server-side failures are
