@@ -66,5 +66,15 @@ namespace RalriZa.Tests
             var (app, url) = BackEnd.StartAsync().GetAwaiter().GetResult();
             return (url, BackEnd.StoreOf(app));
         }
+
+        /// <summary>Registers vehicles of record to the user on that store, as their owner of record would.</summary>
+        public static void Own(Store store, string user, params string[] vins)
+        {
+            foreach (var vin in vins)
+            {
+                var record = store.Vehicle(vin);
+                store.AddVehicle(user, vin, record.KeyCode, record.Owner.FirstName, record.Owner.LastName, record.Owner.PostalCode, true);
+            }
+        }
     }
 }
