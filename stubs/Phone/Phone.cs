@@ -18,6 +18,9 @@ namespace RalriZa.Stubs.Phone
         private static readonly object StartLock = new object();
         private static UiThread _ui;
         private static PlatformServices _platform;
+        private static Phone _current;
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Page, object> SignInStarted = new System.Runtime.CompilerServices.ConditionalWeakTable<Page, object>();
+        private static int _signingIn;
 
         private Phone(string dataFolder, string serverUrl, string user)
         {
@@ -68,6 +71,7 @@ namespace RalriZa.Stubs.Phone
             settings.AddOrUpdateValue("TokenUrl", serverUrl.TrimEnd('/') + "/oauth2/v2.0/token?p=B2C_1_AllProviders");
 
             var phone = new Phone(dataFolder, serverUrl, user);
+            _current = phone;
             App.DataFolder = dataFolder;
             Ui.Invoke(() =>
             {
@@ -140,7 +144,7 @@ namespace RalriZa.Stubs.Phone
                     last = now;
                     since = clock.ElapsedMilliseconds;
                 }
-                else if (HttpWatch.InFlight == 0 && !now.Contains("[busy]") && clock.ElapsedMilliseconds - since >= (Devices.Dialogs.Length > 0 ? 100 : Devices.Loading != null ? 1000 : 300))
+                else if (HttpWatch.InFlight == 0 && Volatile.Read(ref _signingIn) == 0 && !now.Contains("[busy]") && clock.ElapsedMilliseconds - since >= (Devices.Dialogs.Length > 0 ? 100 : Devices.Loading != null ? 1000 : 300))
                 {
                     return now;
                 }
@@ -271,6 +275,44 @@ namespace RalriZa.Stubs.Phone
                 Guard(() => top.Layout(new Rectangle(0, 0, 360, 640)));
             }
             Guard(() => TextScreen.LoadWebViews(top));
+            if (top is AzureADB2CAuthenticatorPage signInPage && !SignInStarted.TryGetValue(signInPage, out _))
+            {
+                SignInStarted.Add(signInPage, null);
+                StartSignIn(signInPage);
+            }
+        }
+
+        // The web sign-in renderer's part: the browser sign-in runs off the UI thread for the phone's user, and
+        // its outcome goes back to the page on the UI thread.
+        private static void StartSignIn(AzureADB2CAuthenticatorPage page)
+        {
+            var settings = AzureADB2CAuthenticator.Instance.OAuthSettings;
+            var user = _current?.User;
+            Interlocked.Increment(ref _signingIn);
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                RalriZa.Core.AADB2CToken tokens = null;
+                try
+                {
+                    tokens = await SignIn.Tokens(settings, user);
+                }
+                catch (Exception e)
+                {
+                    Devices.Say($"[sign-in] {e.Message}");
+                }
+                Ui.Post(_ =>
+                {
+                    Interlocked.Decrement(ref _signingIn);
+                    if (tokens?.id_token != null)
+                    {
+                        page.SignedIn(tokens.id_token, tokens.refresh_token);
+                    }
+                    else
+                    {
+                        page.SignInFailed();
+                    }
+                }, null);
+            });
         }
 
         private static void Guard(Action action)
