@@ -60,6 +60,17 @@ namespace RalriZa.Tests
             return Launch(folder, user, serverUrl);
         }
 
+        /// <summary>Runs the commands one after another, as the user types them; returns what the last one showed.</summary>
+        public static string Run(this Phone phone, params string[] commands)
+        {
+            string screen = null;
+            foreach (var command in commands)
+            {
+                screen = phone.Do(command);
+            }
+            return screen;
+        }
+
         /// <summary>A back-end of its own, freshly seeded, for a test that changes what others read.</summary>
         public static (string url, Store store) NewServer()
         {
