@@ -19,8 +19,9 @@ namespace RalriZa.Tests
             phone.Run("tap YOUR KEY CODE", "tap Continue");
             Assert.IsType<RegistrationOverviewPage>(phone.CurrentPage);
             Assert.DoesNotContain("Return to Overview", phone.Screen());
+            Assert.Contains("-- alert: Connection Lost", phone.Run("offline", "tap Continue"));
 
-            phone.Do("tap Continue");
+            phone.Run("answer", "online", "tap Continue");
             Assert.IsType<RegistrationStep2Page>(phone.CurrentPage);
         }
 
@@ -64,6 +65,7 @@ namespace RalriZa.Tests
             Assert.IsType<HomeScreenPage>(phone.CurrentPage);
             Assert.True(Mvx.Resolve<ISettings>().GetValue("RegistrationComplete", false));
             Assert.Equal(AliceVin, (string)store.VehicleList("reg-alice")[0]["vinId"]);
+            Assert.Equal("16000", (string)store.VehicleList("reg-alice")[0]["mileage"]);
         }
 
         [Fact]
