@@ -12,6 +12,8 @@ using MvvmCross.Plugins.Messenger;
 using MvvmCross.Plugins.PictureChooser;
 using Plugin.Media;
 using Plugin.Media.Abstractions;
+using RalriZa.Core.Services;
+using RalriZa.Services;
 using Xamarin.Forms;
 
 namespace RalriZa
@@ -42,6 +44,7 @@ namespace RalriZa
 			Mvx.RegisterSingleton<IApp>(DeviceInfo.App);
 			Mvx.RegisterSingleton<Lazy<IMedia>>(new Lazy<IMedia>(() => new MediaImplementation()));
 			Mvx.RegisterSingleton<IMvxPictureChooserTask>(new MvxPictureChooserTask());
+			Mvx.RegisterSingleton<IBitmapResizingHelper>(new BitmapResizingHelper());
 			Mvx.RegisterSingleton<IMvxViewPresenter>(new MvxFormsPagePresenter(this, typeof(App).Assembly));
 
 			new Core.App().Initialize();

@@ -158,9 +158,12 @@ namespace RalriZa.Stubs.Phone
             var inner = new List<Shown>();
             var text = CellText(content, item, inner);
             _number++;
-            into.Add(new Shown { Element = content ?? list, Line = $"  {_number}. {text}", Text = text, Tappable = true, List = list, Item = item, Number = _number, Group = group, Index = index });
+            // A carousel shows one item at a time: the others are listed (select one to swipe to it) but hold no targets.
+            var carousel = list as CarouselView;
+            var shown = carousel == null || carousel.Position == index;
+            into.Add(new Shown { Element = content ?? list, Line = $"  {_number}. {text}" + (carousel != null && shown ? "  (shown)" : ""), Text = text, Tappable = true, List = list, Item = item, Number = _number, Group = group, Index = index });
             inner.ForEach(s => { s.Line = null; s.Number = _number; });
-            into.AddRange(inner);
+            into.AddRange(shown ? inner : new List<Shown>());
         }
 
         private string CellText(Element content, object item, List<Shown> inner)
@@ -303,6 +306,9 @@ namespace RalriZa.Stubs.Phone
                     return null;
                 case SelectableItemsView sv:
                     sv.SelectedItem = s.Item;
+                    return null;
+                case CarouselView cv:
+                    cv.Position = s.Index; // a swipe to the item
                     return null;
             }
             switch (s.Element)

@@ -286,6 +286,7 @@ namespace RalriZa.Core.ViewModels
 			// told to re-read them.
 			RaisePropertyChanged(() => MileageOptions);
 			RaisePropertyChanged(() => MileageIntervals);
+			BottomCommand.RaiseCanExecuteChanged();
 
 		}
 

@@ -693,6 +693,7 @@ namespace RalriZa.Core.ViewModels
 				// Opacity depends on the selected vehicle, so it must be raised after the
 				// selection changes.
 				RaisePropertyChanged (() => FormerlyOwnedOpacity);
+				RaisePropertyChanged (() => BottomButtonsEnabled);
 			}
 		}
 
