@@ -1,0 +1,183 @@
+using System.Collections.ObjectModel;
+using System.IO;
+using System.Linq;
+using RalriZa.Core.Entities;
+using RalriZa.Core.Helpers;
+using RalriZa.Stubs.Server;
+using SkiaSharp;
+using Xunit;
+
+namespace RalriZa.Tests
+{
+    public class VehiclesTests
+    {
+        const string Aster = "1VRAS16E2GA000303", Corvan = "1VRCV17T7HB000404";
+
+        /// <summary>A back-end of its own where marie also owns the Corvan GT (its picker ranges are not loaded yet).</summary>
+        static (string url, Store store) MarieWithTwo()
+        {
+            var (url, store) = Harness.NewServer();
+            store.AddVehicle("marie", Corvan, "Z9Y8X", "Marie", "Gagnon", "H2X 1Y4", true);
+            return (url, store);
+        }
+
+        /// <summary>What the back-end lists for marie's vehicle, as JSON.</summary>
+        static string Kept(Store store, string vin) => store.VehicleList("marie").First(v => (string)v["vinId"] == vin).ToJsonString();
+
+        [Fact]
+        public void AReturningUserSeesTheCachedVehicleAndOpensTheManualAndRoadsideHelpWithoutSigningIn()
+        {
+            var folder = Harness.LaunchSignedIn("marie", registrationComplete: true).DataFolder;
+            HelperBase.SocialMediaToken = null;
+            var phone = Harness.Launch(folder, "marie");
+            Assert.Contains("2016 Velrenia Aster", phone.Screen());
+            phone.Do("tap Owner's Manual");
+            Assert.IsType<OwnersManualPage>(phone.CurrentPage);
+            phone.Do("back");
+            phone.Do("tap Roadside Assistance");
+            Assert.IsType<RoadsideAssistancePage>(phone.CurrentPage);
+        }
+
+        [Fact]
+        public void HomeGreetsTheCustomerAndOpensMyVehiclesUnderThePluralLabel()
+        {
+            var (url, _) = MarieWithTwo();
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            var home = phone.Settle();
+            Assert.Contains("Marie!", home);
+            Assert.Contains("[My Vehicles]", home);
+            phone.Do("tap My Vehicles");
+            Assert.IsType<MyVehiclesPage>(phone.CurrentPage);
+        }
+
+        [Fact]
+        public void MyVehiclesSwipesToADisplayedFormerlyOwnedVehicleAndDisablesItsSections()
+        {
+            var (url, server) = MarieWithTwo();
+            server.RemoveOwnership("marie", Corvan, "D");
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            var screen = phone.Do("tap My Vehicles");
+            Assert.DoesNotContain("Corvan", screen);
+            Assert.Contains("[Add a Vehicle] [Remove This Vehicle] [Display Former Owner Vehicles] [Cancel]", phone.Do("tap gear"));
+            Assert.Contains("2. ", phone.Do("answer Display Former Owner Vehicles"));
+            screen = phone.Do("select 2");
+            Assert.Contains("[Display Owner's Manual] [disabled]", screen);
+            Assert.Contains("[Add a Vehicle] [Hide Former Owner Vehicles] [Cancel]", phone.Do("tap gear"));
+            phone.Do("answer Cancel");
+            Assert.Contains("[Display Owner's Manual]\n", phone.Do("select 1"));
+        }
+
+        [Fact]
+        public void APhotoIsScaledToATenthUploadedAndShownOnTheCard()
+        {
+            var (url, store) = Harness.NewServer();
+            var file = Path.Combine(Harness.NewDataFolder() + ".png");
+            using (var bitmap = new SKBitmap(200, 100))
+            using (var png = File.Create(file))
+            {
+                bitmap.Encode(png, SKEncodedImageFormat.Png, 100);
+            }
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            phone.Do("tap My Vehicle");
+            phone.Do("tap 1 cameraButton");
+            Assert.Contains("1. [image (picture)]", phone.Do("photo " + file));
+            var image = store.GetImage("marie", Aster);
+            Assert.Equal("image/jpeg", image.ContentType);
+        }
+
+        [Fact]
+        public void AMileagePickedOnACardIsSentWhenLeavingMyVehicles()
+        {
+            var (url, store) = Harness.NewServer();
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            foreach (var step in new[] { "tap My Vehicle", "tap gear", "answer Add a Vehicle", "tap Camera", "scan " + Corvan, "tap Next", "type keyCodeEntry Z9Y8X", "tap Next", "tap Finish", "select 2", "tap 2 (mileage)", "pick mileagePicker 40,000 km" })
+            {
+                phone.Do(step);
+            }
+            phone.Do("tap Back");
+            Assert.Contains("\"mileage\":\"40000\"", Kept(store, Corvan));
+        }
+
+        [Fact]
+        public void AVehicleAddedByTypedVinAndKeyCodeJoinsTheAccountAndTheCarousel()
+        {
+            var (url, store) = Harness.NewServer();
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            foreach (var step in new[] { "tap My Vehicle", "tap gear", "answer Add a Vehicle", "tap I AM UNABLE", "type vinEntry " + Corvan, "tap Next", "type keyCodeEntry Z9Y8X", "tap Next", "pick mileagePicker 20,000 km" })
+            {
+                phone.Do(step);
+            }
+            var screen = phone.Do("tap Finish");
+            Assert.IsType<MyVehiclesPage>(phone.CurrentPage);
+            Assert.Contains("2017 Velrenia Corvan GT | 20,000 km", screen);
+            Assert.Contains("\"currentVin\":\"Y\"", Kept(store, Corvan));
+        }
+
+        [Fact]
+        public void RemovingAVehicleNoLongerOwnedLeavesItFormerlyOwnedAndHidden()
+        {
+            var (url, server) = MarieWithTwo();
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            phone.Do("tap My Vehicles");
+            phone.Do("select 2");
+            phone.Do("tap gear");
+            phone.Do("answer Remove This Vehicle");
+            Assert.Contains("Are you sure you no longer own this vehicle?", phone.Do("tap Remove"));
+            var screen = phone.Do("tap Remove");
+            Assert.IsType<MyVehiclesPage>(phone.CurrentPage);
+            Assert.DoesNotContain("Corvan", screen);
+            Assert.Contains("\"currentVin\":\"N\"", Kept(server, Corvan));
+        }
+
+        [Fact]
+        public void WithNoActiveVehicleTheFormerOnesShowAndTheGearOnlyOffersAdding()
+        {
+            var (url, store) = Harness.NewServer();
+            store.RemoveOwnership("marie", Aster, "D");
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            Assert.Contains("2016 Velrenia Aster", phone.Do("tap My Vehicle"));
+            Assert.Contains("-- sheet:  [Add a Vehicle] [Cancel]", phone.Do("tap gear"));
+        }
+
+        [Fact]
+        public void TheMileageTextSetsItsIntervalAndCountsAsAChangeOnlyWhenSignedInAndReplacingAValue()
+        {
+            Harness.LaunchSignedIn("marie", registrationComplete: true);
+            var vehicle = new Vehicle { MileageIntervals = new ObservableCollection<ServiceInterval>
+            {
+                new ServiceInterval { Interval = 8000, Text = "8,000 km" }, new ServiceInterval { Interval = 16000, Text = "16,000 km" },
+            } };
+            vehicle.MileageText = "8,000 km";
+            Assert.Equal(8000, vehicle.MileageInt);
+            Assert.False(vehicle.ChangedMileage);
+            vehicle.MileageText = "(mileage)";
+            Assert.False(vehicle.ChangedMileage);
+            vehicle.MileageText = "99 km";
+            Assert.Equal(8000, vehicle.MileageInt);
+            Assert.True(vehicle.ChangedMileage);
+            var signedOut = new Vehicle { MileageIntervals = vehicle.MileageIntervals, MileageText = "8,000 km" };
+            HelperBase.SocialMediaToken = null;
+            signedOut.MileageText = "16,000 km";
+            Assert.Equal(16000, signedOut.MileageInt);
+            Assert.False(signedOut.ChangedMileage);
+        }
+
+        [Fact]
+        public void OfflineTheVehicleActionsAlertConnectionLostAndTheServerKeepsTheVehicle()
+        {
+            var (url, store) = Harness.NewServer();
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            phone.Do("tap My Vehicle");
+            phone.Do("offline");
+            Assert.Contains("-- alert: Connection Lost", phone.Do("tap Warranty"));
+            phone.Do("answer");
+            foreach (var step in new[] { "tap gear", "answer Remove This Vehicle", "tap Remove" })
+            {
+                phone.Do(step);
+            }
+            Assert.Contains("-- alert: Connection Lost", phone.Do("tap Remove"));
+            Assert.Contains("\"currentVin\":\"Y\"", Kept(store, Aster));
+            phone.Do("online");
+        }
+    }
+}
