@@ -53,6 +53,7 @@ namespace RalriZa.Stubs.Phone
         {
             DependencyService.Register<Dialer>();
             DependencyService.Register<Scanner>();
+            MvvmCross.Platform.Mvx.RegisterSingleton<IBitmapResizingHelper>(new BitmapResizing());
             platform.OpenUri = uri => Say($"[open] {uri}");
             CrossShare.OnShare = (text, title) => { Say($"[share] {text}"); return Task.CompletedTask; };
             MvxPictureChooserTask.Camera = () => Show(new Dialog { Kind = "camera", Message = "type: photo <file>, or photo to cancel" });
