@@ -1,10 +1,13 @@
 // Stand-in for the phone's devices and system dialogs: the dialer, the VIN barcode scanner, the cameras, the
-// share sheet, opening addresses, the network, the loading indicator, alerts, confirms and action sheets.
+// share sheet, opening addresses, the network, the device's language (Acr.DeviceInfo), the loading indicator,
+// alerts, confirms and action sheets.
 // Whatever waits for the user (a dialog, the scanner, the camera) is an open Dialog until the screen answers it.
 using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading.Tasks;
+using System.Globalization;
+using Acr.DeviceInfo;
 using Acr.UserDialogs;
 using MvvmCross.Plugins.PictureChooser;
 using Plugin.Connectivity;
@@ -45,6 +48,12 @@ namespace RalriZa.Stubs.Phone
         /// <summary>The loading indicator's title while it is shown, else null.</summary>
         public static string Loading { get; private set; }
 
+        /// <summary>
+        /// The device's language as its settings give it (like "fr-CA"), which the app reads through IApp; null
+        /// follows the process's culture. Changing it while the app runs is changing it in the phone's settings.
+        /// </summary>
+        public static string Locale { get; set; }
+
         /// <summary>The open dialogs, the newest (on top) last.</summary>
         public static Dialog[] Dialogs { get { lock (Gate) return Open.ToArray(); } }
 
@@ -53,6 +62,7 @@ namespace RalriZa.Stubs.Phone
         {
             DependencyService.Register<Dialer>();
             DependencyService.Register<Scanner>();
+            Acr.DeviceInfo.DeviceInfo.App = new DeviceLanguage();
             MvvmCross.Platform.Mvx.RegisterSingleton<IBitmapResizingHelper>(new BitmapResizing());
             platform.OpenUri = uri => Say($"[open] {uri}");
             CrossShare.OnShare = (text, title) => { Say($"[share] {text}"); return Task.CompletedTask; };
@@ -84,6 +94,7 @@ namespace RalriZa.Stubs.Phone
             }
             TakeEvents();
             Loading = null;
+            Locale = null;
             CrossConnectivity.Implementation.IsConnected = true;
         }
 
@@ -139,6 +150,15 @@ namespace RalriZa.Stubs.Phone
                 Say($"[dial] {number}");
                 return true;
             }
+        }
+
+        private sealed class DeviceLanguage : IApp
+        {
+            private readonly IApp _process = new AppImplementation();
+
+            public string LocaleString => Devices.Locale ?? _process.LocaleString;
+
+            public CultureInfo Locale => Devices.Locale == null ? _process.Locale : new CultureInfo(Devices.Locale);
         }
 
         private sealed class Scanner : IScannerService

@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -187,6 +188,9 @@ namespace RalriZa.Stubs.Phone
                         return $"[?] no file {args}";
                     }
                     Devices.Answer(device, args.Length == 0 ? null : verb == "photo" ? Path.GetFullPath(args) : args);
+                    return null;
+                case "locale":
+                    Devices.Locale = args.Length == 0 ? null : new CultureInfo(args).Name;
                     return null;
                 case "offline":
                 case "online":
