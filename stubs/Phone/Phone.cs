@@ -44,9 +44,10 @@ namespace RalriZa.Stubs.Phone
         public Page CurrentPage => Ui.Invoke(Top);
 
         /// <summary>
-        /// Starts the app on this phone: its files and settings in dataFolder, the back-end at serverUrl.
+        /// Starts the app on this phone: its files and settings in dataFolder, the back-end at serverUrl, with
+        /// the network on or (online false) off.
         /// </summary>
-        public static Phone Start(string dataFolder, string serverUrl, string user)
+        public static Phone Start(string dataFolder, string serverUrl, string user, bool online = true)
         {
             lock (StartLock)
             {
@@ -62,6 +63,7 @@ namespace RalriZa.Stubs.Phone
                 }
             }
             Devices.Reset();
+            CrossConnectivity.Implementation.IsConnected = online;
 
             Directory.CreateDirectory(dataFolder);
             var settings = new JsonFileSettings(Path.Combine(dataFolder, "settings.json"));

@@ -11,7 +11,7 @@ namespace RalriZa.Stubs.Phone
     {
         public static async Task Main(string[] args)
         {
-            string server = null, user = "driver", data = Path.Combine(Path.GetTempPath(), "ralriza-phone");
+            string server = null, user = "driver", data = Path.Combine(Path.GetTempPath(), "ralriza-phone"), network = "on";
             for (var i = 0; i + 1 < args.Length; i += 2)
             {
                 switch (args[i])
@@ -19,6 +19,7 @@ namespace RalriZa.Stubs.Phone
                     case "--server": server = args[i + 1]; break;
                     case "--user": user = args[i + 1]; break;
                     case "--data": data = args[i + 1]; break;
+                    case "--network": network = args[i + 1]; break;
                 }
             }
             if (server == null)
@@ -26,7 +27,7 @@ namespace RalriZa.Stubs.Phone
                 var (_, baseUrl) = await BackEnd.StartAsync();
                 server = baseUrl;
             }
-            var phone = Phone.Start(data, server, user);
+            var phone = Phone.Start(data, server, user, network != "off");
             Console.WriteLine(phone.Do("show"));
             string line;
             while ((line = Console.ReadLine()) != null && line.Trim() != "quit")
