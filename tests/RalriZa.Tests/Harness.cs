@@ -31,8 +31,9 @@ namespace RalriZa.Tests
 
         /// <summary>
         /// Launches the app on the phone, as a new process would: the statics a launch sets up are cleared.
+        /// online false starts the phone without network.
         /// </summary>
-        public static Phone Launch(string dataFolder = null, string user = "driver", string serverUrl = null)
+        public static Phone Launch(string dataFolder = null, string user = "driver", string serverUrl = null, bool online = true)
         {
             _current?.Settle();
             foreach (var name in new[] { "_messenger", "_filesystem", "_settings", "_socialmediatoken" })
@@ -43,7 +44,7 @@ namespace RalriZa.Tests
             dataFolder = dataFolder ?? NewDataFolder();
             // Every launch shares one key, so work a previous launch left running still reads its files.
             new JsonFileSettings(Path.Combine(dataFolder, "settings.json")).AddOrUpdateValue("CryptoKey", "5f0c2a9d4e7b1c38");
-            _current = Phone.Start(dataFolder, serverUrl ?? ServerUrl, user);
+            _current = Phone.Start(dataFolder, serverUrl ?? ServerUrl, user, online);
             // The token address is read once per process; a launch on another server moves it there.
             AzureADB2CAuthenticator.Instance.OAuthSettings.TokenUrl = (serverUrl ?? ServerUrl) + "/oauth2/v2.0/token";
             return _current;
