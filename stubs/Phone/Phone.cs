@@ -4,6 +4,7 @@
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -46,9 +47,10 @@ namespace RalriZa.Stubs.Phone
         public Page CurrentPage => Ui.Invoke(Top);
 
         /// <summary>
-        /// Starts the app on this phone: its files and settings in dataFolder, the back-end at serverUrl.
+        /// Starts the app on this phone: its files and settings in dataFolder, the back-end at serverUrl, with
+        /// the network on or (online false) off.
         /// </summary>
-        public static Phone Start(string dataFolder, string serverUrl, string user)
+        public static Phone Start(string dataFolder, string serverUrl, string user, bool online = true)
         {
             lock (StartLock)
             {
@@ -64,6 +66,7 @@ namespace RalriZa.Stubs.Phone
                 }
             }
             Devices.Reset();
+            CrossConnectivity.Implementation.IsConnected = online;
 
             Directory.CreateDirectory(dataFolder);
             var settings = new JsonFileSettings(Path.Combine(dataFolder, "settings.json"));
@@ -191,6 +194,9 @@ namespace RalriZa.Stubs.Phone
                         return $"[?] no file {args}";
                     }
                     Devices.Answer(device, args.Length == 0 ? null : verb == "photo" ? Path.GetFullPath(args) : args);
+                    return null;
+                case "locale":
+                    Devices.Locale = args.Length == 0 ? null : new CultureInfo(args).Name;
                     return null;
                 case "offline":
                 case "online":
