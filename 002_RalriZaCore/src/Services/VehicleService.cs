@@ -97,14 +97,6 @@ namespace RalriZa.Core.Services
         public Task<IRestResponse> AddVehicle(string vinId, string keyCode, string firstName, string lastName,
                                               string postalCode, bool isRegistration, Action<string> success, Action<string, string> failure)
         {
-            var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
-            if (!CrossConnectivity.Current.IsConnected)
-            {
-                failure(string.Empty, string.Empty);
-                taskCompletionSource.SetResult(null);
-                return taskCompletionSource.Task;
-            }
-
             var input = new AddVehicleInput
             {
                 VinId = vinId?.Trim().ToUpper(),
@@ -114,45 +106,8 @@ namespace RalriZa.Core.Services
                 PostalCode = postalCode,
                 IsRegistration = isRegistration
             };
-
-            var client = new RestClient($"{HelperBase.Url}/VehicleService");
-            var request = new RestRequest(Method.POST);
-            AddHeaders(request, false);
-            request.AddParameter("application/json", JsonConvert.SerializeObject(input), ParameterType.RequestBody);
-
-            client.ExecuteAsync(request, async response =>
-            {
-                if (response != null)
-                {
-                    switch (response.StatusCode)
-                    {
-                        case System.Net.HttpStatusCode.OK:
-                            var result = Deserialize<AddVehicleResponse>(response.Content);
-                            if (result != null)
-                            {
-                                success(result.Status);
-                            }
-                            else
-                            {
-                                failure("0", Resources.unknownError);
-                            }
-                            break;
-                        case System.Net.HttpStatusCode.Forbidden:
-                        case System.Net.HttpStatusCode.Unauthorized:
-                            await RetryAfterTokenRefresh(() => AddVehicle(vinId, keyCode, firstName, lastName, postalCode, isRegistration, success, failure));
-                            break;
-                        default:
-                            ReportError(response, failure);
-                            break;
-                    }
-                }
-                else
-                {
-                    failure("0", Resources.unknownError);
-                }
-                taskCompletionSource.SetResult(response);
-            });
-            return taskCompletionSource.Task;
+            return Call<AddVehicleResponse>(Method.POST, "/VehicleService", input, result => success(result.Status),
+                                            () => AddVehicle(vinId, keyCode, firstName, lastName, postalCode, isRegistration, success, failure), failure);
         }
 
         /// <summary>
@@ -161,111 +116,21 @@ namespace RalriZa.Core.Services
         /// </summary>
         public Task<IRestResponse> GetVehicleImage(string vin, Action<WebServiceImage> success, Action<string, string> failure)
         {
-            var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
-            if (!CrossConnectivity.Current.IsConnected)
-            {
-                failure(string.Empty, string.Empty);
-                taskCompletionSource.SetResult(null);
-                return taskCompletionSource.Task;
-            }
-
-            var client = new RestClient($"{HelperBase.Url}/VehicleImageService/{vin}");
-            // Every Create on the throttle is matched by the Complete below, on every path.
-            var request = RequestThrottle.Instance.Create(Method.GET);
-            AddHeaders(request, true);
-
-            client.ExecuteAsync(request, async response =>
-            {
-                if (response != null)
-                {
-                    switch (response.StatusCode)
-                    {
-                        case System.Net.HttpStatusCode.OK:
-                            var result = Deserialize<VehicleImageResponse>(response.Content);
-                            if (result != null)
-                            {
-                                success(result.WebServiceImage);
-                            }
-                            else
-                            {
-                                failure("0", Resources.unknownError);
-                            }
-                            break;
-                        case System.Net.HttpStatusCode.Forbidden:
-                        case System.Net.HttpStatusCode.Unauthorized:
-                            await RetryAfterTokenRefresh(() => GetVehicleImage(vin, success, failure));
-                            break;
-                        default:
-                            ReportError(response, failure);
-                            break;
-                    }
-                }
-                else
-                {
-                    failure("0", Resources.unknownError);
-                }
-                RequestThrottle.Instance.Complete();
-                taskCompletionSource.SetResult(response);
-            });
-            return taskCompletionSource.Task;
+            return Call<VehicleImageResponse>(Method.GET, $"/VehicleImageService/{vin}", null, result => success(result.WebServiceImage),
+                                              () => GetVehicleImage(vin, success, failure), failure);
         }
 
         public Task<IRestResponse> UploadVehicleImage(string vinId, string content, string contentType, Action<WebServiceImage> success,
                                                       Action<string, string> failure)
         {
-            var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
-            if (!CrossConnectivity.Current.IsConnected)
-            {
-                failure(string.Empty, string.Empty);
-                taskCompletionSource.SetResult(null);
-                return taskCompletionSource.Task;
-            }
-
             var input = new UploadVehicleImageInput
             {
                 Vin = vinId,
                 Content = content,
                 ContentType = contentType
             };
-
-            var client = new RestClient($"{HelperBase.Url}/VehicleImageService");
-            var request = new RestRequest(Method.POST);
-            AddHeaders(request, false);
-            request.AddParameter("application/json", JsonConvert.SerializeObject(input), ParameterType.RequestBody);
-
-            client.ExecuteAsync(request, async response =>
-            {
-                if (response != null)
-                {
-                    switch (response.StatusCode)
-                    {
-                        case System.Net.HttpStatusCode.OK:
-                            var result = Deserialize<UploadVehicleImageResponse>(response.Content);
-                            if (result != null)
-                            {
-                                success(result.Image);
-                            }
-                            else
-                            {
-                                failure("0", Resources.unknownError);
-                            }
-                            break;
-                        case System.Net.HttpStatusCode.Forbidden:
-                        case System.Net.HttpStatusCode.Unauthorized:
-                            await RetryAfterTokenRefresh(() => UploadVehicleImage(vinId, content, contentType, success, failure));
-                            break;
-                        default:
-                            ReportError(response, failure);
-                            break;
-                    }
-                }
-                else
-                {
-                    failure("0", Resources.unknownError);
-                }
-                taskCompletionSource.SetResult(response);
-            });
-            return taskCompletionSource.Task;
+            return Call<UploadVehicleImageResponse>(Method.POST, "/VehicleImageService", input, result => success(result.Image),
+                                                    () => UploadVehicleImage(vinId, content, contentType, success, failure), failure);
         }
 
         /// <summary>
@@ -273,52 +138,8 @@ namespace RalriZa.Core.Services
         /// </summary>
         public Task<IRestResponse> GetVehiclesOwned(Action<ObservableCollection<Vehicle>> success, Action<string, string> failure)
         {
-            var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
-            if (!CrossConnectivity.Current.IsConnected)
-            {
-                failure(string.Empty, string.Empty);
-                taskCompletionSource.SetResult(null);
-                return taskCompletionSource.Task;
-            }
-
-            var client = new RestClient($"{HelperBase.Url}/VinOwnershipService");
-            var request = RequestThrottle.Instance.Create(Method.GET);
-            AddHeaders(request, true);
-
-            client.ExecuteAsync(request, async response =>
-            {
-                if (response != null)
-                {
-                    switch (response.StatusCode)
-                    {
-                        case System.Net.HttpStatusCode.OK:
-                            var result = Deserialize<VinOwnershipResponse>(response.Content);
-                            if (result != null)
-                            {
-                                success(result.VehicleList ?? new ObservableCollection<Vehicle>());
-                            }
-                            else
-                            {
-                                failure("0", Resources.unknownError);
-                            }
-                            break;
-                        case System.Net.HttpStatusCode.Forbidden:
-                        case System.Net.HttpStatusCode.Unauthorized:
-                            await RetryAfterTokenRefresh(() => GetVehiclesOwned(success, failure));
-                            break;
-                        default:
-                            ReportError(response, failure);
-                            break;
-                    }
-                }
-                else
-                {
-                    failure("0", Resources.unknownError);
-                }
-                RequestThrottle.Instance.Complete();
-                taskCompletionSource.SetResult(response);
-            });
-            return taskCompletionSource.Task;
+            return Call<VinOwnershipResponse>(Method.GET, "/VinOwnershipService", null, result => success(result.VehicleList ?? new ObservableCollection<Vehicle>()),
+                                              () => GetVehiclesOwned(success, failure), failure);
         }
 
         /// <summary>
@@ -327,52 +148,9 @@ namespace RalriZa.Core.Services
         /// </summary>
         public Task<IRestResponse> GetServiceIntervals(int modelYear, string modelName, int cylinders, bool isTurbo, Action<ObservableCollection<ServiceInterval>> success, Action<string, string> failure)
         {
-            var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
-            if (!CrossConnectivity.Current.IsConnected)
-            {
-                failure(string.Empty, string.Empty);
-                taskCompletionSource.SetResult(null);
-                return taskCompletionSource.Task;
-            }
-
-            var client = new RestClient($"{HelperBase.Url}/MaintenanceIntervalService/{modelYear}/{modelName}/{cylinders}/{isTurbo.ToString().ToLower()}");
-            var request = RequestThrottle.Instance.Create(Method.GET);
-            AddHeaders(request, true);
-
-            client.ExecuteAsync(request, async response =>
-            {
-                if (response != null)
-                {
-                    switch (response.StatusCode)
-                    {
-                        case System.Net.HttpStatusCode.OK:
-                            var result = Deserialize<MaintenanceIntervalResponse>(response.Content);
-                            if (result != null)
-                            {
-                                success(result.Intervals ?? new ObservableCollection<ServiceInterval>());
-                            }
-                            else
-                            {
-                                failure("0", Resources.unknownError);
-                            }
-                            break;
-                        case System.Net.HttpStatusCode.Forbidden:
-                        case System.Net.HttpStatusCode.Unauthorized:
-                            await RetryAfterTokenRefresh(() => GetServiceIntervals(modelYear, modelName, cylinders, isTurbo, success, failure));
-                            break;
-                        default:
-                            ReportError(response, failure);
-                            break;
-                    }
-                }
-                else
-                {
-                    failure("0", Resources.unknownError);
-                }
-                RequestThrottle.Instance.Complete();
-                taskCompletionSource.SetResult(response);
-            });
-            return taskCompletionSource.Task;
+            return Call<MaintenanceIntervalResponse>(Method.GET, $"/MaintenanceIntervalService/{modelYear}/{modelName}/{cylinders}/{isTurbo.ToString().ToLower()}", null,
+                                                     result => success(result.Intervals ?? new ObservableCollection<ServiceInterval>()),
+                                                     () => GetServiceIntervals(modelYear, modelName, cylinders, isTurbo, success, failure), failure);
         }
 
         /// <summary>
@@ -381,58 +159,13 @@ namespace RalriZa.Core.Services
         /// </summary>
         public Task<IRestResponse> RemoveVinOwnership(string vinId, string type, Action<string> success, Action<string, string> failure)
         {
-            var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
-            if (!CrossConnectivity.Current.IsConnected)
-            {
-                failure(string.Empty, string.Empty);
-                taskCompletionSource.SetResult(null);
-                return taskCompletionSource.Task;
-            }
-
             var input = new RemoveVinOwnershipInput
             {
                 VinId = vinId,
                 Type = type
             };
-
-            var client = new RestClient($"{HelperBase.Url}/VinOwnershipService/remove");
-            var request = new RestRequest(Method.POST);
-            AddHeaders(request, false);
-            request.AddParameter("application/json", JsonConvert.SerializeObject(input), ParameterType.RequestBody);
-
-            client.ExecuteAsync(request, async response =>
-            {
-                if (response != null)
-                {
-                    switch (response.StatusCode)
-                    {
-                        case System.Net.HttpStatusCode.OK:
-                            var result = Deserialize<RemoveVinOwnershipResponse>(response.Content);
-                            if (result != null)
-                            {
-                                success(result.Status);
-                            }
-                            else
-                            {
-                                failure("0", Resources.unknownError);
-                            }
-                            break;
-                        case System.Net.HttpStatusCode.Forbidden:
-                        case System.Net.HttpStatusCode.Unauthorized:
-                            await RetryAfterTokenRefresh(() => RemoveVinOwnership(vinId, type, success, failure));
-                            break;
-                        default:
-                            ReportError(response, failure);
-                            break;
-                    }
-                }
-                else
-                {
-                    failure("0", Resources.unknownError);
-                }
-                taskCompletionSource.SetResult(response);
-            });
-            return taskCompletionSource.Task;
+            return Call<RemoveVinOwnershipResponse>(Method.POST, "/VinOwnershipService/remove", input, result => success(result.Status),
+                                                    () => RemoveVinOwnership(vinId, type, success, failure), failure);
         }
 
         /// <summary>
@@ -440,52 +173,17 @@ namespace RalriZa.Core.Services
         /// </summary>
         private Task<IRestResponse> GetMaintenanceElementsWithWebService(int modelYear, string modelName, int cylinders, bool isTurbo, Action<Schedule> success, Action<string, string> failure)
         {
-            var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
-            if (!CrossConnectivity.Current.IsConnected)
+            return Call<MaintenanceElementResponse>(Method.GET, $"/MaintenanceElementService/{modelYear}/{modelName}/{cylinders}/{isTurbo.ToString().ToLower()}", null, result =>
             {
-                failure(string.Empty, string.Empty);
-                taskCompletionSource.SetResult(null);
-                return taskCompletionSource.Task;
-            }
-
-            var client = new RestClient($"{HelperBase.Url}/MaintenanceElementService/{modelYear}/{modelName}/{cylinders}/{isTurbo.ToString().ToLower()}");
-            var request = RequestThrottle.Instance.Create(Method.GET);
-            AddHeaders(request, true);
-
-            client.ExecuteAsync(request, async response =>
-            {
-                if (response != null)
+                if (result.Schedule != null)
                 {
-                    switch (response.StatusCode)
-                    {
-                        case System.Net.HttpStatusCode.OK:
-                            var result = Deserialize<MaintenanceElementResponse>(response.Content);
-                            if (result != null && result.Schedule != null)
-                            {
-                                success(result.Schedule);
-                            }
-                            else
-                            {
-                                failure("0", Resources.unknownError);
-                            }
-                            break;
-                        case System.Net.HttpStatusCode.Forbidden:
-                        case System.Net.HttpStatusCode.Unauthorized:
-                            await RetryAfterTokenRefresh(() => GetMaintenanceElementsWithWebService(modelYear, modelName, cylinders, isTurbo, success, failure));
-                            break;
-                        default:
-                            ReportError(response, failure);
-                            break;
-                    }
+                    success(result.Schedule);
                 }
                 else
                 {
                     failure("0", Resources.unknownError);
                 }
-                RequestThrottle.Instance.Complete();
-                taskCompletionSource.SetResult(response);
-            });
-            return taskCompletionSource.Task;
+            }, () => GetMaintenanceElementsWithWebService(modelYear, modelName, cylinders, isTurbo, success, failure), failure);
         }
         #endregion
 
@@ -1124,6 +822,73 @@ namespace RalriZa.Core.Services
         #endregion
 
         #region helpers
+        /// <summary>
+        /// One server call to {HelperBase.Url}{path}. GETs go through the request throttle and
+        /// send Accept-Language; writes do neither and carry body as JSON. An OK reply that
+        /// deserializes goes to ok, 401 and 403 run retry after a token refresh, anything else
+        /// goes to failure; all before the returned task completes. Offline, failure gets two
+        /// empty strings and the result is null.
+        /// </summary>
+        private Task<IRestResponse> Call<TResponse>(Method method, string path, object body, Action<TResponse> ok, Action retry,
+                                                    Action<string, string> failure) where TResponse : EntityBase
+        {
+            var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
+            if (!CrossConnectivity.Current.IsConnected)
+            {
+                failure(string.Empty, string.Empty);
+                taskCompletionSource.SetResult(null);
+                return taskCompletionSource.Task;
+            }
+
+            var throttled = method == Method.GET;
+            var client = new RestClient($"{HelperBase.Url}{path}");
+            // Every Create on the throttle is matched by the Complete below, on every path.
+            var request = throttled ? RequestThrottle.Instance.Create(method) : new RestRequest(method);
+            AddHeaders(request, throttled);
+            if (body != null)
+            {
+                request.AddParameter("application/json", JsonConvert.SerializeObject(body), ParameterType.RequestBody);
+            }
+
+            client.ExecuteAsync(request, async response =>
+            {
+                if (response != null)
+                {
+                    switch (response.StatusCode)
+                    {
+                        case System.Net.HttpStatusCode.OK:
+                            var result = Deserialize<TResponse>(response.Content);
+                            if (result != null)
+                            {
+                                ok(result);
+                            }
+                            else
+                            {
+                                failure("0", Resources.unknownError);
+                            }
+                            break;
+                        case System.Net.HttpStatusCode.Forbidden:
+                        case System.Net.HttpStatusCode.Unauthorized:
+                            await RetryAfterTokenRefresh(retry);
+                            break;
+                        default:
+                            ReportError(response, failure);
+                            break;
+                    }
+                }
+                else
+                {
+                    failure("0", Resources.unknownError);
+                }
+                if (throttled)
+                {
+                    RequestThrottle.Instance.Complete();
+                }
+                taskCompletionSource.SetResult(response);
+            });
+            return taskCompletionSource.Task;
+        }
+
         private void AddHeaders(IRestRequest request, bool withLanguage)
         {
             request.AddHeader("Ocp-Apim-Subscription-Key", HelperBase.APISubscriptionKey);
