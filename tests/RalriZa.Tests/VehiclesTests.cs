@@ -111,6 +111,7 @@ namespace RalriZa.Tests
             Assert.IsType<MyVehiclesPage>(phone.CurrentPage);
             Assert.Contains("2017 Velrenia Corvan GT | 20,000 km", screen);
             Assert.Contains("\"currentVin\":\"Y\"", Kept(store, Corvan));
+            Assert.Contains("\"mileage\":\"20000\"", Kept(store, Corvan));
         }
 
         [Fact]

@@ -402,6 +402,12 @@ namespace RalriZa.Core.Services
                     vehicle.Interval = interval;
                     vehicle.MileageText = interval.Text;
                 }
+                else
+                {
+                    // With no known mileage the text is loaded as the placeholder, so the user's
+                    // first pick counts as a change and reaches the server.
+                    vehicle.MileageText = vehicle.MileageText;
+                }
 
                 vehicle.ChangedMileage = changedMileage;
             }, (code, message) =>
