@@ -17,7 +17,7 @@ namespace RalriZa.Tests
         static (string url, Store store) MarieWithTwo()
         {
             var (url, store) = Harness.NewServer();
-            store.AddVehicle("marie", Corvan, "Z9Y8X", "Marie", "Gagnon", "H2X 1Y4", true);
+            Harness.Own(store, "marie", Corvan);
             return (url, store);
         }
 
@@ -90,10 +90,7 @@ namespace RalriZa.Tests
         {
             var (url, store) = Harness.NewServer();
             var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
-            foreach (var step in new[] { "tap My Vehicle", "tap gear", "answer Add a Vehicle", "tap Camera", "scan " + Corvan, "tap Next", "type keyCodeEntry Z9Y8X", "tap Next", "tap Finish", "select 2", "tap 2 (mileage)", "pick mileagePicker 40,000 km" })
-            {
-                phone.Do(step);
-            }
+            phone.Run("tap My Vehicle", "tap gear", "answer Add a Vehicle", "tap Camera", "scan " + Corvan, "tap Next", "type keyCodeEntry Z9Y8X", "tap Next", "tap Finish", "select 2", "tap 2 (mileage)", "pick mileagePicker 40,000 km");
             phone.Do("tap Back");
             Assert.Contains("\"mileage\":\"40000\"", Kept(store, Corvan));
         }
@@ -103,10 +100,7 @@ namespace RalriZa.Tests
         {
             var (url, store) = Harness.NewServer();
             var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
-            foreach (var step in new[] { "tap My Vehicle", "tap gear", "answer Add a Vehicle", "tap I AM UNABLE", "type vinEntry " + Corvan, "tap Next", "type keyCodeEntry Z9Y8X", "tap Next", "pick mileagePicker 20,000 km" })
-            {
-                phone.Do(step);
-            }
+            phone.Run("tap My Vehicle", "tap gear", "answer Add a Vehicle", "tap I AM UNABLE", "type vinEntry " + Corvan, "tap Next", "type keyCodeEntry Z9Y8X", "tap Next", "pick mileagePicker 20,000 km");
             var screen = phone.Do("tap Finish");
             Assert.IsType<MyVehiclesPage>(phone.CurrentPage);
             Assert.Contains("2017 Velrenia Corvan GT | 20,000 km", screen);
@@ -172,10 +166,7 @@ namespace RalriZa.Tests
             phone.Do("offline");
             Assert.Contains("-- alert: Connection Lost", phone.Do("tap Warranty"));
             phone.Do("answer");
-            foreach (var step in new[] { "tap gear", "answer Remove This Vehicle", "tap Remove" })
-            {
-                phone.Do(step);
-            }
+            phone.Run("tap gear", "answer Remove This Vehicle", "tap Remove");
             Assert.Contains("-- alert: Connection Lost", phone.Do("tap Remove"));
             Assert.Contains("\"currentVin\":\"Y\"", Kept(store, Aster));
             phone.Do("online");
