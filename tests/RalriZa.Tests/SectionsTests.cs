@@ -8,15 +8,16 @@ namespace RalriZa.Tests
     {
         private const string Aster = "1VRAS16E0GA000101", Corvan = "1VRCV17T5HB000202", MarieAster = "1VRAS16E2GA000303", MarieCorvan = "1VRCV17T7HB000404";
 
-        private static string Mileage(RalriZa.Stubs.Server.Store store) => store.VehicleList("marie")[0]["mileage"].ToString();
+        private static string Mileage(RalriZa.Stubs.Server.Store store) => store.VehicleList("guide14")[0]["mileage"].ToString();
 
         [Fact]
         public void MaintenanceGuideAsksForTheMileageThenShowsTheServiceForIt()
         {
             var (url, store) = Harness.NewServer();
-            var phone = Harness.LaunchSignedIn("marie", true, url);
+            Harness.Own(store, "guide14", Aster);
+            var phone = Harness.LaunchSignedIn("guide14", true, url);
             phone.Do("tap My Vehicle");
-            Assert.Contains("[picker MileagePicker: 16,000 km]", phone.Do("tap Maintenance Menu"));
+            Assert.Contains("[picker MileagePicker: ]", phone.Do("tap Maintenance Menu"));
             phone.Do("pick MileagePicker 48,000 km");
             var guide = phone.Do("tap Continue");
             Assert.IsType<MaintenanceGuidePage>(phone.CurrentPage);
@@ -39,7 +40,6 @@ namespace RalriZa.Tests
             var phone = Harness.LaunchSignedIn("marie", true, url);
             phone.Do("tap My Vehicle");
             phone.Do("tap Maintenance Menu");
-            phone.Do("tap Continue");
             var below = phone.Do("pick MileagePicker 8,000 km");
             Assert.Contains("0 km / 0 Months", below);
             Assert.DoesNotContain("Change engine oil", below);

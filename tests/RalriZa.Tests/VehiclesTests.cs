@@ -46,8 +46,20 @@ namespace RalriZa.Tests
             var home = phone.Settle();
             Assert.Contains("Marie!", home);
             Assert.Contains("[My Vehicles]", home);
-            phone.Do("tap My Vehicles");
+            var screen = phone.Do("tap My Vehicles");
             Assert.IsType<MyVehiclesPage>(phone.CurrentPage);
+            Assert.Contains("2016 Velrenia Aster | 16,000 km", screen);
+            Assert.Contains("[picker mileagePicker: 16,000 km] (8,000 km | 16,000 km", phone.Do("tap 1 16"));
+        }
+
+        [Fact]
+        public void TheChosenVehicleStaysChosenForMyVehiclesAndRoadsideHelp()
+        {
+            var (url, _) = MarieWithTwo();
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            phone.Run("tap My Vehicles", "select 2", "tap Back");
+            Assert.Contains("Corvan GT | (mileage)  (tap)  (shown)", phone.Do("tap My Vehicles"));
+            Assert.Contains(Corvan, phone.Do("tap Roadside Assistance"));
         }
 
         [Fact]
@@ -86,13 +98,26 @@ namespace RalriZa.Tests
         }
 
         [Fact]
-        public void AMileagePickedOnACardIsSentWhenLeavingMyVehicles()
+        public void ACancelledScanStaysOnStep1AndAMileagePickedOnACardIsSentWhenLeavingMyVehicles()
         {
             var (url, store) = Harness.NewServer();
             var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
-            phone.Run("tap My Vehicle", "tap gear", "answer Add a Vehicle", "tap Camera", "scan " + Corvan, "tap Next", "type keyCodeEntry Z9Y8X", "tap Next", "tap Finish", "select 2", "tap 2 (mileage)", "pick mileagePicker 40,000 km");
+            Assert.DoesNotContain("[error]", phone.Run("tap My Vehicle", "tap gear", "answer Add a Vehicle", "tap Camera", "scan"));
+            Assert.IsType<AddVehicleStep1Page>(phone.CurrentPage);
+            phone.Run("tap Camera", "scan " + Corvan, "tap Next", "type keyCodeEntry Z9Y8X", "tap Next", "tap Finish", "select 2", "tap 2 (mileage)", "pick mileagePicker 40,000 km");
             phone.Do("tap Back");
             Assert.Contains("\"mileage\":\"40000\"", Kept(store, Corvan));
+        }
+
+        [Fact]
+        public void AMileagePickedOfflineStaysPendingThroughAListSyncAndIsSentLater()
+        {
+            var (url, store) = Harness.NewServer();
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            phone.Run("tap My Vehicle", "tap 1 16", "pick mileagePicker 8,000 km", "offline", "tap Back", "online", "tap Roadside Assistance", "back");
+            Assert.Contains("\"mileage\":\"16000\"", Kept(store, Aster));
+            phone.Run("tap My Vehicle", "tap Back");
+            Assert.Contains("\"mileage\":\"8000\"", Kept(store, Aster));
         }
 
         [Fact]
@@ -103,7 +128,7 @@ namespace RalriZa.Tests
             phone.Run("tap My Vehicle", "tap gear", "answer Add a Vehicle", "tap I AM UNABLE", "type vinEntry " + Corvan, "tap Next", "type keyCodeEntry Z9Y8X", "tap Next", "pick mileagePicker 20,000 km");
             var screen = phone.Do("tap Finish");
             Assert.IsType<MyVehiclesPage>(phone.CurrentPage);
-            Assert.Contains("2017 Velrenia Corvan GT | 20,000 km", screen);
+            Assert.Contains("2017 Velrenia Corvan GT | 20,000 km  (tap)  (shown)", screen);
             Assert.Contains("\"currentVin\":\"Y\"", Kept(store, Corvan));
             Assert.Contains("\"mileage\":\"20000\"", Kept(store, Corvan));
         }

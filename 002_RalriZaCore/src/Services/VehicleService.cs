@@ -305,9 +305,10 @@ namespace RalriZa.Core.Services
 
         /// <summary>
         /// Each fresh vehicle takes over what the app holds locally for the same VIN, then the
-        /// fresh list replaces the old one and is written.
+        /// fresh list replaces the old one, a vehicle with no mileage ranges yet loads them (its
+        /// card shows the server's mileage among them) and the list is written.
         /// </summary>
-        private Task UpdateVehicleList(ObservableCollection<Vehicle> vehiclelist)
+        private async Task UpdateVehicleList(ObservableCollection<Vehicle> vehiclelist)
         {
             lock (_lock)
             {
@@ -329,6 +330,8 @@ namespace RalriZa.Core.Services
                         vehicle.MileageText = previous.MileageText;
                     }
                     vehicle.MileageInt = previous.MileageInt;
+                    // A pick not yet sent stays pending, so a later call still sends it.
+                    vehicle.ChangedMileage = previous.ChangedMileage;
                     vehicle.Schedule = previous.Schedule;
                     vehicle.MiissingSchedulesmsg = previous.MiissingSchedulesmsg;
                     vehicle.OwnersManuals = previous.OwnersManuals;
@@ -342,7 +345,15 @@ namespace RalriZa.Core.Services
                 VehicleList = vehiclelist;
             }
 
-            return PersistVehicleList();
+            foreach (var vehicle in vehiclelist.Where(v => v.MileageIntervals == null))
+            {
+                await PopulateMileageIntervalsWithWebService(vehicle, failure =>
+                {
+                    MvxTrace.Trace(failure);
+                });
+            }
+
+            await PersistVehicleList();
         }
         #endregion
 

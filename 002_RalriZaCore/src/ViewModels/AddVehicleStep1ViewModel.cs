@@ -33,12 +33,11 @@ namespace RalriZa.Core.ViewModels
 				return _vin;
 			}
 			set {
-                // Setting null throws here, because the length check dereferences the value before
-                // any blank test.
+                // Null (a cancelled scan) is kept as is and opens nothing.
                 _vin = value;
                 // An 18-character value has its first character dropped, leaving the 17 a VIN
                 // holds; other lengths pass through unchanged.
-                if (_vin.Length == 18)
+                if (_vin != null && _vin.Length == 18)
                     _vin = _vin.Substring(1);
 
 				RaisePropertyChanged (() => Vin);
