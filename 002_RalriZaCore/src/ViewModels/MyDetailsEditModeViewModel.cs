@@ -1710,15 +1710,15 @@ namespace RalriZa.Core.ViewModels
 				User.MiddleName = MiddleName.Trim();
 				User.LastName = LastName.Trim();
 				// "Do not disclose" in the current language is stored as "0". Any other gender is
-				// stored as the localised label the user picked.
+				// stored as its English label, so a French label goes back to the same server code.
 				if (Gender != null && Gender.Equals(Resources.doNotDisclose))
 				{
 					User.Gender = "0";
 				}
 				else {
-					User.Gender = Gender;
+					User.Gender = _gendersFR.ContainsValue (Gender) ? _gendersEN [_gendersFR.First (x => x.Value == Gender).Key] : Gender;
 				}
-				User.PreferredLanguage = PreferredLanguage;
+				User.PreferredLanguage = PreferredLanguage.Equals (Resources.english) ? Constants.EnglishEN : Constants.FrenchEN;
 				User.StreetAddress = StreetAddress.Trim();
 				User.City = City.Trim();
 				User.PostalCode = PostalOrZipCode.Trim();
