@@ -1760,6 +1760,11 @@ namespace RalriZa.Core.ViewModels
 		private void UpdateUser()
 		{
 			if (User != null) {
+				// A stored salutation that the list lacks, such as one saved in the other language,
+				// is added first, so the picker shows it and a save keeps it.
+				if (SalutationOptions != null && !User.Salutation.Equals ("N/A") && !String.IsNullOrWhiteSpace (User.Salutation) && !SalutationOptions.Contains (User.Salutation)) {
+					SalutationOptions.Add (User.Salutation);
+				}
 				// "N/A" is shown as a blank salutation, the reverse of SaveUserDetails.
 				// Salutation, Gender and PreferredPhone from the user are read with Equals, so
 				// they must not be null.
