@@ -210,14 +210,16 @@ namespace RalriZa.Tests
             try
             {
                 phone.Do("locale fr-FR");
-                Assert.Contains("-- alert: " + Resources.languageChangedMessage, phone.Do("tap Customer Support"));
+                Assert.Contains("-- alert: Langue modifiée. Veuillez vous reconnecter.", phone.Do("tap Customer Support"));
                 Assert.Equal("fr-CA", Resources.Culture.Name);
                 phone.Do("answer");
-                phone.Do("tap Back");
+                phone.Do("tap Retour");
                 phone.Do("tap My Details");
                 var screen = phone.Do("tap gear");
                 Assert.DoesNotContain("-- alert", screen);
-                Assert.Contains("(  | M. | Mme | Mlle | Dr)", screen);
+                Assert.Contains("[picker Titre de civilité: Mrs.] (  | M. | Mme | Mlle | Dr | Mrs.)", screen);
+                Assert.Contains("[picker Sexe: Féminin]", screen);
+                Assert.Contains("[picker Langue de préférence: Français]", screen);
             }
             finally
             {
