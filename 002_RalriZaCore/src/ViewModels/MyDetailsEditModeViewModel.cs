@@ -1710,15 +1710,15 @@ namespace RalriZa.Core.ViewModels
 				User.MiddleName = MiddleName.Trim();
 				User.LastName = LastName.Trim();
 				// "Do not disclose" in the current language is stored as "0". Any other gender is
-				// stored as the localised label the user picked.
+				// stored as its English label, so a French label goes back to the same server code.
 				if (Gender != null && Gender.Equals(Resources.doNotDisclose))
 				{
 					User.Gender = "0";
 				}
 				else {
-					User.Gender = Gender;
+					User.Gender = _gendersFR.ContainsValue (Gender) ? _gendersEN [_gendersFR.First (x => x.Value == Gender).Key] : Gender;
 				}
-				User.PreferredLanguage = PreferredLanguage;
+				User.PreferredLanguage = PreferredLanguage.Equals (Resources.english) ? Constants.EnglishEN : Constants.FrenchEN;
 				User.StreetAddress = StreetAddress.Trim();
 				User.City = City.Trim();
 				User.PostalCode = PostalOrZipCode.Trim();
@@ -1760,6 +1760,11 @@ namespace RalriZa.Core.ViewModels
 		private void UpdateUser()
 		{
 			if (User != null) {
+				// A stored salutation that the list lacks, such as one saved in the other language,
+				// is added first, so the picker shows it and a save keeps it.
+				if (SalutationOptions != null && !User.Salutation.Equals ("N/A") && !String.IsNullOrWhiteSpace (User.Salutation) && !SalutationOptions.Contains (User.Salutation)) {
+					SalutationOptions.Add (User.Salutation);
+				}
 				// "N/A" is shown as a blank salutation, the reverse of SaveUserDetails.
 				// Salutation, Gender and PreferredPhone from the user are read with Equals, so
 				// they must not be null.
