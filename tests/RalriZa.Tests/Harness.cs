@@ -4,6 +4,8 @@ using System.IO;
 using System.Reflection;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Cheesebaron.MvxPlugins.Settings;
 using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using RalriZa.Core.Entities;
@@ -77,6 +79,21 @@ namespace RalriZa.Tests
         {
             var (app, url) = BackEnd.StartAsync().GetAwaiter().GetResult();
             return (url, BackEnd.StoreOf(app));
+        }
+
+        /// <summary>A server that answers every request with this status and body, as a failing gateway would.</summary>
+        public static string Answering(int status, string body)
+        {
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            var app = builder.Build();
+            app.Run(context =>
+            {
+                context.Response.StatusCode = status;
+                return context.Response.WriteAsync(body);
+            });
+            app.StartAsync().GetAwaiter().GetResult();
+            return BackEnd.BaseUrlOf(app);
         }
 
         /// <summary>Registers vehicles of record to the user on that store, as their owner of record would.</summary>

@@ -136,6 +136,21 @@ namespace RalriZa.Core.Helpers
         }
 
 
+        /// <summary>
+        /// Reads a server reply; null for an empty or malformed body, such as a gateway's HTML error page.
+        /// </summary>
+        public static T Deserialize<T>(string content) where T : class
+        {
+            try
+            {
+                return JsonConvert.DeserializeObject<T>(content);
+            }
+            catch (JsonException)
+            {
+                return null;
+            }
+        }
+
         public static bool IsLoggedIn ()
 		{
 			return SocialMediaToken != null && !String.IsNullOrWhiteSpace(SocialMediaToken.Token);

@@ -874,7 +874,7 @@ namespace RalriZa.Core.Services
                     switch (response.StatusCode)
                     {
                         case System.Net.HttpStatusCode.OK:
-                            var result = Deserialize<TResponse>(response.Content);
+                            var result = HelperBase.Deserialize<TResponse>(response.Content);
                             if (result != null)
                             {
                                 ok(result);
@@ -950,7 +950,7 @@ namespace RalriZa.Core.Services
         /// </summary>
         private void ReportError(IRestResponse response, Action<string, string> failure)
         {
-            var result = Deserialize<EntityBase>(response.Content);
+            var result = HelperBase.Deserialize<EntityBase>(response.Content);
             if (result != null && result.Error != null)
             {
                 failure(result.Error.Id, result.Error.Description);
@@ -958,21 +958,6 @@ namespace RalriZa.Core.Services
             else
             {
                 failure("0", Resources.unknownError);
-            }
-        }
-
-        /// <summary>
-        /// Null for an empty or malformed body.
-        /// </summary>
-        private T Deserialize<T>(string content) where T : class
-        {
-            try
-            {
-                return JsonConvert.DeserializeObject<T>(content);
-            }
-            catch (JsonException)
-            {
-                return null;
             }
         }
 
