@@ -1,5 +1,6 @@
 using System;
 using System.Globalization;
+using System.Security.Cryptography;
 
 using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using Acr.UserDialogs;
@@ -73,9 +74,13 @@ namespace RalriZa.Core
 			// earlier encrypted data unreadable.
 			var uniqueId = settings.GetValue<string>("CryptoKey", String.Empty, false);
 			if (String.IsNullOrEmpty(uniqueId)) { 
-				// 32 hex digits with dashes removed; characters 8 to 23 are kept, giving a
-				// 16-character key.
-				uniqueId = Guid.NewGuid().ToString().Replace ("-",String.Empty).Substring(8,16);
+				// 8 bytes from a cryptographic random source, written as 16 lower-case hex digits,
+				// giving a 16-character key.
+				var keyBytes = new byte[8];
+				using (var random = RandomNumberGenerator.Create ()) {
+					random.GetBytes (keyBytes);
+				}
+				uniqueId = BitConverter.ToString (keyBytes).Replace ("-",String.Empty).ToLowerInvariant ();
 				settings.AddOrUpdateValue("CryptoKey",uniqueId,false);
 			}
 

@@ -1,3 +1,7 @@
+using System.Collections.Generic;
+using System.Linq;
+using Cheesebaron.MvxPlugins.Settings.Interfaces;
+using MvvmCross.Platform;
 using RalriZa.Core.Helpers;
 using Xunit;
 
@@ -35,6 +39,23 @@ namespace RalriZa.Tests
             var phone = Harness.LaunchSignedIn("alice", registrationComplete: false);
             Assert.IsType<LoginPage>(phone.CurrentPage);
             Assert.Null(HelperBase.SocialMediaToken);
+        }
+
+        [Fact]
+        public void EachFirstStartMakesA16HexDigitKeyWithNoFixedDigits()
+        {
+            Harness.Launch();
+            var settings = Mvx.Resolve<ISettings>();
+            var keys = new List<string>();
+            for (var i = 0; i < 8; i++)
+            {
+                settings.AddOrUpdateValue("CryptoKey", "");
+                new Core.App().Initialize();
+                keys.Add(settings.GetValue<string>("CryptoKey", ""));
+                Assert.Matches("^[0-9a-f]{16}$", keys[i]);
+            }
+            // A key cut from a GUID always has its version digit 4 at index 4.
+            Assert.True(keys.Select(k => k[4]).Distinct().Count() > 1, string.Join(" ", keys));
         }
     }
 }
