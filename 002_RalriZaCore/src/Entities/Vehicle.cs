@@ -281,7 +281,12 @@ namespace RalriZa.Core.Entities
 		public bool FormerlyOwned
 		{
 			get{ return _formerlyowned; }
-			set{ _formerlyowned = value; RaisePropertyChanged(()=>FormerlyOwned); }
+			set{ _formerlyowned = value; RaisePropertyChanged(()=>FormerlyOwned);
+				// The opacity, active flag and carousel name are derived from FormerlyOwned, so
+				// their changes are raised here too.
+				RaisePropertyChanged(() => FormerlyOwnedVehicleOpacity);
+				RaisePropertyChanged(() => ActiveVehicle);
+				RaisePropertyChanged(() => CarouselName); }
 		}
 
 		public List<string> MileageOptions
@@ -372,11 +377,11 @@ namespace RalriZa.Core.Entities
 				{
 					// The camera is started on the main thread because the media plugin presents
 					// UI.
-					InvokeOnMainThread(() =>
+					InvokeOnMainThread(async () =>
 					{
 						try
 						{
-							TakePhoto();
+							await TakePhoto();
 						}
 						catch (ArgumentNullException) 
 						{
@@ -392,10 +397,9 @@ namespace RalriZa.Core.Entities
 		}
 
 		/// <summary>
-		/// async void, so callers cannot await it and exceptions after the first await do not reach
-		/// the command's catch.
+		/// Returns a task, so the command awaits it and its exceptions reach the command's catch.
 		/// </summary>
-		public async void TakePhoto() 
+		public async Task TakePhoto() 
 		{
 			var _vehicleservice = Mvx.Resolve<IVehicleService>();
 
@@ -431,8 +435,13 @@ namespace RalriZa.Core.Entities
 									return;
 								else {
 									var resizer = Mvx.Resolve<IBitmapResizingHelper>();
-									// Resized by factor 0.1 before upload.
-									var resizedPhotostream = resizer.ResizePhoto(t.Result.GetStream(), 0.1f);
+									// Resized by factor 0.1 before upload; the photo's own stream is
+									// closed once read.
+									Stream resizedPhotostream;
+									using (var photostream = t.Result.GetStream())
+									{
+										resizedPhotostream = resizer.ResizePhoto(photostream, 0.1f);
+									}
 
 									ImageStream = resizedPhotostream;
 									// Rewound so the upload reads from the start of the resized
@@ -531,6 +540,8 @@ namespace RalriZa.Core.Entities
 
 				if(_image != value){
 					_image = value; RaisePropertyChanged(() => Image);
+					// A replaced image is a new picture, so the view bound to ImageFilePath refreshes.
+					RaisePropertyChanged(() => ImageFilePath);
 				}
 
 				// If an earlier read of ImageFilePath found no image, a later image triggers a
