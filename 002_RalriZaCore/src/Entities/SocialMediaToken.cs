@@ -102,10 +102,11 @@ namespace RalriZa.Core.Entities
 							Mvx.Resolve<ISettings>().AddOrUpdateValue("Token", r.id_token);
 							Mvx.Resolve<ISettings>().AddOrUpdateValue("RefreshToken", r.refresh_token);
 						}
-						else
+						else if (response.StatusCode == System.Net.HttpStatusCode.BadRequest || response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
 						{
-							// Any non-OK reply clears both tokens in memory and in settings,
-							// forcing a fresh sign-in.
+							// The token server rejected the refresh token (such as 400 invalid_grant):
+							// both tokens are cleared in memory and in settings, forcing a fresh
+							// sign-in. No reply, a timeout or a server error keeps them for a later try.
 							Token = null;
 							RefreshToken = null;
 							Mvx.Resolve<ISettings>().AddOrUpdateValue("Token", string.Empty);
