@@ -1,5 +1,9 @@
+using System.Threading.Tasks;
+using MvvmCross.Platform;
 using RalriZa.Core;
+using RalriZa.Core.Entities;
 using RalriZa.Core.Helpers;
+using RalriZa.Core.Services;
 using Xunit;
 
 namespace RalriZa.Tests
@@ -37,6 +41,42 @@ namespace RalriZa.Tests
             Assert.Equal(Resources.doNotDisclose, HelperBase.GenderToSpecificLocale("0"));
             Assert.Equal(Resources.female, HelperBase.GenderToSpecificLocale("Féminin"));
             Assert.Equal(Resources.male, HelperBase.GenderToSpecificLocale("Male"));
+        }
+
+        [Fact]
+        public async Task StartupRehydrationReturnsWithTheCachedCustomerAndRoadsideContactsLoaded()
+        {
+            Harness.LaunchSignedIn("marie", registrationComplete: true).Settle();
+            var customers = Mvx.Resolve<ICustomerService>();
+            var roadside = Mvx.Resolve<IRoadSideAssistanceService>();
+            customers.User = null;
+            roadside.Contacts = null;
+            await HelperBase.StartupRehydration();
+            Assert.NotNull(customers.User);
+            Assert.NotNull(roadside.Contacts);
+        }
+
+        [Fact]
+        public async Task ARefreshTokenOutlivesAnUnreachableOrFailingTokenServerButNotARejection()
+        {
+            var (url, store) = Harness.NewServer();
+            Harness.LaunchSignedIn("marie", registrationComplete: true, url).Settle();
+            var token = HelperBase.SocialMediaToken;
+            var refresh = token.RefreshToken;
+            var oAuthSettings = Mvx.Resolve<IOAuthSettings>();
+            var tokenUrl = oAuthSettings.TokenUrl;
+            foreach (var failing in new[] { Harness.Answering(502, "<html>bad gateway</html>"), "http://127.0.0.1:9/oauth2/v2.0/token" })
+            {
+                oAuthSettings.TokenUrl = failing;
+                Assert.False(await token.RefreshOAuthToken());
+                Assert.Equal(refresh, token.RefreshToken);
+                Assert.Equal(refresh, HelperBase.GetPersistedSMT().RefreshToken);
+            }
+            oAuthSettings.TokenUrl = tokenUrl;
+            store.Expire(refresh);
+            Assert.False(await token.RefreshOAuthToken());
+            Assert.Null(token.RefreshToken);
+            Assert.Null(HelperBase.GetPersistedSMT().RefreshToken);
         }
     }
 }

@@ -703,6 +703,7 @@ namespace RalriZa.Core.Helpers
 
 			var customerTask = Task.Run (() =>_customerservice.CustomerStartupRehydration ());
 			var roadsideTask = Task.Run (() =>_roadsideassistanceservice.RoadsideAssistanceStartupRehydration ());
+			await Task.WhenAll (customerTask, roadsideTask);
 		}
 		#region crypto methods
 
