@@ -33,14 +33,15 @@ namespace RalriZa
 
             _messenger = Mvx.Resolve<IMvxMessenger>();
 
-            // This handler is attached once for the page's lifetime and never removed. It re-reads
-            // vm on each change and requires the binding context to be a MyVehiclesViewModel by
-            // then.
-            CrossConnectivity.Current.ConnectivityChanged += (sender, args) => {
-                vm = BindingContext as MyVehiclesViewModel;
-                vm.ConnectivityChanged();
-            };
+        }
 
+        // Attached in OnAppearing and detached in OnDisappearing, so a page that is left no longer
+        // handles connectivity changes and is not held by the global event. It re-reads vm on each
+        // change.
+        void ConnectivityChanged(object sender, Plugin.Connectivity.Abstractions.ConnectivityChangedEventArgs args)
+        {
+            vm = BindingContext as MyVehiclesViewModel;
+            vm.ConnectivityChanged();
         }
 
         protected override void OnSizeAllocated(double width, double height)
@@ -73,11 +74,14 @@ namespace RalriZa
             // Attached on every appearance and detached in OnDisappearing, so repeated visits
             // never stack GearTapped handlers.
             HeaderView.Changed += GearTapped;
+            CrossConnectivity.Current.ConnectivityChanged += ConnectivityChanged;
 
             vm = BindingContext as MyVehiclesViewModel;
             if (vm != null)
             {
                 vm.PageLoaded = true;
+                // A change while another page was on top was not heard, so the state is read again.
+                vm.ConnectivityChanged();
             }
 
             // Only the Android slot has an action, so the camera subscription exists only on
@@ -105,6 +109,7 @@ namespace RalriZa
         {
             base.OnDisappearing();
             HeaderView.Changed -= GearTapped;
+            CrossConnectivity.Current.ConnectivityChanged -= ConnectivityChanged;
 
             // The null check covers pages that never subscribed (non-Android) or already
             // disappeared. Clearing the token prevents a second unsubscribe.

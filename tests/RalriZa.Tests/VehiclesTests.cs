@@ -1,6 +1,13 @@
+using System;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading.Tasks;
+using MvvmCross.Platform;
+using Plugin.Connectivity;
+using Plugin.Media;
+using Plugin.Media.Abstractions;
 using RalriZa.Core.Entities;
 using RalriZa.Core.Helpers;
 using RalriZa.Stubs.Server;
@@ -195,6 +202,44 @@ namespace RalriZa.Tests
             Assert.Contains("-- alert: Connection Lost", phone.Do("tap Remove"));
             Assert.Contains("\"currentVin\":\"Y\"", Kept(store, Aster));
             phone.Do("online");
+        }
+
+        /// <summary>A camera that is not ready at the first call: that call throws, as the media plugin does then.</summary>
+        sealed class CameraNotReadyAtFirst : IMedia
+        {
+            int _calls;
+
+            public Task<MediaFile> TakePhotoAsync(StoreCameraMediaOptions options) =>
+                _calls++ == 0 ? throw new ArgumentNullException(nameof(options)) : new MediaImplementation().TakePhotoAsync(options);
+        }
+
+        [Fact]
+        public void ACameraThatThrowsAtFirstIsAskedAgainAndOpens()
+        {
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true);
+            Mvx.RegisterSingleton<Lazy<IMedia>>(new Lazy<IMedia>(() => new CameraNotReadyAtFirst()));
+            phone.Do("tap My Vehicle");
+            var screen = phone.Do("tap 1 cameraButton");
+            Assert.DoesNotContain("[error]", screen);
+            Assert.Contains("-- camera: Rear camera", screen);
+            phone.Do("photo");
+        }
+
+        /// <summary>How many My Vehicles pages the phone's connectivity event holds.</summary>
+        static int PagesListening() =>
+            ((Delegate)typeof(ConnectivityImplementation).GetField("ConnectivityChanged", BindingFlags.NonPublic | BindingFlags.Instance)
+                .GetValue(CrossConnectivity.Implementation))?.GetInvocationList().Count(d => d.Target is MyVehiclesPage) ?? 0;
+
+        [Fact]
+        public void MyVehiclesHearsTheNetworkOnlyWhileShownAndReadsItAgainOnReturn()
+        {
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true);
+            var listening = PagesListening();
+            phone.Run("tap My Vehicle", "tap Back", "tap My Vehicle", "tap Back", "tap My Vehicle", "tap Back");
+            Assert.Equal(listening, PagesListening());
+            phone.Run("tap My Vehicle", "tap Warranty", "offline", "back");
+            Assert.Contains("-- alert: Connection Lost", phone.Do("tap Warranty"));
+            phone.Run("answer", "online");
         }
     }
 }
