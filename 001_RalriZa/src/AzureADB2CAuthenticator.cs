@@ -33,24 +33,25 @@ namespace RalriZa
                 {
                     if(_Instance == null) // done to check if it is null before persistent memory for _instance is void
                     {
-                        // The instance is assigned before OAuthSettings is set, so the outer null
-                        // check can let another thread read it while OAuthSettings is still null.
-                        _Instance = new AzureADB2CAuthenticator();
+                        // The instance is published only after OAuthSettings is set, so the outer
+                        // null check never lets another thread read it while OAuthSettings is null.
+                        var instance = new AzureADB2CAuthenticator();
 
                         // Constants.ClientID holds an encoded value; it is decoded with the HK
                         // seed before being passed to OAuthSettings.
                         string encrypted = Constants.ClientID;
-						string ClientID = _Instance.DecryptClientID(encrypted);
-                        _Instance.OAuthSettings = new OAuthSettings(ClientID,
+						string ClientID = instance.DecryptClientID(encrypted);
+                        instance.OAuthSettings = new OAuthSettings(ClientID,
                                                                     Constants.Scope,
                                                                     Constants.AuthorizeURL,
                                                                     Constants.RedirectURL,
                                                                     Constants.Parameter);
-                        _Instance.OAuthSettings.TokenUrl = Mvx.Resolve<ISettings>().GetValue<string>("TokenUrl", Constants.TokenURL);
+                        instance.OAuthSettings.TokenUrl = Mvx.Resolve<ISettings>().GetValue<string>("TokenUrl", Constants.TokenURL);
 
                         // Registering the settings under IOAuthSettings lets code resolved through
                         // Mvx share this same object.
-                        Mvx.RegisterSingleton(typeof(IOAuthSettings), _Instance.OAuthSettings);
+                        Mvx.RegisterSingleton(typeof(IOAuthSettings), instance.OAuthSettings);
+                        _Instance = instance;
                     }
                 }
             }
