@@ -26,7 +26,7 @@ namespace RalriZa.Core.Services
 		public string CaseID { get; set; }
 		public bool IgnoreOwnershipPhotoValidation { get; set; }
 
-		public Task<IRestResponse> GetCustomerWithWebService(Action<User> success, Action<string, string> failure)
+		public Task<IRestResponse> GetCustomerWithWebService(Action<User> success, Action<string, string> failure, bool retried = false)
 		{
 			// Offline calls report failure with two empty strings and complete the task with null.
 			// GetCustomerDetails reads that pair as a lost connection.
@@ -54,7 +54,7 @@ namespace RalriZa.Core.Services
 				}
 				else if (response != null && response.StatusCode == System.Net.HttpStatusCode.OK)
 				{
-					var result = JsonConvert.DeserializeObject<GetCustomerResponse>(response.Content);
+					var result = HelperBase.Deserialize<GetCustomerResponse>(response.Content);
 					if (result != null)
 					{
 						// With an empty UserList, neither success nor failure is called, and the
@@ -73,7 +73,7 @@ namespace RalriZa.Core.Services
 						failure("0", Resources.unknownError);
 					}
 				}
-				else if (response != null && (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
+				else if (response != null && !retried && (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
 				{
 					// Both subscriptions are made before TryTokenRefresh is awaited, so a refresh
 					// message sent during that call still reaches a handler.
@@ -92,12 +92,13 @@ namespace RalriZa.Core.Services
 							success(RefreshSuccess);
 						}, (RefreshFailCode, RefreshFailMessage) => {
 							failure(RefreshFailCode, RefreshFailMessage);
-						});
+						}, true);
 					});
 
 					_refreshFailed = _messenger.Subscribe<AuthRefreshError>((message) => {
 						_messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
 						_messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+						failure("0", Resources.unknownError);
 					});
 
 					await HelperBase.TryTokenRefresh();
@@ -105,8 +106,8 @@ namespace RalriZa.Core.Services
 				else
 				{
 					// failure in web service. look at the result, do some shit
-					var result = JsonConvert.DeserializeObject<GetCustomerResponse>(response.Content);
-					if (result != null)
+					var result = HelperBase.Deserialize<GetCustomerResponse>(response.Content);
+					if (result != null && result.Error != null)
 					{
 						string id = result.Error.Id;
 						string error = result.Error.Error;
@@ -130,7 +131,7 @@ namespace RalriZa.Core.Services
 		/// is serialised.
 		/// </summary>
 		private static object _lock = new object();
-		public Task<IRestResponse> UpdateCustomer(User user, Action<string> success, Action<string, string> failure)
+		public Task<IRestResponse> UpdateCustomer(User user, Action<string> success, Action<string, string> failure, bool retried = false)
 		{
 			var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
 			if (!Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
@@ -160,7 +161,7 @@ namespace RalriZa.Core.Services
 			{
 				if (response != null && response.StatusCode == System.Net.HttpStatusCode.OK)
 				{
-					var result = JsonConvert.DeserializeObject<UpdateCustomerResponse>(response.Content);
+					var result = HelperBase.Deserialize<UpdateCustomerResponse>(response.Content);
 					if (result != null)
 					{
 						success(result.Status);
@@ -170,7 +171,7 @@ namespace RalriZa.Core.Services
 						failure("0", Resources.unknownError);
 					}
 				}
-				else if (response != null && (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
+				else if (response != null && !retried && (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
 				{
 					MvxSubscriptionToken _refreshed = null;
 					MvxSubscriptionToken _refreshFailed = null;
@@ -183,12 +184,13 @@ namespace RalriZa.Core.Services
 							success(RefreshSuccess);
 						}, (RefreshFailCode, RefreshFailMessage) => {
 							failure(RefreshFailCode, RefreshFailMessage);
-						});
+						}, true);
 					});
 
 					_refreshFailed = _messenger.Subscribe<AuthRefreshError>((message) => {
 						_messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
 						_messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+						failure("0", Resources.unknownError);
 					});
 
 					await HelperBase.TryTokenRefresh();
@@ -196,16 +198,16 @@ namespace RalriZa.Core.Services
 				else
 				{
 					// failure in web service. look at the result, do some shit
-					var result = JsonConvert.DeserializeObject<UpdateCustomerResponse>(response.Content);
+					var result = HelperBase.Deserialize<UpdateCustomerResponse>(response.Content);
 					if (result != null && result.Error != null)
 					{
 						string id = result.Error.Id;
 						string error = result.Error.Description;
 
-						// SCI_0000 starts a token refresh and a retry of the same update. Failure
+						// SCI_0000 starts a token refresh and one retry of the same update. Failure
 						// is still reported below for this first attempt, so callers can see a
 						// failure followed by a success.
-						if (id == "SCI_0000")
+						if (!retried && id == "SCI_0000")
 						{
 							MvxSubscriptionToken _refreshed = null;
 							MvxSubscriptionToken _refreshFailed = null;
@@ -219,7 +221,7 @@ namespace RalriZa.Core.Services
 									success(RefreshSuccess);
 								}, (RefreshFailCode, RefreshFailMessage) => {
 									failure(RefreshFailCode, RefreshFailMessage);
-								});
+								}, true);
 							});
 
 							_refreshFailed = _messenger.Subscribe<AuthRefreshError>((refreshmessage) =>
@@ -340,7 +342,7 @@ namespace RalriZa.Core.Services
 			}
 		}
 
-		public Task<IRestResponse> SendCustomerServiceRequest(string firstname, string lastname, string postalcode, string keycode, string vin, string notes, string phone, string email, string image, Action<string> success, Action<string, string> failure)
+		public Task<IRestResponse> SendCustomerServiceRequest(string firstname, string lastname, string postalcode, string keycode, string vin, string notes, string phone, string email, string image, Action<string> success, Action<string, string> failure, bool retried = false)
 		{
 			var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
 			if (!Plugin.Connectivity.CrossConnectivity.Current.IsConnected)
@@ -376,7 +378,7 @@ namespace RalriZa.Core.Services
 			{
 				if (response.StatusCode == System.Net.HttpStatusCode.OK)
 				{
-					var result = JsonConvert.DeserializeObject<CustomerServiceRequestResponse>(response.Content);
+					var result = HelperBase.Deserialize<CustomerServiceRequestResponse>(response.Content);
 					if (result != null)
 					{
 						success(result.Status);
@@ -386,7 +388,7 @@ namespace RalriZa.Core.Services
 						failure("0", Resources.unknownError);
 					}
 				}
-				else if (response != null && (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
+				else if (response != null && !retried && (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
 				{
 					MvxSubscriptionToken _refreshed = null;
 					MvxSubscriptionToken _refreshFailed = null;
@@ -398,12 +400,13 @@ namespace RalriZa.Core.Services
 							success(RefreshSuccess);
 						}, (RefreshFailCode, RefreshFailMessage) => {
 							failure(RefreshFailCode, RefreshFailMessage);
-						});
+						}, true);
 					});
 
 					_refreshFailed = _messenger.Subscribe<AuthRefreshError>((message) => {
 						_messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
 						_messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+						failure("0", Resources.unknownError);
 					});
 
 					await HelperBase.TryTokenRefresh();
@@ -411,8 +414,8 @@ namespace RalriZa.Core.Services
 				else
 				{
 					// failure in web service. look at the result, do some shit
-					var result = JsonConvert.DeserializeObject<AddVehicleResponse>(response.Content);
-					if (result != null)
+					var result = HelperBase.Deserialize<AddVehicleResponse>(response.Content);
+					if (result != null && result.Error != null)
 					{
 						string id = result.Error.Id;
 						string error = result.Error.Description;

@@ -33,7 +33,7 @@ namespace RalriZa.Core.Services
         /// The task always completes with the raw response, or with null when offline, so awaiting
         /// callers can sequence calls without inspecting it.
         /// </summary>
-        public Task<IRestResponse> GetDealer(int id, Action<ObservableCollection<Dealer>> success, Action<string, string> failure)
+        public Task<IRestResponse> GetDealer(int id, Action<ObservableCollection<Dealer>> success, Action<string, string> failure, bool retried = false)
         {
             var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
 
@@ -73,7 +73,7 @@ namespace RalriZa.Core.Services
                 }
                 else if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    var dealer = JsonConvert.DeserializeObject<DealerResponse>(response.Content);
+                    var dealer = HelperBase.Deserialize<DealerResponse>(response.Content);
 
                     if (dealer != null)
                     {
@@ -84,8 +84,8 @@ namespace RalriZa.Core.Services
                         failure("0", RalriZa.Core.Resources.unknownError);
                     }
                 }
-                else if (response.StatusCode == System.Net.HttpStatusCode.Forbidden ||
-                         response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                else if (!retried && (response.StatusCode == System.Net.HttpStatusCode.Forbidden ||
+                         response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
                 {
                     // On 401/403 the call is repeated once after a successful token refresh; the
                     // retry reuses the caller's callbacks, so the caller sees only the final
@@ -103,15 +103,16 @@ namespace RalriZa.Core.Services
                         }, (RefreshFailCode, RefreshFailMessage) =>
                         {
                             failure(RefreshFailCode, RefreshFailMessage);
-                        });
+                        }, true);
                     });
 
-                    // On a failed refresh the handlers are removed and no callback runs, so the
-                    // caller is never told about this request.
+                    // On a failed refresh the handlers are removed and the caller gets an unknown
+                    // error.
                     _refreshFailed = _messenger.Subscribe<AuthRefreshError>(message =>
                     {
                         _messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
                         _messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+                        failure("0", RalriZa.Core.Resources.unknownError);
                     });
 
                     // The subscriptions must exist before this call, or a refresh that completes
@@ -122,9 +123,9 @@ namespace RalriZa.Core.Services
                 {
                     // Error bodies are expected to share the DealerResponse shape, with Error
                     // carrying Id and Description.
-                    var s = JsonConvert.DeserializeObject<DealerResponse>(response.Content);
+                    var s = HelperBase.Deserialize<DealerResponse>(response.Content);
 
-                    if (s != null)
+                    if (s != null && s.Error != null)
                     {
                         var ErrorID = s.Error.Id;
                         var ErrorMessage = s.Error.Description;
@@ -150,7 +151,7 @@ namespace RalriZa.Core.Services
         /// Same refresh-and-retry-once flow as GetDealer, but through a plain RestRequest with no
         /// throttle bookkeeping.
         /// </summary>
-        public Task<IRestResponse> SetPreferredDealer(string vinId, string servicingDealerId, string salesDealerId, Action<string> success, Action<string, string> failure)
+        public Task<IRestResponse> SetPreferredDealer(string vinId, string servicingDealerId, string salesDealerId, Action<string> success, Action<string, string> failure, bool retried = false)
         {
             var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
 
@@ -191,7 +192,7 @@ namespace RalriZa.Core.Services
                 }
                 else if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    var setPreferredDealerResponse = JsonConvert.DeserializeObject<SetPreferredDealerResponse>(response.Content);
+                    var setPreferredDealerResponse = HelperBase.Deserialize<SetPreferredDealerResponse>(response.Content);
                     if (setPreferredDealerResponse != null)
                     {
                         success(setPreferredDealerResponse.Status);
@@ -201,8 +202,8 @@ namespace RalriZa.Core.Services
                         failure("0", RalriZa.Core.Resources.unknownError);
                     }
                 }
-                else if (response.StatusCode == System.Net.HttpStatusCode.Forbidden ||
-                         response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                else if (!retried && (response.StatusCode == System.Net.HttpStatusCode.Forbidden ||
+                         response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
                 {
                     _refreshed = _messenger.Subscribe<AuthRefreshSuccessful>(message =>
                     {
@@ -219,7 +220,7 @@ namespace RalriZa.Core.Services
                                              (RefreshFailCode, RefreshFailMessage) =>
                                             {
                                                 failure(RefreshFailCode, RefreshFailMessage);
-                                            }
+                                            }, true
                                           );
                     });
 
@@ -227,14 +228,15 @@ namespace RalriZa.Core.Services
                     {
                         _messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
                         _messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+                        failure("0", RalriZa.Core.Resources.unknownError);
                     });
 
                     await HelperBase.TryTokenRefresh();
                 }
                 else
                 {
-                    var setPreferredDealerResponse = JsonConvert.DeserializeObject<SetPreferredDealerResponse>(response.Content);
-                    if (setPreferredDealerResponse != null)
+                    var setPreferredDealerResponse = HelperBase.Deserialize<SetPreferredDealerResponse>(response.Content);
+                    if (setPreferredDealerResponse != null && setPreferredDealerResponse.Error != null)
                     {
                         var ErrorID = setPreferredDealerResponse.Error.Id;
                         var ErrorMessage = setPreferredDealerResponse.Error.Description;

@@ -19,9 +19,9 @@ namespace RalriZa.Core.Services
 
         bool IgnoreOwnershipPhotoValidation { get; set; }
 
-        Task<IRestResponse> GetCustomerWithWebService(Action<User> success, Action<string, string> failure);
+        Task<IRestResponse> GetCustomerWithWebService(Action<User> success, Action<string, string> failure, bool retried = false);
 
-        Task<IRestResponse> UpdateCustomer(User user, Action<string> success, Action<string, string> failure);
+        Task<IRestResponse> UpdateCustomer(User user, Action<string> success, Action<string, string> failure, bool retried = false);
 
         Task GetCustomerDetails(Action<string> failure);
 
@@ -41,7 +41,7 @@ namespace RalriZa.Core.Services
         /// <summary>
         /// All fields are passed as strings, including the image.
         /// </summary>
-        Task<IRestResponse> SendCustomerServiceRequest(string firstname, string lastname, string postalcode, string keycode, string vin, string notes, string phone, string email, string image, Action<string> success, Action<string, string> failure);
+        Task<IRestResponse> SendCustomerServiceRequest(string firstname, string lastname, string postalcode, string keycode, string vin, string notes, string phone, string email, string image, Action<string> success, Action<string, string> failure, bool retried = false);
 
         Task<bool> VerifyUserHasRegistered();
 

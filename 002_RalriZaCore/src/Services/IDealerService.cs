@@ -20,12 +20,12 @@ namespace RalriZa.Core.Services
 
         DealerQuerySource.Source QuerySource { get; set; }
 
-        Task<IRestResponse> GetDealer(int id, Action<ObservableCollection<Dealer>> success, Action<string, string> failure);
+        Task<IRestResponse> GetDealer(int id, Action<ObservableCollection<Dealer>> success, Action<string, string> failure, bool retried = false);
 
         /// <summary>
         /// Takes both dealer ids together, so callers pass the one they keep as well.
         /// </summary>
-        Task<IRestResponse> SetPreferredDealer(string vinId, string servicingDealerId, string salesDealerId, Action<string> success, Action<string, string> failure);
+        Task<IRestResponse> SetPreferredDealer(string vinId, string servicingDealerId, string salesDealerId, Action<string> success, Action<string, string> failure, bool retried = false);
 
     }
 }

@@ -13,7 +13,7 @@ namespace RalriZa.Core.Services
     {
         string VinId { get; set; }
 
-        Task<IRestResponse> GetRecallsWithWebService(string vinId, Action<ObservableCollection<Recall>> success, Action<string, string> failure);
+        Task<IRestResponse> GetRecallsWithWebService(string vinId, Action<ObservableCollection<Recall>> success, Action<string, string> failure, bool retried = false);
 
     }
 }

@@ -21,11 +21,11 @@ namespace RalriZa.Core.Services
 
         int FailedAttempts { get; set; }
 
-        Task<IRestResponse> ValidateVIN(string vinNo, Action<string> success, Action<string, string> failure);
+        Task<IRestResponse> ValidateVIN(string vinNo, Action<string> success, Action<string, string> failure, bool retried = false);
 
         /// <summary>
         /// Needs the VIN together with the key code.
         /// </summary>
-        Task<IRestResponse> ValidateKeyCode(string vinNo, string keyCode, Action<string> success, Action<string, string> failure);
+        Task<IRestResponse> ValidateKeyCode(string vinNo, string keyCode, Action<string> success, Action<string, string> failure, bool retried = false);
     }
 }

@@ -12,7 +12,7 @@ namespace RalriZa.Core.Services
     {
         Contacts Contacts { get; set; }
 
-        Task<IRestResponse> GetContactsWithWebService(Action<Contacts> success, Action<string, string> failure);
+        Task<IRestResponse> GetContactsWithWebService(Action<Contacts> success, Action<string, string> failure, bool retried = false);
 
         /// <summary>
         /// One-string failure, unlike the two-string web callback.

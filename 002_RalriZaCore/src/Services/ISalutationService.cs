@@ -10,7 +10,7 @@ namespace RalriZa.Core.Services
     {
         ObservableCollection<string> Salutations { get; set; }
 
-        Task GetSalutationsWithWebService(Action<ObservableCollection<string>> success, Action<string, string> failure);
+        Task GetSalutationsWithWebService(Action<ObservableCollection<string>> success, Action<string, string> failure, bool retried = false);
 
         Task GetSalutations(Action<string> failure);
     }

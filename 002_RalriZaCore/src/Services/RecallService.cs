@@ -26,7 +26,7 @@ namespace RalriZa.Core.Services
 
 		public string VinId { get; set; }
 
-		public Task<IRestResponse> GetRecallsWithWebService(string VIN, Action<ObservableCollection<Recall>> success, Action<string, string> failure)
+		public Task<IRestResponse> GetRecallsWithWebService(string VIN, Action<ObservableCollection<Recall>> success, Action<string, string> failure, bool retried = false)
 		{
 			MvxSubscriptionToken _refreshed = null;
 			MvxSubscriptionToken _refreshFailed = null;
@@ -62,7 +62,7 @@ namespace RalriZa.Core.Services
 				{
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
 					{
-						var vehicle = JsonConvert.DeserializeObject<RecallResponse>(response.Content);
+						var vehicle = HelperBase.Deserialize<RecallResponse>(response.Content);
 						if (vehicle != null)
 						{
 							success(vehicle.RecallList);
@@ -72,7 +72,7 @@ namespace RalriZa.Core.Services
 							failure("0", Resources.unknownError);
 						}
 					}
-					else if (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+					else if (!retried && (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
 					{
 						// On 401/403 the outcome is deferred: the first refresh message removes
 						// both subscriptions, and only a success message re-runs the same request,
@@ -87,14 +87,14 @@ namespace RalriZa.Core.Services
 							}, (RefreshFailCode, RefreshFailMessage) =>
 							{
 								failure(RefreshFailCode, RefreshFailMessage);
-							});
+							}, true);
 						});
-						// A failed refresh only unsubscribes; neither callback fires for this
-						// call, so the caller hears nothing further.
+						// A failed refresh unsubscribes and reports an unknown error for this call.
 						_refreshFailed = _messenger.Subscribe<AuthRefreshError>(message =>
 						{
 							_messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
 							_messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+							failure("0", Resources.unknownError);
 						});
 						// Subscriptions are registered before the refresh starts so a message
 						// published during the await is not missed.
@@ -104,8 +104,8 @@ namespace RalriZa.Core.Services
 					{
 						// Non-OK, non-auth responses are expected to carry an Error object whose
 						// Id and Description reach failure.
-						var vehicle = JsonConvert.DeserializeObject<RecallResponse>(response.Content);
-						if (vehicle != null)
+						var vehicle = HelperBase.Deserialize<RecallResponse>(response.Content);
+						if (vehicle != null && vehicle.Error != null)
 						{
 							var errorId = vehicle.Error.Id;
 							var errorMessage = vehicle.Error.Description;

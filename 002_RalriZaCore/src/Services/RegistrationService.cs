@@ -39,7 +39,7 @@ namespace RalriZa.Core.Services
 		/// Calls success with the service's Status string on 200. Offline yields failure("", "")
 		/// and a null task result.
 		/// </summary>
-		public Task<IRestResponse> ValidateVIN(string vinId, Action<string> success, Action<string, string> failure)
+		public Task<IRestResponse> ValidateVIN(string vinId, Action<string> success, Action<string, string> failure, bool retried = false)
 		{
 			MvxSubscriptionToken _refreshed = null;
 			MvxSubscriptionToken _refreshFailed = null;
@@ -72,7 +72,7 @@ namespace RalriZa.Core.Services
 				{
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
 					{
-						var vinResponse = JsonConvert.DeserializeObject<ValidateVINResponse>(response.Content);
+						var vinResponse = HelperBase.Deserialize<ValidateVINResponse>(response.Content);
 						if (vinResponse != null)
 						{
 							success(vinResponse.Status);
@@ -82,7 +82,7 @@ namespace RalriZa.Core.Services
 							failure("0", Resources.unknownError);
 						}
 					}
-					else if (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+					else if (!retried && (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
 					{
 						// Each subscription removes both tokens when it fires, so whichever
 						// refresh message arrives first consumes them. Only AuthRefreshSuccessful
@@ -97,13 +97,14 @@ namespace RalriZa.Core.Services
 							}, (RefreshFailCode, RefreshFailMessage) =>
 							{
 								failure(RefreshFailCode, RefreshFailMessage);
-							});
+							}, true);
 						});
-						// A failed refresh ends the exchange without calling success or failure.
+						// A failed refresh ends the exchange with an unknown error.
 						_refreshFailed = _messenger.Subscribe<AuthRefreshError>(message =>
 						{
 							_messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
 							_messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+							failure("0", Resources.unknownError);
 						});
 						// Subscribe first, then refresh: reversing the order could drop a message
 						// published before the handlers exist.
@@ -111,8 +112,8 @@ namespace RalriZa.Core.Services
 					}
 					else
 					{
-						var vinResponse = JsonConvert.DeserializeObject<ValidateVINResponse>(response.Content);
-						if (vinResponse != null)
+						var vinResponse = HelperBase.Deserialize<ValidateVINResponse>(response.Content);
+						if (vinResponse != null && vinResponse.Error != null)
 						{
 							var errorId = vinResponse.Error.Id;
 							var errorMessage = vinResponse.Error.Description;
@@ -139,7 +140,7 @@ namespace RalriZa.Core.Services
 		/// Checks that a key code belongs to a VIN. Unlike ValidateVIN, both values go as
 		/// parameters rather than in the URL path.
 		/// </summary>
-		public Task<IRestResponse> ValidateKeyCode(string vinId, string keyCode, Action<string> success, Action<string, string> failure)
+		public Task<IRestResponse> ValidateKeyCode(string vinId, string keyCode, Action<string> success, Action<string, string> failure, bool retried = false)
 		{
 			MvxSubscriptionToken _refreshed = null;
 			MvxSubscriptionToken _refreshFailed = null;
@@ -174,7 +175,7 @@ namespace RalriZa.Core.Services
 				{
 					if (response.StatusCode == System.Net.HttpStatusCode.OK)
 					{
-						var validateVinKeyResponse = JsonConvert.DeserializeObject<ValidateKeyCodeResponse>(response.Content);
+						var validateVinKeyResponse = HelperBase.Deserialize<ValidateKeyCodeResponse>(response.Content);
 						if (validateVinKeyResponse != null)
 						{
 							success(validateVinKeyResponse.Status);
@@ -184,7 +185,7 @@ namespace RalriZa.Core.Services
 							failure("0", Resources.unknownError);
 						}
 					}
-					else if (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+					else if (!retried && (response.StatusCode == System.Net.HttpStatusCode.Forbidden || response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
 					{
 						// A successful refresh repeats this call with the same vinId and keyCode,
 						// and the retried call gets its own pair of subscriptions.
@@ -198,12 +199,13 @@ namespace RalriZa.Core.Services
 							}, (RefreshFailCode, RefreshFailMessage) =>
 							{
 								failure(RefreshFailCode, RefreshFailMessage);
-							});
+							}, true);
 						});
 						_refreshFailed = _messenger.Subscribe<AuthRefreshError>(message =>
 						{
 							_messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
 							_messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+							failure("0", Resources.unknownError);
 						});
 						await HelperBase.TryTokenRefresh();
 					}
@@ -211,8 +213,8 @@ namespace RalriZa.Core.Services
 					{
 						// Error responses are read as ValidateKeyCodeResponse, so the server's
 						// Error.Id and Error.Description reach failure unchanged.
-						var validateVinKeyResponse = JsonConvert.DeserializeObject<ValidateKeyCodeResponse>(response.Content);
-						if (validateVinKeyResponse != null)
+						var validateVinKeyResponse = HelperBase.Deserialize<ValidateKeyCodeResponse>(response.Content);
+						if (validateVinKeyResponse != null && validateVinKeyResponse.Error != null)
 						{
 							var errorId = validateVinKeyResponse.Error.Id;
 							var errorMessage = validateVinKeyResponse.Error.Description;

@@ -30,7 +30,7 @@ namespace RalriZa.Core.Services
             set;
         }
 
-        public Task<IRestResponse> GetContactsWithWebService(Action<Contacts> success, Action<string, string> failure)
+        public Task<IRestResponse> GetContactsWithWebService(Action<Contacts> success, Action<string, string> failure, bool retried = false)
         {
             var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
 			MvxSubscriptionToken _refreshed = null;
@@ -67,7 +67,7 @@ namespace RalriZa.Core.Services
 				{
 					if (response.StatusCode == HttpStatusCode.OK)
 					{
-						RoadsideAssistanceResponse fsr = JsonConvert.DeserializeObject<RoadsideAssistanceResponse>(response.Content);
+						RoadsideAssistanceResponse fsr = HelperBase.Deserialize<RoadsideAssistanceResponse>(response.Content);
 
 						if (fsr != null)
 						{
@@ -79,7 +79,7 @@ namespace RalriZa.Core.Services
 							failure("0", Resources.unknownError);
 						}
 					}
-					else if (response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.Unauthorized)
+					else if (!retried && (response.StatusCode == HttpStatusCode.Forbidden || response.StatusCode == HttpStatusCode.Unauthorized))
 					{
 						// On 401/403, wait for the outcome of the token refresh, then call this
 						// method again with the caller's callbacks, so a refreshed token is used.
@@ -98,15 +98,16 @@ namespace RalriZa.Core.Services
 								(RefreshFailCode, RefreshFailMessage) =>
 							{
 								failure(RefreshFailCode, RefreshFailMessage);
-							});
+							}, true);
 						});
 
-						// On a failed refresh both subscriptions are removed and neither callback
-						// is invoked for this request.
+						// On a failed refresh both subscriptions are removed and an unknown error
+						// is reported for this request.
 						_refreshFailed = _messenger.Subscribe<AuthRefreshError>((message) =>
 						{
 							_messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
 							_messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+							failure("0", Resources.unknownError);
 						});
 
 						// Subscriptions are registered before the refresh starts so its outcome
@@ -115,9 +116,9 @@ namespace RalriZa.Core.Services
 					}
 					else
 					{
-						SalutationResponse fsr = JsonConvert.DeserializeObject<SalutationResponse>(response.Content);
+						SalutationResponse fsr = HelperBase.Deserialize<SalutationResponse>(response.Content);
 
-						if (fsr != null)
+						if (fsr != null && fsr.Error != null)
 						{
 							string errorCode = fsr.Error.Id;
 							string errorMessage = fsr.Error.Description;

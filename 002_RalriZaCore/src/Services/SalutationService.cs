@@ -27,7 +27,7 @@ namespace RalriZa.Core.Services
 
         public ObservableCollection<string> Salutations { get; set; }
 
-        public Task GetSalutationsWithWebService(Action<ObservableCollection<string>> success, Action<string, string> failure)
+        public Task GetSalutationsWithWebService(Action<ObservableCollection<string>> success, Action<string, string> failure, bool retried = false)
         {
             MvxSubscriptionToken _refreshed = null;
             MvxSubscriptionToken _refreshFailed = null;
@@ -54,7 +54,7 @@ namespace RalriZa.Core.Services
                 {
                     if (response.StatusCode == HttpStatusCode.OK)
                     {
-                        var responseData = JsonConvert.DeserializeObject<SalutationResponse>(response.Content);
+                        var responseData = HelperBase.Deserialize<SalutationResponse>(response.Content);
                         if (responseData != null)
                         {
                             Salutations = responseData.SalutationList;
@@ -63,8 +63,8 @@ namespace RalriZa.Core.Services
                         else
                             failure("0", Resources.unknownError);
                     }
-                    else if (response.StatusCode == HttpStatusCode.Forbidden ||
-                             response.StatusCode == HttpStatusCode.Unauthorized)
+                    else if (!retried && (response.StatusCode == HttpStatusCode.Forbidden ||
+                             response.StatusCode == HttpStatusCode.Unauthorized))
                     {
                         // The subscription tokens are kept in these locals because unsubscribing
                         // needs the same token the Subscribe call returned.
@@ -75,9 +75,8 @@ namespace RalriZa.Core.Services
                             // again.
                             _messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
                             _messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
-                            // The retry runs through the whole method again, so a second refusal
-                            // starts another refresh. When the refresh fails, neither callback is
-                            // called for this request.
+                            // The retry runs through the whole method again, and a second refusal
+                            // is reported as an error.
                             GetSalutationsWithWebService(RefreshSuccess =>
                                 {
                                     success(RefreshSuccess);
@@ -85,12 +84,13 @@ namespace RalriZa.Core.Services
                                 (RefreshFailCode, RefreshFailMessage) =>
                                 {
                                     failure(RefreshFailCode, RefreshFailMessage);
-                                });
+                                }, true);
                         });
                         _refreshFailed = _messenger.Subscribe<AuthRefreshError>(message =>
                         {
                             _messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
                             _messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+                            failure("0", Resources.unknownError);
                         });
                         // Nothing is retried here. The retry only happens once the refresh
                         // publishes AuthRefreshSuccessful, so both handlers must be subscribed
@@ -99,11 +99,9 @@ namespace RalriZa.Core.Services
                     }
                     else
                     {
-                        var responseData = JsonConvert.DeserializeObject<SalutationResponse>(response.Content);
-                        if (responseData != null)
+                        var responseData = HelperBase.Deserialize<SalutationResponse>(response.Content);
+                        if (responseData != null && responseData.Error != null)
                         {
-                            // This assumes every body that deserializes on an error status carries
-                            // an Error object.
                             var errorCode = responseData.Error.Id;
                             var errorMessage = responseData.Error.Description;
                             failure(errorCode, errorMessage);
