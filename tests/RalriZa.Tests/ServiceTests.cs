@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading;
 using System.Threading.Tasks;
 using MvvmCross.Platform;
 using Plugin.Connectivity;
@@ -88,6 +89,95 @@ namespace RalriZa.Tests
             await Mvx.Resolve<ICustomerService>().GetCustomerWithWebService(user => users.TrySetResult(user), (code, message) => users.TrySetException(new System.Exception(message)));
             Assert.Equal("Marie", (await users.Task.WaitAsync(System.TimeSpan.FromSeconds(10))).FirstName);
             Assert.NotEqual(expired, HelperBase.SocialMediaToken.Token);
+        }
+
+        /// <summary>
+        /// Every web call of the customer, dealer, recall, salutation, registration and roadside services,
+        /// one after another: "name code" for each (code "ok" on success, "hangs" when the task or the
+        /// callbacks stay silent).
+        /// </summary>
+        private static async Task<string[]> CallEachWebService()
+        {
+            var customer = Mvx.Resolve<ICustomerService>();
+            var dealers = Mvx.Resolve<IDealerService>();
+            var registration = Mvx.Resolve<IRegistrationService>();
+            var calls = new (string name, System.Func<System.Action<string>, Task> call)[]
+            {
+                ("GetCustomer", report => customer.GetCustomerWithWebService(user => report("ok"), (code, message) => report(code))),
+                ("UpdateCustomer", report => customer.UpdateCustomer(new User(), status => report("ok"), (code, message) => report(code))),
+                ("SendCase", report => customer.SendCustomerServiceRequest("Marie", "Roy", "H2X 1Y4", "", MariesVin, "", "", "", "", status => report("ok"), (code, message) => report(code))),
+                ("GetDealer", report => dealers.GetDealer(1, list => report("ok"), (code, message) => report(code))),
+                ("SetPreferredDealer", report => dealers.SetPreferredDealer(MariesVin, "1", "1", status => report("ok"), (code, message) => report(code))),
+                ("GetRecalls", report => Mvx.Resolve<IRecallService>().GetRecallsWithWebService(MariesVin, list => report("ok"), (code, message) => report(code))),
+                ("GetSalutations", report => Mvx.Resolve<ISalutationService>().GetSalutationsWithWebService(list => report("ok"), (code, message) => report(code))),
+                ("ValidateVIN", report => registration.ValidateVIN(MariesVin, status => report("ok"), (code, message) => report(code))),
+                ("ValidateKeyCode", report => registration.ValidateKeyCode(MariesVin, "1234", status => report("ok"), (code, message) => report(code))),
+                ("GetContacts", report => Mvx.Resolve<IRoadSideAssistanceService>().GetContactsWithWebService(contacts => report("ok"), (code, message) => report(code))),
+            };
+            var outcomes = new List<string>();
+            foreach (var (name, call) in calls)
+            {
+                var outcome = new TaskCompletionSource<string>(TaskCreationOptions.RunContinuationsAsynchronously);
+                try
+                {
+                    // A leaked throttle slot holds the thread that asks for a request, so each call runs off this one.
+                    await Task.Run(() => call(code => outcome.TrySetResult(code))).WaitAsync(System.TimeSpan.FromSeconds(10));
+                    outcomes.Add(name + " " + await outcome.Task.WaitAsync(System.TimeSpan.FromSeconds(10)));
+                }
+                catch (System.TimeoutException)
+                {
+                    outcomes.Add(name + " hangs");
+                }
+            }
+            return outcomes.ToArray();
+        }
+
+        private static string[] EachFailedUnknown() =>
+            new[] { "GetCustomer", "UpdateCustomer", "SendCase", "GetDealer", "SetPreferredDealer", "GetRecalls", "GetSalutations", "ValidateVIN", "ValidateKeyCode", "GetContacts" }
+                .Select(name => name + " 0").ToArray();
+
+        [Fact]
+        public async Task AReplyThatIsNotJsonFailsEveryCallAndFreesItsThrottleSlot()
+        {
+            Harness.LaunchSignedIn("marie", registrationComplete: true);
+            foreach (var status in new[] { 200, 502 })
+            {
+                Mvx.Resolve<Cheesebaron.MvxPlugins.Settings.Interfaces.ISettings>().AddOrUpdateValue("Url", Harness.Answering(status, "<html>bad gateway</html>"));
+                Assert.Equal(EachFailedUnknown(), await CallEachWebService());
+            }
+        }
+
+        [Fact]
+        public async Task AnErrorReplyWithoutAnErrorObjectFailsEveryCall()
+        {
+            Harness.LaunchSignedIn("marie", registrationComplete: true);
+            Mvx.Resolve<Cheesebaron.MvxPlugins.Settings.Interfaces.ISettings>().AddOrUpdateValue("Url", Harness.Answering(400, "{}"));
+            Assert.Equal(EachFailedUnknown(), await CallEachWebService());
+        }
+
+        [Fact]
+        public async Task ACallStillRefusedAfterATokenRefreshFailsInsteadOfRetryingAgain()
+        {
+            Harness.LaunchSignedIn("marie", registrationComplete: true);
+            var settings = Mvx.Resolve<Cheesebaron.MvxPlugins.Settings.Interfaces.ISettings>();
+            settings.AddOrUpdateValue("Url", Harness.Answering(401, "{}"));
+            Assert.Equal(EachFailedUnknown(), await CallEachWebService());
+
+            // An update refused with SCI_0000 is refreshed and retried once, so it reports two failures and stops.
+            settings.AddOrUpdateValue("Url", Harness.Answering(400, "{\"error\":{\"id\":\"SCI_0000\",\"error\":\"expired\",\"description\":\"expired\"}}"));
+            var failures = 0;
+            await Mvx.Resolve<ICustomerService>().UpdateCustomer(new User(), status => { }, (code, message) => Interlocked.Increment(ref failures));
+            await Task.Delay(1000);
+            Assert.Equal(2, failures);
+        }
+
+        [Fact]
+        public async Task ARefreshThatFailsEndsEveryCallInAFailure()
+        {
+            Harness.LaunchSignedIn("marie", registrationComplete: true);
+            Mvx.Resolve<Cheesebaron.MvxPlugins.Settings.Interfaces.ISettings>().AddOrUpdateValue("Url", Harness.Answering(401, "{}"));
+            AzureADB2CAuthenticator.Instance.OAuthSettings.TokenUrl = Harness.Answering(400, "{\"error\":\"invalid_grant\"}");
+            Assert.Equal(EachFailedUnknown(), await CallEachWebService());
         }
     }
 }
