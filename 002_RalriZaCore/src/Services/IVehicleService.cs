@@ -32,29 +32,29 @@ namespace RalriZa.Core.Services
         /// isRegistration marks a call made during the registration flow rather than a later add.
         /// </summary>
         Task<IRestResponse> AddVehicle(string vinId, string keyCode, string firstName, string lastName,
-                                       string postalCode, bool isRegistration, Action<string> success, Action<string, string> failure);
+                                       string postalCode, bool isRegistration, Action<string> success, Action<string, string> failure, bool retried = false);
 
         Task<IRestResponse> GetVehicleImage(
-            string vin, Action<WebServiceImage> success, Action<string, string> failure);
+            string vin, Action<WebServiceImage> success, Action<string, string> failure, bool retried = false);
 
         /// <summary>
         /// content is passed as a string with its contentType alongside.
         /// </summary>
         Task<IRestResponse> UploadVehicleImage(
             string vinId, string content, string contentType, Action<WebServiceImage> success,
-            Action<string, string> failure);
+            Action<string, string> failure, bool retried = false);
 
-        Task<IRestResponse> GetVehiclesOwned(Action<ObservableCollection<Vehicle>> success, Action<string, string> failure);
+        Task<IRestResponse> GetVehiclesOwned(Action<ObservableCollection<Vehicle>> success, Action<string, string> failure, bool retried = false);
 
         /// <summary>
         /// Intervals depend on year, model, cylinders and turbo together.
         /// </summary>
-        Task<IRestResponse> GetServiceIntervals(int modelYear, string modelName, int cylinders, bool isTurbo, Action<ObservableCollection<ServiceInterval>> success, Action<string, string> failure);
+        Task<IRestResponse> GetServiceIntervals(int modelYear, string modelName, int cylinders, bool isTurbo, Action<ObservableCollection<ServiceInterval>> success, Action<string, string> failure, bool retried = false);
 
         /// <summary>
         /// type selects the kind of ownership removal.
         /// </summary>
-        Task<IRestResponse> RemoveVinOwnership(string vinId, string type, Action<string> success, Action<string, string> failure);
+        Task<IRestResponse> RemoveVinOwnership(string vinId, string type, Action<string> success, Action<string, string> failure, bool retried = false);
 
         Task<ObservableCollection<Vehicle>> RehydrateVehicleList();
 

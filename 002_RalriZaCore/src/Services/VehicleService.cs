@@ -95,7 +95,7 @@ namespace RalriZa.Core.Services
         /// owner of record; true links the VIN to the customer.
         /// </summary>
         public Task<IRestResponse> AddVehicle(string vinId, string keyCode, string firstName, string lastName,
-                                              string postalCode, bool isRegistration, Action<string> success, Action<string, string> failure)
+                                              string postalCode, bool isRegistration, Action<string> success, Action<string, string> failure, bool retried = false)
         {
             var input = new AddVehicleInput
             {
@@ -107,21 +107,21 @@ namespace RalriZa.Core.Services
                 IsRegistration = isRegistration
             };
             return Call<AddVehicleResponse>(Method.POST, "/VehicleService", input, result => success(result.Status),
-                                            () => AddVehicle(vinId, keyCode, firstName, lastName, postalCode, isRegistration, success, failure), failure);
+                                            () => AddVehicle(vinId, keyCode, firstName, lastName, postalCode, isRegistration, success, failure, true), failure, retried);
         }
 
         /// <summary>
         /// The picture reference the server holds for a VIN; a vehicle without a picture is a
         /// failure.
         /// </summary>
-        public Task<IRestResponse> GetVehicleImage(string vin, Action<WebServiceImage> success, Action<string, string> failure)
+        public Task<IRestResponse> GetVehicleImage(string vin, Action<WebServiceImage> success, Action<string, string> failure, bool retried = false)
         {
             return Call<VehicleImageResponse>(Method.GET, $"/VehicleImageService/{vin}", null, result => success(result.WebServiceImage),
-                                              () => GetVehicleImage(vin, success, failure), failure);
+                                              () => GetVehicleImage(vin, success, failure, true), failure, retried);
         }
 
         public Task<IRestResponse> UploadVehicleImage(string vinId, string content, string contentType, Action<WebServiceImage> success,
-                                                      Action<string, string> failure)
+                                                      Action<string, string> failure, bool retried = false)
         {
             var input = new UploadVehicleImageInput
             {
@@ -130,34 +130,34 @@ namespace RalriZa.Core.Services
                 ContentType = contentType
             };
             return Call<UploadVehicleImageResponse>(Method.POST, "/VehicleImageService", input, result => success(result.Image),
-                                                    () => UploadVehicleImage(vinId, content, contentType, success, failure), failure);
+                                                    () => UploadVehicleImage(vinId, content, contentType, success, failure, true), failure, retried);
         }
 
         /// <summary>
         /// The customer's vehicles; a reply without a list counts as an empty list.
         /// </summary>
-        public Task<IRestResponse> GetVehiclesOwned(Action<ObservableCollection<Vehicle>> success, Action<string, string> failure)
+        public Task<IRestResponse> GetVehiclesOwned(Action<ObservableCollection<Vehicle>> success, Action<string, string> failure, bool retried = false)
         {
             return Call<VinOwnershipResponse>(Method.GET, "/VinOwnershipService", null, result => success(result.VehicleList ?? new ObservableCollection<Vehicle>()),
-                                              () => GetVehiclesOwned(success, failure), failure);
+                                              () => GetVehiclesOwned(success, failure, true), failure, retried);
         }
 
         /// <summary>
         /// The mileage intervals, in ascending order, with their picker texts in the current
         /// language.
         /// </summary>
-        public Task<IRestResponse> GetServiceIntervals(int modelYear, string modelName, int cylinders, bool isTurbo, Action<ObservableCollection<ServiceInterval>> success, Action<string, string> failure)
+        public Task<IRestResponse> GetServiceIntervals(int modelYear, string modelName, int cylinders, bool isTurbo, Action<ObservableCollection<ServiceInterval>> success, Action<string, string> failure, bool retried = false)
         {
             return Call<MaintenanceIntervalResponse>(Method.GET, $"/MaintenanceIntervalService/{modelYear}/{modelName}/{cylinders}/{isTurbo.ToString().ToLower()}", null,
                                                      result => success(result.Intervals ?? new ObservableCollection<ServiceInterval>()),
-                                                     () => GetServiceIntervals(modelYear, modelName, cylinders, isTurbo, success, failure), failure);
+                                                     () => GetServiceIntervals(modelYear, modelName, cylinders, isTurbo, success, failure, true), failure, retried);
         }
 
         /// <summary>
         /// type "D": the customer no longer owns the vehicle; "H": still owned, hidden from the
         /// list.
         /// </summary>
-        public Task<IRestResponse> RemoveVinOwnership(string vinId, string type, Action<string> success, Action<string, string> failure)
+        public Task<IRestResponse> RemoveVinOwnership(string vinId, string type, Action<string> success, Action<string, string> failure, bool retried = false)
         {
             var input = new RemoveVinOwnershipInput
             {
@@ -165,13 +165,13 @@ namespace RalriZa.Core.Services
                 Type = type
             };
             return Call<RemoveVinOwnershipResponse>(Method.POST, "/VinOwnershipService/remove", input, result => success(result.Status),
-                                                    () => RemoveVinOwnership(vinId, type, success, failure), failure);
+                                                    () => RemoveVinOwnership(vinId, type, success, failure, true), failure, retried);
         }
 
         /// <summary>
         /// The maintenance schedule for the same key as the intervals.
         /// </summary>
-        private Task<IRestResponse> GetMaintenanceElementsWithWebService(int modelYear, string modelName, int cylinders, bool isTurbo, Action<Schedule> success, Action<string, string> failure)
+        private Task<IRestResponse> GetMaintenanceElementsWithWebService(int modelYear, string modelName, int cylinders, bool isTurbo, Action<Schedule> success, Action<string, string> failure, bool retried = false)
         {
             return Call<MaintenanceElementResponse>(Method.GET, $"/MaintenanceElementService/{modelYear}/{modelName}/{cylinders}/{isTurbo.ToString().ToLower()}", null, result =>
             {
@@ -183,7 +183,7 @@ namespace RalriZa.Core.Services
                 {
                     failure("0", Resources.unknownError);
                 }
-            }, () => GetMaintenanceElementsWithWebService(modelYear, modelName, cylinders, isTurbo, success, failure), failure);
+            }, () => GetMaintenanceElementsWithWebService(modelYear, modelName, cylinders, isTurbo, success, failure, true), failure, retried);
         }
         #endregion
 
@@ -842,12 +842,12 @@ namespace RalriZa.Core.Services
         /// <summary>
         /// One server call to {HelperBase.Url}{path}. GETs go through the request throttle and
         /// send Accept-Language; writes do neither and carry body as JSON. An OK reply that
-        /// deserializes goes to ok, 401 and 403 run retry after a token refresh, anything else
-        /// goes to failure; all before the returned task completes. Offline, failure gets two
-        /// empty strings and the result is null.
+        /// deserializes goes to ok, a 401 or 403 runs retry after a token refresh unless this call
+        /// is itself the retry (retried), anything else goes to failure; all before the returned
+        /// task completes. Offline, failure gets two empty strings and the result is null.
         /// </summary>
         private Task<IRestResponse> Call<TResponse>(Method method, string path, object body, Action<TResponse> ok, Action retry,
-                                                    Action<string, string> failure) where TResponse : EntityBase
+                                                    Action<string, string> failure, bool retried) where TResponse : EntityBase
         {
             var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
             if (!CrossConnectivity.Current.IsConnected)
@@ -884,9 +884,9 @@ namespace RalriZa.Core.Services
                                 failure("0", Resources.unknownError);
                             }
                             break;
-                        case System.Net.HttpStatusCode.Forbidden:
-                        case System.Net.HttpStatusCode.Unauthorized:
-                            await RetryAfterTokenRefresh(retry);
+                        case System.Net.HttpStatusCode.Forbidden when !retried:
+                        case System.Net.HttpStatusCode.Unauthorized when !retried:
+                            await RetryAfterTokenRefresh(retry, failure);
                             break;
                         default:
                             ReportError(response, failure);
@@ -920,11 +920,11 @@ namespace RalriZa.Core.Services
         }
 
         /// <summary>
-        /// On 401 or 403: both subscriptions are made before the refresh starts, the first
+        /// On a first 401 or 403: both subscriptions are made before the refresh starts, the first
         /// refresh message removes both, and only a successful refresh runs the same call again
-        /// with the caller's callbacks. After a failed refresh neither callback runs.
+        /// with the caller's callbacks. A failed refresh is reported to failure.
         /// </summary>
-        private async Task RetryAfterTokenRefresh(Action retry)
+        private async Task RetryAfterTokenRefresh(Action retry, Action<string, string> failure)
         {
             MvxSubscriptionToken _refreshed = null;
             MvxSubscriptionToken _refreshFailed = null;
@@ -940,6 +940,7 @@ namespace RalriZa.Core.Services
             {
                 _messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
                 _messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+                failure("0", Resources.unknownError);
             });
 
             await HelperBase.TryTokenRefresh();
