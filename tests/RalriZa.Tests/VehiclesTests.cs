@@ -1,8 +1,15 @@
+using System;
+using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using System.Threading.Tasks;
+using Cheesebaron.MvxPlugins.Settings.Interfaces;
+using MvvmCross.Platform;
+using RalriZa.Core;
 using RalriZa.Core.Entities;
 using RalriZa.Core.Helpers;
+using RalriZa.Core.Services;
 using RalriZa.Stubs.Server;
 using SkiaSharp;
 using Xunit;
@@ -195,6 +202,26 @@ namespace RalriZa.Tests
             Assert.Contains("-- alert: Connection Lost", phone.Do("tap Remove"));
             Assert.Contains("\"currentVin\":\"Y\"", Kept(store, Aster));
             phone.Do("online");
+        }
+
+        [Fact]
+        public async Task AMileageAnsweredWithNoJsonAnErrorWithoutItsObjectOrA401AfterEachRefreshFailsAndTheCallsComplete()
+        {
+            var (url, _) = Harness.NewServer();
+            Harness.LaunchSignedIn("marie", registrationComplete: true, url).Settle();
+            var settings = Mvx.Resolve<ISettings>();
+            foreach (var (status, body) in new[] { (502, "<html>bad gateway</html>"), (200, "<html>ok</html>"), (400, "{}"), (401, "{}") })
+            {
+                settings.AddOrUpdateValue("Url", Harness.Answering(status, body));
+                var vehicle = new Vehicle { Vin = Aster, MileageIntervals = new ObservableCollection<ServiceInterval> { new ServiceInterval { Interval = 8000, Text = "8,000 km" } } };
+                var failures = new List<string>();
+                await Mvx.Resolve<IMileageService>().UpdateServerMileage(vehicle, failures.Add).WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.Equal(new[] { $"{Resources.error} (0) - {Resources.unknownError}" }, failures);
+            }
+            // The vehicle service, on the same server, also retries only once.
+            var failed = new TaskCompletionSource<string>();
+            await Mvx.Resolve<IVehicleService>().GetVehicleList(failure => failed.TrySetResult(failure)).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(Resources.unknownError, await failed.Task.WaitAsync(TimeSpan.FromSeconds(10)));
         }
     }
 }

@@ -16,7 +16,7 @@ namespace RalriZa.Core.Services
         /// <summary>
         /// Needs the chosen service interval as well as the vehicle.
         /// </summary>
-        Task<IRestResponse> SetMileage(Vehicle vehicle, ServiceInterval serviceInterval, Action<string> success, Action<string, string> failure);
+        Task<IRestResponse> SetMileage(Vehicle vehicle, ServiceInterval serviceInterval, Action<string> success, Action<string, string> failure, bool retried = false);
 
         Task UpdateServerMileage(Vehicle vehicle, Action<string> failure);
     }

@@ -30,7 +30,7 @@ namespace RalriZa.Core.Services
         /// Mutates the vehicle before sending: its mileage becomes the interval value and
         /// ChangedMileage is cleared, even if the request later fails.
         /// </summary>
-        public Task<IRestResponse> SetMileage(Vehicle vehicle, ServiceInterval serviceInterval, Action<string> success, Action<string, string> failure)
+        public Task<IRestResponse> SetMileage(Vehicle vehicle, ServiceInterval serviceInterval, Action<string> success, Action<string, string> failure, bool retried = false)
         {
             var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
 
@@ -74,7 +74,7 @@ namespace RalriZa.Core.Services
                 }
                 else if (response.StatusCode == System.Net.HttpStatusCode.OK)
                 {
-                    var mileageResponse = JsonConvert.DeserializeObject<MileageResponse>(response.Content);
+                    var mileageResponse = HelperBase.Deserialize<MileageResponse>(response.Content);
                     if (mileageResponse != null)
                     {
                         success(mileageResponse.Status);
@@ -84,17 +84,17 @@ namespace RalriZa.Core.Services
                         failure("0", RalriZa.Core.Resources.unknownError);
                     }
                 }
-                else if (response.StatusCode == System.Net.HttpStatusCode.Forbidden ||
-                         response.StatusCode == System.Net.HttpStatusCode.Unauthorized)
+                else if (!retried && (response.StatusCode == System.Net.HttpStatusCode.Forbidden ||
+                         response.StatusCode == System.Net.HttpStatusCode.Unauthorized))
                 {
                     // On 401/403, retry once after a token refresh; the retry reapplies the same
-                    // interval to the vehicle before posting.
-                    _refreshed = _messenger.Subscribe<AuthRefreshSuccessful>(message =>
+                    // interval to the vehicle before posting, and its result completes this task.
+                    _refreshed = _messenger.Subscribe<AuthRefreshSuccessful>(async message =>
                     {
                         _messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
                         _messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
 
-                        SetMileage(vehicle ,  serviceInterval, RefreshSuccess =>
+                        taskCompletionSource.SetResult(await SetMileage(vehicle ,  serviceInterval, RefreshSuccess =>
     {
         success(RefreshSuccess);
     },
@@ -102,24 +102,26 @@ namespace RalriZa.Core.Services
     (RefreshFailCode, RefreshFailMessage) =>
     {
         failure(RefreshFailCode, RefreshFailMessage);
-    }
-);
+    }, true
+));
                     });
 
-                    // A failed refresh only removes the handlers; neither success nor failure is
-                    // reported for this call.
+                    // A failed refresh removes the handlers and reports this call as failed.
                     _refreshFailed = _messenger.Subscribe<AuthRefreshError>(message =>
                     {
                         _messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
                         _messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+                        failure("0", RalriZa.Core.Resources.unknownError);
+                        taskCompletionSource.SetResult(response);
                     });
 
                     await HelperBase.TryTokenRefresh();
+                    return;
                 }
                 else
                 {
-                    var mileageResponse = JsonConvert.DeserializeObject<MileageResponse>(response.Content);
-                    if (mileageResponse != null)
+                    var mileageResponse = HelperBase.Deserialize<MileageResponse>(response.Content);
+                    if (mileageResponse != null && mileageResponse.Error != null)
                     {
                         var ErrorID = mileageResponse.Error.Id;
                         var ErrorMessage = mileageResponse.Error.Description;
@@ -132,8 +134,6 @@ namespace RalriZa.Core.Services
                     }
                 }
 
-                // The task completes here even when a retry is still pending, so awaiting it does
-                // not wait for the retried post.
                 taskCompletionSource.SetResult(response);
             });
 
