@@ -1,4 +1,16 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.ObjectModel;
+using System.Globalization;
 using System.Linq;
+using System.Threading.Tasks;
+using Cheesebaron.MvxPlugins.Settings.Interfaces;
+using MvvmCross.Platform;
+using MvvmCross.Plugins.File;
+using RalriZa.Core;
+using RalriZa.Core.Entities;
+using RalriZa.Core.Helpers;
+using RalriZa.Core.Services;
 using Xunit;
 
 namespace RalriZa.Tests
@@ -174,6 +186,54 @@ namespace RalriZa.Tests
             var dealers = phone.Do("navigate http://m.dealer-portal.example/SelectDealer7.aspx?DealerID=102");
             Assert.Contains("[Rideau Velrenia]", dealers);
             Assert.Equal("102", store.VehicleList("marie")[0]["servicingDealer"].ToString());
+        }
+
+        [Fact]
+        public async Task OwnersManualRepliesThatAreNoJsonOrKeepSaying401FailAndAnExpiredTokenStillBringsTheManuals()
+        {
+            var (url, store) = Harness.NewServer();
+            Harness.LaunchSignedIn("marie", true, url).Settle();
+            var service = Mvx.Resolve<IOwnersManualService>();
+            var settings = Mvx.Resolve<ISettings>();
+            foreach (var (status, body) in new[] { (200, "<html>ok</html>"), (502, "<html>bad gateway</html>"), (401, "{}") })
+            {
+                settings.AddOrUpdateValue("Url", Harness.Answering(status, body));
+                var failures = new List<string>();
+                await service.GetOwnersManualsWithWebService(2016, "Aster", manuals => failures.Add("success"), (code, message) => failures.Add(code + " " + message))
+                    .WaitAsync(TimeSpan.FromSeconds(10));
+                Assert.Equal(new[] { "0 " + Resources.unknownError }, failures);
+            }
+            settings.AddOrUpdateValue("Url", url + "/api");
+            store.Expire(HelperBase.SocialMediaToken.Token);
+            var vehicle = Mvx.Resolve<IVehicleService>().VehicleList.Single(v => v.Vin == MarieAster);
+            var found = await service.GetOwnersManuals(vehicle, failure => { }).WaitAsync(TimeSpan.FromSeconds(10));
+            Assert.Equal(new[] { 1601, 1602 }, found.Select(m => m.Id));
+        }
+
+        [Fact]
+        public async Task APdfSyncGoesPastAManualThatFailsAndKeepsTheDefaultLanguagePdfOfAManualWithoutTheSystemLanguage()
+        {
+            Harness.LaunchSignedIn("marie", true).Settle();
+            var files = Mvx.Resolve<IMvxFileStore>();
+            var english = new List<string> { "en" };
+            var missing = new OwnersManual { Id = 1699, Url = Harness.ServerUrl + "/files/manuals/1699-en.pdf", Language = "fr", AllAvailableLanguages = english };
+            var manual = new OwnersManual { Id = 1601, Url = Harness.ServerUrl + "/files/manuals/1601-en.pdf", Language = "fr", AllAvailableLanguages = english };
+            var vehicles = new ObservableCollection<Vehicle> { new Vehicle { Vin = Aster, OwnersManuals = new ObservableCollection<OwnersManual> { missing, manual } } };
+            HelperBase.SetCulture(new CultureInfo("fr-CA"));
+            try
+            {
+                await Mvx.Resolve<IOwnersManualService>().OwnersManualPDFCheck(vehicles);
+                Assert.Equal(Aster + "_1601_ownersmanual_en.pdf", manual.FilePath);
+                Assert.True(files.Exists(manual.FilePath));
+                Assert.False(files.Exists(Aster + "_1699_ownersmanual_en.pdf"));
+                manual.FilePath = null;
+                await Mvx.Resolve<IOwnersManualService>().OwnersManualPDFCheck(vehicles);
+                Assert.Null(manual.FilePath);
+            }
+            finally
+            {
+                HelperBase.SetCulture(null);
+            }
         }
     }
 }

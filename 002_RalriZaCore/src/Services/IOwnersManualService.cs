@@ -21,7 +21,7 @@ namespace RalriZa.Core.Services
         /// <summary>
         /// Looks up by model year and model name, not by VIN.
         /// </summary>
-        Task<IRestResponse> GetOwnersManualsWithWebService(int year, string model, Action<ObservableCollection<OwnersManual>> success, Action<string, string> failure);
+        Task<IRestResponse> GetOwnersManualsWithWebService(int year, string model, Action<ObservableCollection<OwnersManual>> success, Action<string, string> failure, bool retried = false);
 
         Task<ObservableCollection<OwnersManual>> GetOwnersManuals(Vehicle vehicle, Action<string> failure);
     }

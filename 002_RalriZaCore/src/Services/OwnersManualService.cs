@@ -46,7 +46,7 @@ namespace RalriZa.Core.Services
         /// </summary>
         /// <param name="year">Year.</param>
         /// <param name="model">Model.</param>
-        public Task<IRestResponse> GetOwnersManualsWithWebService(int year, string model, Action<ObservableCollection<OwnersManual>> success, Action<string, string> failure)
+        public Task<IRestResponse> GetOwnersManualsWithWebService(int year, string model, Action<ObservableCollection<OwnersManual>> success, Action<string, string> failure, bool retried = false)
         {
             var taskCompletionSource = new TaskCompletionSource<IRestResponse>();
 
@@ -80,9 +80,9 @@ namespace RalriZa.Core.Services
                     switch (response.StatusCode)
                     {
                         case System.Net.HttpStatusCode.OK:
-                            // A 200 whose body deserializes to null is treated as an unknown error
-                            // with code "0".
-                            var ownersManualResponse = JsonConvert.DeserializeObject<Entities.OwnerManualResponse>(response.Content);
+                            // A 200 whose body deserializes to null (empty or not JSON) is treated as
+                            // an unknown error with code "0".
+                            var ownersManualResponse = HelperBase.Deserialize<Entities.OwnerManualResponse>(response.Content);
                             if (ownersManualResponse != null)
                             {
                                 success(ownersManualResponse.Manuals);
@@ -92,44 +92,46 @@ namespace RalriZa.Core.Services
                                 failure("0", Resources.unknownError);
                             }
                             break;
-                        case System.Net.HttpStatusCode.Forbidden:
-                        case System.Net.HttpStatusCode.Unauthorized:
-                            // On 401 or 403 the request is not failed; two one-shot subscriptions
-                            // wait for the outcome of a token refresh, and whichever message
-                            // arrives first removes both so neither handler can fire twice or for
-                            // a later refresh.
-                            _refreshed = _messenger.Subscribe<AuthRefreshSuccessful>((message) =>
+                        case System.Net.HttpStatusCode.Forbidden when !retried:
+                        case System.Net.HttpStatusCode.Unauthorized when !retried:
+                            // On a first 401 or 403 the request is not failed; two one-shot
+                            // subscriptions wait for the outcome of a token refresh, and whichever
+                            // message arrives first removes both so neither handler can fire twice
+                            // or for a later refresh.
+                            _refreshed = _messenger.Subscribe<AuthRefreshSuccessful>(async (message) =>
                             {
                                 _messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
                                 _messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
-                                // The retry calls this same method again with fresh headers, so a
-                                // server that keeps answering 401 or 403 loops through refresh
-                                // after refresh with no retry limit.
-                                GetOwnersManualsWithWebService(year, model, RefreshSuccess =>
+                                // The retry calls this same method once again with fresh headers; a
+                                // second 401 or 403 is reported as an error, and the retry's result
+                                // completes this task.
+                                taskCompletionSource.SetResult(await GetOwnersManualsWithWebService(year, model, RefreshSuccess =>
                                     {
                                         success(RefreshSuccess);
                                     }, (RefreshFailCode, RefreshFailMessage) =>
                                     {
                                         failure(RefreshFailCode, RefreshFailMessage);
-                                    });
+                                    }, true));
                             });
-                            // On refresh failure both subscriptions are removed and neither
-                            // success nor failure is called, so the caller never hears back for
-                            // this request.
+                            // On refresh failure both subscriptions are removed and the request is
+                            // reported as failed.
                             _refreshFailed = _messenger.Subscribe<AuthRefreshError>((message) =>
                             {
                                 _messenger.Unsubscribe<AuthRefreshError>(_refreshFailed);
                                 _messenger.Unsubscribe<AuthRefreshSuccessful>(_refreshed);
+                                failure("0", Resources.unknownError);
+                                taskCompletionSource.SetResult(response);
                             });
+                            RequestThrottle.Instance.Complete();
                             // Subscriptions must exist before the refresh starts, otherwise a
                             // refresh that completes quickly could publish its message before
                             // anyone is listening.
                             await HelperBase.TryTokenRefresh();
-                            break;
+                            return;
                         default:
                             // Error bodies share the response type; when no Error object is
                             // present the generic code "0" is used.
-                            var jsonError = JsonConvert.DeserializeObject<OwnerManualResponse>(response.Content);
+                            var jsonError = HelperBase.Deserialize<OwnerManualResponse>(response.Content);
                             if (jsonError != null && jsonError.Error != null)
                             {
                                 var failureCode = jsonError.Error.Id;
@@ -148,10 +150,9 @@ namespace RalriZa.Core.Services
                 {
                     failure("0", Resources.unknownError);
                 }
-                // Each Create on the throttle is paired with this Complete, and the task is
-                // resolved only after the callbacks have run, so awaiting the returned task means
-                // success or failure has already been called, except after a 401 or 403, where the
-                // retry may still be pending.
+                // Each Create on the throttle is paired with this Complete (after a 401 or 403, with
+                // the one above), and the task is resolved only after the callbacks have run, so
+                // awaiting the returned task means success or failure has already been called.
                 RequestThrottle.Instance.Complete();
                 taskCompletionSource.SetResult(response);
             });
@@ -189,12 +190,13 @@ namespace RalriZa.Core.Services
             await GetOwnersManualsWithWebService(int.Parse(vehicle.ModelYear), vehicle.Model, (result) =>
             {
                 ownersManuals = result;
-                // Each manual is stamped with the current system language, which picks the PDF
-                // file name that the background download writes.
+                // Each manual is stamped with the current system language; the PDF file name is
+                // the one the background download writes: that language if the manual has it,
+                // else the default language.
                 foreach(OwnersManual ownersmanual in ownersManuals)
                 {
                     ownersmanual.Language = Constants.SystemLanguage();
-                    ownersmanual.FilePath = GetPDFFileName(vehicle.Vin, ownersmanual.Id.ToString(), ownersmanual.Language);
+                    ownersmanual.FilePath = GetPDFFileName(vehicle.Vin, ownersmanual.Id.ToString(), ownersmanual.AllAvailableLanguages?.Contains(ownersmanual.Language) == false ? Constants.DefaultLanguage : ownersmanual.Language);
                 }
             }, (code, message) =>
             {
@@ -296,7 +298,7 @@ namespace RalriZa.Core.Services
 
                             // If the manual doesn't exist and the info exists in the web service, grab it
                             if (!manualpdfexists && manual.Url != "") {
-                                manualpdfstasks.Add(DownloadPDFStream(vehicle.Vin, manual, (failure) =>
+                                manualpdfstasks.Add(DownloadPDFStream(vehicle.Vin, manual, availableLanguage, (failure) =>
                                 {
                                     //Do nothing on failure
                                 }));
@@ -314,7 +316,8 @@ namespace RalriZa.Core.Services
         /// <returns>The PDF stream.</returns>
         /// <param name="vin">Vin</param>
         /// <param name="manual">Manual.</param>
-        private Task<string> DownloadPDFStream(string vin, OwnersManual manual, Action<string> failure)
+        /// <param name="language">Language of the file name, the one the check looked for.</param>
+        private Task<string> DownloadPDFStream(string vin, OwnersManual manual, string language, Action<string> failure)
         {
             var tcs = new TaskCompletionSource<string>();
 
@@ -325,17 +328,18 @@ namespace RalriZa.Core.Services
                 return tcs.Task;
             }
                 
-            var httpclient = new HttpClient();
-            // GetStreamAsync is awaited by blocking on Result, so the whole download runs
-            // synchronously on the calling thread and the returned task is already complete when
-            // this method returns; an HTTP failure here throws from Result, outside the try below.
-            var streamr =  httpclient.GetStreamAsync(manual.Url);
-            var stream = streamr.Result;
-            var filename = GetPDFFileName(vin, manual.Id.ToString(), manual.Language);
+            using var httpclient = new HttpClient();
+            var filename = GetPDFFileName(vin, manual.Id.ToString(), language);
             using (var fileStream = _filesystem.OpenWrite(filename))
             {
                 try
                 {
+                    // GetStreamAsync is awaited by blocking on Result, so the whole download runs
+                    // synchronously on the calling thread and the returned task is already complete
+                    // when this method returns; an HTTP failure throws from Result into the catch
+                    // below and ends only this download.
+                    var streamr =  httpclient.GetStreamAsync(manual.Url);
+                    using var stream = streamr.Result;
                     // Copies in 256 KB chunks so the whole PDF never has to sit in memory at once.
                     var buffer = new byte[262144]; // 256k
                     int bytesRead;
@@ -358,6 +362,9 @@ namespace RalriZa.Core.Services
                 }
                 catch (Exception ex)
                 {
+                    // A failed copy leaves no file, so the next check downloads it again.
+                    fileStream.Dispose();
+                    _filesystem.DeleteFile(filename);
                     failure(ex.Message);
                     tcs.SetResult(string.Empty);
                     MvxTrace.Trace(ex.Message);
