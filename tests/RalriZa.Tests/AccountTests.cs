@@ -267,5 +267,37 @@ namespace RalriZa.Tests
                 Assert.StartsWith("== " + name.Replace("ViewModel", "Page"), Show(phone, typeof(ViewModelBase).Assembly.GetType("RalriZa.Core.ViewModels." + name)));
             }
         }
+
+        [Fact]
+        public void AProfileWithoutAMiddleNameOrAPreferredPhoneIsShownAndSaved()
+        {
+            var (url, store) = Harness.NewServer();
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            // A profile as a back-end sends it without these two fields.
+            var user = Mvx.Resolve<ICustomerService>().User;
+            user.MiddleName = null;
+            user.PreferredPhone = null;
+            var screen = phone.Do("tap My Details");
+            Assert.Contains("Last Name\nGagnon\n", screen);
+            Assert.DoesNotContain("[busy]", screen);
+            phone.Do("tap gear");
+            phone.Do("type City Laval");
+            phone.Do("pick Preferred Phone Type Home");
+            screen = phone.Do("tap Save");
+            Assert.IsType<MyDetailsPage>(phone.CurrentPage);
+            Assert.Contains("City\nLaval\n", screen);
+            var kept = store.CustomerJson("marie");
+            Assert.Equal(new[] { "", "Laval", "H" }, new[] { "middleName", "city", "preferredPhone" }.Select(k => (string)kept[k]));
+        }
+
+        [Fact]
+        public void ASalutationRequestThatFailsAfterTheEditPageLoadedIsShown()
+        {
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true);
+            phone.Do("tap My Details");
+            SectionsTests.PointAt(SectionsTests.SlowlyAnswering(500, SectionsTests.ServiceDown));
+            Assert.Contains("-- alert: " + Resources.error + " (SCI_0500) - The service is down.", phone.Do("tap gear"));
+            Assert.IsType<MyDetailsEditModePage>(phone.CurrentPage);
+        }
     }
 }

@@ -1,4 +1,14 @@
 using System.Linq;
+using System.Threading.Tasks;
+using Cheesebaron.MvxPlugins.Settings.Interfaces;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using MvvmCross.Platform;
+using RalriZa.Core;
+using RalriZa.Core.Helpers;
+using RalriZa.Core.ViewModels;
+using RalriZa.Stubs.Server;
 using Xunit;
 
 namespace RalriZa.Tests
@@ -174,6 +184,87 @@ namespace RalriZa.Tests
             var dealers = phone.Do("navigate http://m.dealer-portal.example/SelectDealer7.aspx?DealerID=102");
             Assert.Contains("[Rideau Velrenia]", dealers);
             Assert.Equal("102", store.VehicleList("marie")[0]["servicingDealer"].ToString());
+        }
+
+        internal static void PointAt(string url) => Mvx.Resolve<ISettings>().AddOrUpdateValue("Url", url);
+
+        internal const string ServiceDown = "{\"error\":{\"id\":\"SCI_0500\",\"error\":\"The service is down.\",\"description\":\"The service is down.\"}}";
+
+        /// <summary>Like Harness.Answering, but each answer comes half a second late, after the page has appeared.</summary>
+        internal static string SlowlyAnswering(int status, string body)
+        {
+            var builder = WebApplication.CreateSlimBuilder();
+            builder.WebHost.UseUrls("http://127.0.0.1:0");
+            var app = builder.Build();
+            app.Run(async context =>
+            {
+                await Task.Delay(500);
+                context.Response.StatusCode = status;
+                await context.Response.WriteAsync(body);
+            });
+            app.StartAsync().GetAwaiter().GetResult();
+            return BackEnd.BaseUrlOf(app);
+        }
+
+        [Fact]
+        public void ADealerReplyWithoutADealerShowsNoDealer()
+        {
+            var phone = Harness.LaunchSignedIn("marie", true);
+            phone.Do("tap My Vehicle");
+            foreach (var reply in new[] { "{\"dealer\":[]}", "{}" })
+            {
+                PointAt(Harness.Answering(200, reply));
+                var dealers = phone.Do("tap Dealership Information");
+                Assert.Contains("You do not have a service preference selected.", dealers);
+                Assert.Contains("You do not have a sales preference selected.", dealers);
+                Assert.DoesNotContain("[busy]", dealers);
+                Assert.DoesNotContain("-- alert", dealers);
+                phone.Do("tap Back");
+            }
+        }
+
+        [Fact]
+        public void AFailedDealerLookupIsShownAndTheMapButtonsLookTheDealerUpAgain()
+        {
+            var phone = Harness.LaunchSignedIn("marie", true);
+            phone.Do("tap My Vehicle");
+            PointAt(SlowlyAnswering(500, ServiceDown));
+            var dealers = phone.Do("tap Dealership Information");
+            Assert.Contains("-- alert: " + Resources.error + " (SCI_0500) - The service is down.", dealers);
+            Assert.Contains("You do not have a service preference selected.", dealers);
+            phone.Do("answer");
+            PointAt(Harness.ServerUrl + "/api");
+            var page = (DealershipInformationViewModel)phone.CurrentPage.BindingContext;
+            foreach (var map in new[] { page.PreferredServiceMap, page.PreferredSalesMap })
+            {
+                RalriZa.Stubs.Phone.Phone.Ui.Invoke(() => map.Execute(null));
+                Assert.Contains("&DealerID=", phone.Settle());
+                Assert.IsType<Pages.DealerMapPage>(phone.CurrentPage);
+                phone.Do("back");
+            }
+            Assert.Contains("[Velrenia Montreal]", phone.Settle());
+        }
+
+        [Fact]
+        public void ARecallRequestThatFailsAfterThePageLoadedIsShown()
+        {
+            var phone = Harness.LaunchSignedIn("marie", true);
+            phone.Do("tap My Vehicle");
+            PointAt(SlowlyAnswering(500, ServiceDown));
+            Assert.Contains("-- alert: " + Resources.error + " (SCI_0500) - The service is down.", phone.Do("tap Warranty & Recalls"));
+        }
+
+        [Fact]
+        public void TheOwnersManualWithoutACurrentVehicleShowsTheGenericError()
+        {
+            var folder = Harness.LaunchSignedIn("nomanual10", true).DataFolder;
+            HelperBase.SocialMediaToken = null;
+            var phone = Harness.Launch(folder, "nomanual10", online: false);
+            Assert.IsType<Pages.ReturningUserLoginPage>(phone.CurrentPage);
+            var manuals = phone.Do("tap Display Owner's Manual");
+            Assert.IsType<OwnersManualPage>(phone.CurrentPage);
+            Assert.Contains(Resources.unknownError, manuals);
+            Assert.DoesNotContain("[busy]", manuals);
         }
     }
 }

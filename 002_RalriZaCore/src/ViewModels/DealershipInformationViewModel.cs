@@ -440,14 +440,15 @@ namespace RalriZa.Core.ViewModels
 		{
 			get
 			{
-				// The Id is turned into a string before the blank check, so the check only reloads
-				// the dealer when Id.ToString() is blank. A null PreferredServiceDealer throws
-				// here.
+				// A dealer that is not loaded is looked up again first; if there is still none, no
+				// map opens.
 				_preferredservicemap = _preferredservicemap ?? new MvxCommand(async () => 
 					{
-						if(String.IsNullOrWhiteSpace(PreferredServiceDealer.Id.ToString()))
+						if(PreferredServiceDealer == null)
 						{
 							await GetPreferredServiceDealer();
+							if(PreferredServiceDealer == null)
+								return;
 							_dealerservice.DealerID = PreferredServiceDealer.Id.ToString();
 						}
 						else
@@ -485,9 +486,11 @@ namespace RalriZa.Core.ViewModels
 				// CanGoPreferredSalesMapMessage.
 				_preferredsalesmap = _preferredsalesmap ?? new MvxCommand(async () => 
 					{
-						if(String.IsNullOrWhiteSpace(PreferredSalesDealer.Id.ToString()))
+						if(PreferredSalesDealer == null)
 						{
 							await GetPreferredSalesDealer();
+							if(PreferredSalesDealer == null)
+								return;
 							_dealerservice.DealerID = PreferredSalesDealer.Id.ToString();
 						}
 						else
@@ -621,6 +624,9 @@ namespace RalriZa.Core.ViewModels
 			IsBusy = true;
 			await GetDealerInformation();
 			IsBusy = false;
+			// The page may have loaded while the dealers were fetched; a queued alert then shows now.
+			if (PageLoaded)
+				PageLoaded = true;
 		}
 
 		/// <summary>
@@ -693,15 +699,16 @@ namespace RalriZa.Core.ViewModels
 				var resp = await _dealerservice.GetDealer (id,
 						dealerlist => 
 					{
-						// First() is called before the null check, so the check below cannot guard
-						// it. An empty list throws here.
-						PreferredServiceDealer = dealerlist.First ();
-						if (dealerlist != null)
+						// A null or empty list is treated as no dealer, with no error message.
+						PreferredServiceDealer = dealerlist?.FirstOrDefault ();
+						if (PreferredServiceDealer != null)
 						{
 							ServiceExists = true;
+							UpdatePreferredServiceDealerDetails();
+							respons.success = true;
 						}
-						UpdatePreferredServiceDealerDetails();
-						respons.success = true;
+						else
+							ServiceExists = false;
 					},
 						(code,message) => 
 					{
@@ -742,14 +749,16 @@ namespace RalriZa.Core.ViewModels
 				var resp = await _dealerservice.GetDealer (id,
 						dealerlist => 
 					{
-						// First() is called before the null check, so an empty list throws here.
-						PreferredSalesDealer = dealerlist.First ();
-						if (dealerlist != null)
+						// A null or empty list is treated as no dealer, with no error message.
+						PreferredSalesDealer = dealerlist?.FirstOrDefault ();
+						if (PreferredSalesDealer != null)
 						{
 							SalesExists = true;
+							UpdatePreferredSalesDealerDetails();
+							respons.success = true;
 						}
-						UpdatePreferredSalesDealerDetails();
-						respons.success = true;
+						else
+							SalesExists = false;
 					},
 						(code,message) => 
 					{
@@ -809,19 +818,16 @@ namespace RalriZa.Core.ViewModels
 				if(_dealerservice.QuerySource == DealerQuerySource.Source.Service)
 				{
 					PreferredServiceId = _dealerservice.QueryStringId;
-					// The cached vehicle is updated before the server call and is not rolled back
-					// if the save fails. The later PersistVehicleList writes this local value
-					// either way.
-					_vehicleservice.Vehicle.ServicingDealer = _dealerservice.QueryStringId;
 					_dealerservice.QueryStringId = null;
 				
 
 					// Only the servicing-dealer argument is filled, and the sales slot is passed
-					// as null. On success the dealer is fetched again so the name, address and
-					// phones match the new id.
+					// as null. On success the cached vehicle takes the new id and the dealer is
+					// fetched again so the name, address and phones match it.
 					await _dealerservice.SetPreferredDealer(Vehicle.Vin, PreferredServiceId, null,
 							async (success) =>
 							{
+								_vehicleservice.Vehicle.ServicingDealer = PreferredServiceId;
 								var response = await GetPreferredServiceDealer ();
 								if (!response.success && !String.IsNullOrWhiteSpace(response.errorMessage))
 								{
@@ -844,12 +850,12 @@ namespace RalriZa.Core.ViewModels
 				else
 				{
 					PreferredSalesId = _dealerservice.QueryStringId;
-					_vehicleservice.Vehicle.SellingDealer = _dealerservice.QueryStringId;
 					_dealerservice.QueryStringId = null;
 
 					await _dealerservice.SetPreferredDealer(Vehicle.Vin, null, PreferredSalesId,
 						async (success) =>
 						{
+							_vehicleservice.Vehicle.SellingDealer = PreferredSalesId;
 							var response = await GetPreferredSalesDealer ();
 							if (!response.success && !String.IsNullOrWhiteSpace(response.errorMessage))
 							{
@@ -858,10 +864,13 @@ namespace RalriZa.Core.ViewModels
 						},
 						(code, message) => 
 						{
-							// Unlike the service branch, this alert is shown even when code and
-							// message are both empty.
-							string stringout = string.Format("{0} ({1}) - {2}", Resources.error, code, message);
-							_dialogservice.Alert(stringout);
+							// As in the service branch, an empty code together with an empty
+							// message raises no alert.
+							if(!code.Equals(string.Empty) || !message.Equals(string.Empty))
+							{
+								string stringout = string.Format("{0} ({1}) - {2}", Resources.error, code, message);
+								_dialogservice.Alert(stringout);
+							}
 						});
 
 				}

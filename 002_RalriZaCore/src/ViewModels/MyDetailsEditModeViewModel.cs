@@ -97,6 +97,9 @@ namespace RalriZa.Core.ViewModels
 			await GetSalutations ();
 			await GetCustomerDetails ();
 			IsBusyLoading = false;
+			// The page may have loaded while the data was fetched; a queued alert then shows now.
+			if (PageLoaded)
+				PageLoaded = true;
 		}
 
 		#region Properties
@@ -1705,9 +1708,10 @@ namespace RalriZa.Core.ViewModels
 					User.Salutation = Salutation;
 				}
 				// Trim assumes these fields are not null. Validate guarantees that for first name,
-				// last name, street, city and email, but not for MiddleName or PostalOrZipCode.
+				// last name, street, city and email, but not for PostalOrZipCode; a profile may
+				// have no middle name.
 				User.FirstName = FirstName.Trim();
-				User.MiddleName = MiddleName.Trim();
+				User.MiddleName = MiddleName == null ? MiddleName : MiddleName.Trim();
 				User.LastName = LastName.Trim();
 				// "Do not disclose" in the current language is stored as "0". Any other gender is
 				// stored as its English label, so a French label goes back to the same server code.
@@ -1766,8 +1770,8 @@ namespace RalriZa.Core.ViewModels
 					SalutationOptions.Add (User.Salutation);
 				}
 				// "N/A" is shown as a blank salutation, the reverse of SaveUserDetails.
-				// Salutation, Gender and PreferredPhone from the user are read with Equals, so
-				// they must not be null.
+				// Salutation and Gender from the user are read with Equals, so they must not be
+				// null.
 				if (User.Salutation.Equals ("N/A")) {
 					Salutation = string.Empty;
 				} else {
@@ -1835,17 +1839,17 @@ namespace RalriZa.Core.ViewModels
 				WorkPhone = User.WorkPhone;
 				WorkExt = User.WorkExt;
 				CellPhone = User.CellPhone;
-				// Single-letter codes are mapped back to the localised label. An unknown code is
-				// shown as stored.
-				if(User.PreferredPhone.Equals("H"))
+				// Single-letter codes are mapped back to the localised label. An unknown code, or
+				// none, is shown as stored.
+				if("H".Equals(User.PreferredPhone))
 				{
 					PreferredPhone = Resources.home;
 				}
-				else if(User.PreferredPhone.Equals("W"))
+				else if("W".Equals(User.PreferredPhone))
 				{
 					PreferredPhone = Resources.work;
 				}
-				else if(User.PreferredPhone.Equals("C"))
+				else if("C".Equals(User.PreferredPhone))
 				{
 					PreferredPhone = Resources.cell;
 				}

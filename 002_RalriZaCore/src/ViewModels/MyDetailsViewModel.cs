@@ -105,6 +105,9 @@ namespace RalriZa.Core.ViewModels
 			IsBusy = true;
 			await GetCustomerDetails();
 			IsBusy = false;
+			// The page may have loaded while the details were fetched; a queued alert then shows now.
+			if (PageLoaded)
+				PageLoaded = true;
 		}
 
 		public bool PageLoaded{
@@ -734,21 +737,21 @@ namespace RalriZa.Core.ViewModels
 				City 					= User.City;
 				PostalOrZipCode 		= User.PostalCode;
 				Province 				= HelperBase.MapAbbreviationToFullProvinceOrState (User.Province);
-				// PostalOrZipLabel reads Country, but this setter does not raise a change for that
-				// label, so a view bound to it keeps whatever it read before Country changed.
+				// PostalOrZipLabel reads Country, so its change is raised with it.
 				Country 				= HelperBase.MapAbbreviationToFullCountry (User.Country);
+				RaisePropertyChanged (() => PostalOrZipLabel);
 
 				HomePhone 				= User.HomePhone;
 				WorkPhone 				= User.WorkPhone;
 				WorkExt 				= User.WorkExt;
 				CellPhone 				= User.CellPhone;
-				// User.PreferredPhone must not be null here or Equals throws. Single-letter codes
-				// H, W and C are turned into localized labels; any other value is shown as stored.
-				if (User.PreferredPhone.Equals ("H"))
+				// Single-letter codes H, W and C are turned into localized labels; any other value,
+				// null included, is shown as stored.
+				if ("H".Equals (User.PreferredPhone))
 					PreferredPhone 		= Resources.home;
-				else if (User.PreferredPhone.Equals ("W"))
+				else if ("W".Equals (User.PreferredPhone))
 					PreferredPhone 		= Resources.work;
-				else if (User.PreferredPhone.Equals ("C"))
+				else if ("C".Equals (User.PreferredPhone))
 					PreferredPhone 		= Resources.cell;
 				else
 					PreferredPhone 		= User.PreferredPhone;

@@ -155,8 +155,8 @@ namespace RalriZa.Core.ViewModels
 		}
 
 		/// <summary>
-		/// async void: exceptions here are not observed by the caller. Vehicle is dereferenced
-		/// without a null check after loading, so a null vehicle throws here.
+		/// async void: exceptions here are not observed by the caller. With no vehicle the
+		/// generic error from GetOwnersManuals is shown.
 		/// </summary>
 		public override async void Start()
 		{
@@ -171,11 +171,11 @@ namespace RalriZa.Core.ViewModels
 			// Error sources in priority order: the vehicle's missing-manuals message, then the
 			// service's current vehicle, then the fetch error. An unsuccessful response with a
 			// blank message still leaves the list visible.
-			if (!string.IsNullOrEmpty (Vehicle.MissingOwnersManualsMsg)) {
+			if (!string.IsNullOrEmpty (Vehicle?.MissingOwnersManualsMsg)) {
 				Error = Vehicle.MissingOwnersManualsMsg;
 				IsErrorVisible = true;
 				IsListVisible = false;
-            } else if(!string.IsNullOrEmpty(_vehicleservice.Vehicle.MissingOwnersManualsMsg)) {
+            } else if(!string.IsNullOrEmpty(_vehicleservice.Vehicle?.MissingOwnersManualsMsg)) {
 				Error = _vehicleservice.Vehicle.MissingOwnersManualsMsg;
 				Vehicle.MissingOwnersManualsMsg = _vehicleservice.Vehicle.MissingOwnersManualsMsg;
 				IsErrorVisible = true;

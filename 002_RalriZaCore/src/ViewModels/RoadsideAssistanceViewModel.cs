@@ -67,6 +67,9 @@ namespace RalriZa.Core.ViewModels
 
             PopulateVehicleFields();
             await GetContacts();
+            // The page may have loaded while the contacts were fetched; a queued alert then shows now.
+            if (PageLoaded)
+                PageLoaded = true;
             // pleaseNoteCharges and LoggedIn are computed getters with no backing field, so the
             // view only refreshes them when raised explicitly here.
             RaisePropertyChanged(() => pleaseNoteCharges);

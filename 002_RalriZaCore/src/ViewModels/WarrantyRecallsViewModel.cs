@@ -62,6 +62,9 @@ namespace RalriZa.Core.ViewModels
 					Pending = true,
 					Message = result.errorMessage
 				};
+				// The page may have loaded while the recalls were fetched; the alert then shows now.
+				if (PageLoaded)
+					PageLoaded = true;
 			}
 		}
 
