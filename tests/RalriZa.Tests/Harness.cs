@@ -81,16 +81,20 @@ namespace RalriZa.Tests
             return (url, BackEnd.StoreOf(app));
         }
 
-        /// <summary>A server that answers every request with this status and body, as a failing gateway would.</summary>
-        public static string Answering(int status, string body)
+        /// <summary>
+        /// A server that answers every request with this status and body, as a failing gateway would;
+        /// late: each answer comes half a second late, after the page has appeared.
+        /// </summary>
+        public static string Answering(int status, string body, bool late = false)
         {
             var builder = WebApplication.CreateSlimBuilder();
             builder.WebHost.UseUrls("http://127.0.0.1:0");
             var app = builder.Build();
-            app.Run(context =>
+            app.Run(async context =>
             {
+                await Task.Delay(late ? 500 : 0);
                 context.Response.StatusCode = status;
-                return context.Response.WriteAsync(body);
+                await context.Response.WriteAsync(body);
             });
             app.StartAsync().GetAwaiter().GetResult();
             return BackEnd.BaseUrlOf(app);

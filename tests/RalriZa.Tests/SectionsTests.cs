@@ -7,10 +7,11 @@ using System.Threading.Tasks;
 using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using MvvmCross.Platform;
 using MvvmCross.Plugins.File;
-using RalriZa.Core;
 using RalriZa.Core.Entities;
 using RalriZa.Core.Helpers;
 using RalriZa.Core.Services;
+using RalriZa.Core.ViewModels;
+using RalriZa.Core;
 using Xunit;
 
 namespace RalriZa.Tests
@@ -234,6 +235,71 @@ namespace RalriZa.Tests
             {
                 HelperBase.SetCulture(null);
             }
+        }
+
+        internal static void PointAt(string url) => Mvx.Resolve<ISettings>().AddOrUpdateValue("Url", url);
+
+        internal const string ServiceDown = "{\"error\":{\"id\":\"SCI_0500\",\"error\":\"The service is down.\",\"description\":\"The service is down.\"}}";
+
+        [Fact]
+        public void ADealerReplyWithoutADealerShowsNoDealer()
+        {
+            var phone = Harness.LaunchSignedIn("marie", true);
+            phone.Do("tap My Vehicle");
+            foreach (var reply in new[] { "{\"dealer\":[]}", "{}" })
+            {
+                PointAt(Harness.Answering(200, reply));
+                var dealers = phone.Do("tap Dealership Information");
+                Assert.Contains("You do not have a service preference selected.", dealers);
+                Assert.Contains("You do not have a sales preference selected.", dealers);
+                Assert.DoesNotContain("[busy]", dealers);
+                Assert.DoesNotContain("-- alert", dealers);
+                phone.Do("tap Back");
+            }
+        }
+
+        [Fact]
+        public void AFailedDealerLookupIsShownAndTheMapButtonsLookTheDealerUpAgain()
+        {
+            var phone = Harness.LaunchSignedIn("marie", true);
+            phone.Do("tap My Vehicle");
+            PointAt(Harness.Answering(500, ServiceDown, late: true));
+            var dealers = phone.Do("tap Dealership Information");
+            Assert.Contains("-- alert: " + Resources.error + " (SCI_0500) - The service is down.", dealers);
+            Assert.Contains("You do not have a service preference selected.", dealers);
+            phone.Do("answer");
+            PointAt(Harness.ServerUrl + "/api");
+            var page = (DealershipInformationViewModel)phone.CurrentPage.BindingContext;
+            foreach (var map in new[] { page.PreferredServiceMap, page.PreferredSalesMap })
+            {
+                RalriZa.Stubs.Phone.Phone.Ui.Invoke(() => map.Execute(null));
+                Assert.Contains("&DealerID=", phone.Settle());
+                Assert.IsType<Pages.DealerMapPage>(phone.CurrentPage);
+                phone.Do("back");
+            }
+            Assert.Contains("[Velrenia Montreal]", phone.Settle());
+        }
+
+        [Fact]
+        public void ARecallRequestThatFailsAfterThePageLoadedIsShown()
+        {
+            var phone = Harness.LaunchSignedIn("marie", true);
+            phone.Do("tap My Vehicle");
+            PointAt(Harness.Answering(500, ServiceDown, late: true));
+            Assert.Contains("-- alert: " + Resources.error + " (SCI_0500) - The service is down.", phone.Do("tap Warranty & Recalls"));
+        }
+
+        [Fact]
+        public void TheOwnersManualWithoutACurrentVehicleShowsTheGenericError()
+        {
+            var folder = Harness.LaunchSignedIn("nomanual10", true).DataFolder;
+            HelperBase.SocialMediaToken = null;
+            var phone = Harness.Launch(folder, "nomanual10", online: false);
+            Assert.IsType<Pages.ReturningUserLoginPage>(phone.CurrentPage);
+            var manuals = phone.Do("tap Display Owner's Manual");
+            Assert.IsType<OwnersManualPage>(phone.CurrentPage);
+            Assert.Contains(Resources.unknownError, manuals);
+            Assert.DoesNotContain("[busy]", manuals);
         }
     }
 }
