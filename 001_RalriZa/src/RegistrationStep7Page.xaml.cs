@@ -35,8 +35,7 @@ namespace RalriZa
 			base.OnAppearing();
 			NavigationPage.SetHasNavigationBar(this, false);
 
-			// vm is assigned only inside the toggle handlers, so until a switch has been toggled
-			// on this page instance, this step is skipped.
+			vm = BindingContext as RegistrationStep7ViewModel;
 			if (vm != null)
 			{
 				vm.CanGoAcceptPolicies = true;

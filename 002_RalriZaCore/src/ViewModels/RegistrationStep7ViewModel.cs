@@ -22,6 +22,7 @@ namespace RalriZa.Core.ViewModels
 		private readonly IVehicleService _vehicleservice;
 		private readonly IUserDialogs _dialogservice;
 		private IMvxMessenger _messenger;
+		private MvxSubscriptionToken _canGoAcceptPoliciesToken;
 
 		public RegistrationStep7ViewModel(ICustomerService customerservice, IRegistrationService registrationservice, 
 			IRoadSideAssistanceService roadsideassistanceservice, IOwnersManualService ownersmanualservice, 
@@ -37,8 +38,8 @@ namespace RalriZa.Core.ViewModels
 
 			CanGoAcceptPolicies = true;
 			// Another screen reports through this message whether the accept button may be used
-			// again; the subscription token is not kept, so it is never removed.
-			_messenger.Subscribe<CanGoAcceptPoliciesMessage>((message) =>
+			// again; the token is kept in a field, so the subscription lives as long as this view model.
+			_canGoAcceptPoliciesToken = _messenger.Subscribe<CanGoAcceptPoliciesMessage>((message) =>
 			{
 				CanGoAcceptPolicies = message.IsClosed;
 			});
