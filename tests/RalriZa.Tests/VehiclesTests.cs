@@ -1,8 +1,11 @@
 using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
+using Cheesebaron.MvxPlugins.Settings.Interfaces;
+using MvvmCross.Platform;
 using RalriZa.Core.Entities;
 using RalriZa.Core.Helpers;
+using RalriZa.Core.Services;
 using RalriZa.Stubs.Server;
 using SkiaSharp;
 using Xunit;
@@ -195,6 +198,27 @@ namespace RalriZa.Tests
             Assert.Contains("-- alert: Connection Lost", phone.Do("tap Remove"));
             Assert.Contains("\"currentVin\":\"Y\"", Kept(store, Aster));
             phone.Do("online");
+        }
+
+        [Fact]
+        public void AFailedMileageUpdateOnAddVehicleStep4AlertsAndStaysThenFinishSendsItEvenWithNoListLoaded()
+        {
+            var (url, store) = Harness.NewServer();
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            phone.Run("tap My Vehicle", "tap gear", "answer Add a Vehicle", "tap I AM UNABLE", "type vinEntry " + Corvan, "tap Next", "type keyCodeEntry Z9Y8X", "tap Next", "pick mileagePicker 20,000 km");
+            var settings = Mvx.Resolve<ISettings>();
+            var api = settings.GetValue("Url", "");
+            settings.AddOrUpdateValue("Url", Harness.Answering(409, "{\"error\":{\"id\":\"MIL_0001\",\"error\":\"conflict\",\"description\":\"Mileage not saved\"}}"));
+            Assert.Contains("(MIL_0001) - Mileage not saved", phone.Do("tap Finish"));
+            Assert.IsType<AddVehicleStep4Page>(phone.CurrentPage);
+            Assert.DoesNotContain("\"mileage\":\"20000\"", Kept(store, Corvan));
+
+            phone.Do("answer");
+            settings.AddOrUpdateValue("Url", api);
+            Mvx.Resolve<IVehicleService>().VehicleList = null;
+            Assert.DoesNotContain("[error]", phone.Do("tap Finish"));
+            Assert.IsType<MyVehiclesPage>(phone.CurrentPage);
+            Assert.Contains("\"mileage\":\"20000\"", Kept(store, Corvan));
         }
     }
 }

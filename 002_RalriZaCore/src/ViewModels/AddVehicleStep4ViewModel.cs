@@ -330,16 +330,29 @@ namespace RalriZa.Core.ViewModels
 
 					 loadingText = Resources.pleaseWait;
 
-					 // Server mileage is sent only when the range changed. The cached list entry
-					 // is updated first, so the stored list carries the new range.
+					 // Server mileage is sent only when the range changed. The cached list entry,
+					 // when a list is loaded, is updated first, so the stored list carries the new range.
 					 if (Vehicle.ChangedMileage)
 					 {
 
-						_vehicleservice.VehicleList.First(v => v.Vin == Vehicle.Vin).MileageText = MileageText;
+						if (_vehicleservice.VehicleList != null)
+							_vehicleservice.VehicleList.First(v => v.Vin == Vehicle.Vin).MileageText = MileageText;
 
+						// A failure is shown once and keeps the range pending on this step, so Finish
+						// sends it again.
+						bool updated = true;
 						await _mileageservice.UpdateServerMileage(Vehicle, failure =>
 						{
+							if (updated)
+								_dialogservice.Alert(failure);
+							Vehicle.ChangedMileage = true;
+							updated = false;
 						});
+						if (!updated)
+						{
+							IsBusyUpdating = false;
+							return;
+						}
 					 }
 
 					loadingText = Resources.downloadingManuals;
