@@ -36,5 +36,25 @@ namespace RalriZa.Tests
             Assert.IsType<LoginPage>(phone.CurrentPage);
             Assert.Null(HelperBase.SocialMediaToken);
         }
+
+        [Fact]
+        public void TheReturningUserScreenOpensOnTheChosenVehicleOrTheFirstWhenTheChosenOneIsFormerlyOwned()
+        {
+            const string Aster = "1VRAS16E2GA000303", Corvan = "1VRCV17T7HB000404";
+            var (url, store) = Harness.NewServer();
+            Harness.Own(store, "marie", Corvan);
+            var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            phone.Run("tap My Vehicles", "select 2", "tap Back");
+            Assert.Contains("Corvan GT | (mileage)  (shown)", phone.Do("tap Are you sure"));
+            Assert.Contains(Corvan, phone.Do("tap Roadside Assistance"));
+
+            store.RemoveOwnership("marie", Corvan, "D");
+            phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
+            phone.Run("tap My Vehicles", "tap gear", "answer Display Former Owner Vehicles", "select 2", "tap Back");
+            var screen = phone.Do("tap Are you sure");
+            Assert.Contains("Aster | 16,000 km  (shown)", screen);
+            Assert.DoesNotContain("Corvan", screen);
+            Assert.Contains(Aster, phone.Do("tap Roadside Assistance"));
+        }
     }
 }

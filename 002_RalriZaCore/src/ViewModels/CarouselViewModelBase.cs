@@ -30,10 +30,14 @@ namespace RalriZa.Core.ViewModels
 			set { SetProperty(ref _pages, value); }
 		}
 
+		/// <summary>
+		/// Stored even when equal by VIN to the page held: a reloaded list brings other objects, and
+		/// the carousel looks for this very object among its pages.
+		/// </summary>
 		public Vehicle CurrentCarouselPage
 		{
 			get { return _currentPage; }
-			set { SetProperty(ref _currentPage, value); }
+			set { _currentPage = value; RaisePropertyChanged(() => CurrentCarouselPage); }
 		}
 
 		public int SelectedIndex
@@ -61,9 +65,9 @@ namespace RalriZa.Core.ViewModels
 				return;
 			}
 
-			// With no pages, Count() - 1 is -1, so forward from index 0 falls through and scrolls
-			// to index 1.
-			if (step > 0 && SelectedIndex == CarouselPages.Count() - 1)
+			// With no pages, Count() - 1 is -1, so forward from index 0 also wraps (to no page)
+			// instead of scrolling to a nonexistent index 1.
+			if (step > 0 && SelectedIndex >= CarouselPages.Count() - 1)
 			{
 				CurrentCarouselPage = CarouselPages.FirstOrDefault();
 				return;

@@ -341,19 +341,15 @@ namespace RalriZa.Core.ViewModels
             
 			if (VehiclesOwned != null && VehiclesOwned.Count > 0)
 			{
-				// Set the global Vehicle property to the first element returned if the Vehicle property is null.
-				// Also, should never be null.
-				if (_vehicleservice.Vehicle == null)
-				{
-					_vehicleservice.Vehicle = VehiclesOwned.First();
-				}
+				// The global Vehicle property becomes the listed vehicle of the same VIN, or the first
+				// element returned when it is null or not listed (e.g. a formerly owned vehicle).
+				_vehicleservice.Vehicle = VehiclesOwned.FirstOrDefault(v => _vehicleservice.Vehicle != null && v.Vin == _vehicleservice.Vehicle.Vin) ?? VehiclesOwned.First();
 
 				await _vehicleservice.LoadImages(VehiclesOwned);
 
 				CarouselPages = VehiclesOwned;
-				// The carousel always opens on the first vehicle, even when the service's current
-				// vehicle is another one.
-				CurrentCarouselPage = CarouselPages.First();
+				// The carousel opens on the service's current vehicle.
+				CurrentCarouselPage = _vehicleservice.Vehicle;
 			}
 			else
 			{
