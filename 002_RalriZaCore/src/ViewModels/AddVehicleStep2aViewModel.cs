@@ -141,9 +141,11 @@ namespace RalriZa.Core.ViewModels
 						return;
 					}
 
+					// The third failure resets the counter and opens the error screen, with no alert over it.
 					if (!Validate())
 					{
-							_dialogservice.Alert(Resources.invalidVinLocal);
+							if (_registrationservice.FailedAttempts != 0)
+								_dialogservice.Alert(Resources.invalidVinLocal);
 							return;
 					}
 

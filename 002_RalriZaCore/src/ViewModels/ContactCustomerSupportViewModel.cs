@@ -528,9 +528,12 @@ namespace RalriZa.Core.ViewModels
                             var temp = photo;
                             // PhotoTaken is set before the bytes are ready so the label switches
                             // to the file name straight away; ImageBytes is filled by
-                            // ProcessPicture right after.
+                            // ProcessPicture right after, and the captured stream is then released.
                             PhotoTaken = true;
-                            ProcessPicture(temp);
+                            using (temp)
+                            {
+                                ProcessPicture(temp);
+                            }
 
                         }
                         else
@@ -810,8 +813,7 @@ namespace RalriZa.Core.ViewModels
                 var bitmapResizingHelper = Mvx.Resolve<IBitmapResizingHelper>();
                 // Only Android downscales the photo before it is stored; other platforms copy the
                 // stream as is.
-                Stream resizedPhoto = bitmapResizingHelper.ResizePhoto(photo, 0.1f);
-
+                using (Stream resizedPhoto = bitmapResizingHelper.ResizePhoto(photo, 0.1f))
                 using (var memoryStream = new MemoryStream())
                 {
                     // The resized stream may be left at its end, and CopyTo reads from the current

@@ -417,6 +417,7 @@ namespace RalriZa.Core.ViewModels
 				{
 					// Set before navigating so the support page skips the ownership photo check.
 					_customerservice.IgnoreOwnershipPhotoValidation = true;
+					CanExecuteGoCustomerSupport = false;
 					ShowViewModel<ContactCustomerSupportViewModel>();
 				},
 					() => CanExecuteGoCustomerSupport);

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 using Xamarin.Forms;
 
@@ -43,13 +44,12 @@ namespace RalriZa.Core.ViewModels
 			this._messenger = messenger;
 		}
 
-		public override void Start()
+		public override async void Start()
 		{
 			base.Start();
-			// GetMileageOptions is async void and returns at its first await, so IsBusy goes back
-			// to false before the options have loaded.
+			// IsBusy goes back to false once the options have loaded.
 			IsBusy = true;
-			GetMileageOptions();
+			await GetMileageOptions();
 			IsBusy = false;
 		}
 
@@ -216,7 +216,7 @@ namespace RalriZa.Core.ViewModels
             }
         }
 
-		async void GetMileageOptions()
+		async Task GetMileageOptions()
 		{
             if (HelperBase.IsLoggedIn())
             {

@@ -456,10 +456,9 @@ namespace RalriZa.Core.ViewModels
 
 		private bool Validate()
 		{
-            // IsNullOrEmpty lets a name of only spaces through; SaveEntryValues and ServerValidate
-            // then send it trimmed to empty.
-            FirstNameError = String.IsNullOrEmpty(FirstName);
-            LastNameError = String.IsNullOrEmpty(LastName);
+            // A name of only spaces is in error too, since it would be sent trimmed to empty.
+            FirstNameError = String.IsNullOrWhiteSpace(FirstName);
+            LastNameError = String.IsNullOrWhiteSpace(LastName);
 			// The field is in error only when it matches neither pattern, so one entry box serves
 			// both countries.
 			PostalCodeError = (!ValidPostalCode() && !ValidZipCode());

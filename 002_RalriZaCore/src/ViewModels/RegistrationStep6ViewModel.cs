@@ -241,13 +241,18 @@ namespace RalriZa.Core.ViewModels
                         // value.
                         _vehicleservice.VehicleList.First(v => v.Vin.Equals(Vehicle.Vin)).MileageText = MileageText;
 
-                        // The failure callback only alerts and clears IsBusy; it does not stop the
-                        // steps after this await, so sync and completion still run.
+                        // A failure alerts, clears IsBusy and keeps the mileage pending on this
+                        // step, so registration completes only once Next has sent it.
+                        bool updated = true;
                         await _mileageservice.UpdateServerMileage(Vehicle, failure =>
                         {
                             _dialogservice.Alert(failure);
                             IsBusy = false;
+                            Vehicle.ChangedMileage = true;
+                            updated = false;
                         });
+                        if (!updated)
+                            return;
 
                         // Sync runs after the mileage update so the downloaded vehicle list can
                         // include the value just sent.
