@@ -129,28 +129,18 @@ namespace RalriZa.Tests
         }
 
         [Fact]
-        public void BothAgreementsMustBeAccepted()
+        public void BothAgreementsMustBeAcceptedAndStep7StillHearsThatAcceptMayBeUsedAgainAfterAGarbageCollection()
         {
             var phone = Harness.Launch(user: "reg-reader");
-            phone.Run("tap Log In", "tap Continue", "tap I AM UNABLE", "type Please enter your VIN " + BobVin, "tap Next",
-                "type Please enter your key " + BobKey, "tap Next",
-                "type First Name Bob", "type Last Name Smith", "type Postal Code 10001", "tap Next");
-            Assert.Contains("You must agree.", phone.Run("toggle privacySwitch", "tap Accept"));
-            Assert.Contains("You must agree.", phone.Run("answer", "toggle privacySwitch", "toggle userAgreementSwitch", "tap Accept"));
-            Assert.IsType<RegistrationStep7Page>(phone.CurrentPage);
-        }
-
-        [Fact]
-        public void Step7StillHearsThatTheAcceptButtonMayBeUsedAgainAfterAGarbageCollection()
-        {
-            var phone = Harness.Launch(user: "reg-collected");
             phone.Run("tap Log In", "tap Continue", "tap I AM UNABLE", "type Please enter your VIN " + BobVin, "tap Next",
                 "type Please enter your key " + BobKey, "tap Next",
                 "type First Name Bob", "type Last Name Smith", "type Postal Code 10001", "tap Next");
             var step7 = Assert.IsType<RegistrationStep7ViewModel>(phone.CurrentPage.BindingContext);
             GC.Collect();
             GC.WaitForPendingFinalizers();
-            phone.Run("toggle privacySwitch", "toggle userAgreementSwitch");
+            Assert.Contains("You must agree.", phone.Run("toggle privacySwitch", "tap Accept"));
+            Assert.Contains("You must agree.", phone.Run("answer", "toggle privacySwitch", "toggle userAgreementSwitch", "tap Accept"));
+            Assert.IsType<RegistrationStep7Page>(phone.CurrentPage);
             // Accept turns the button off; Step 6's Back turns it on again through the message.
             step7.CanGoAcceptPolicies = false;
             Mvx.Resolve<IMvxMessenger>().Publish(new CanGoAcceptPoliciesMessage(this, true));
