@@ -68,8 +68,8 @@ namespace RalriZa.Tests
             foreach (var failing in new[] { Harness.Answering(502, "<html>bad gateway</html>"), "http://127.0.0.1:9/oauth2/v2.0/token" })
             {
                 oAuthSettings.TokenUrl = failing;
-                Assert.False(await token.RefreshOAuthToken());
-                Assert.Equal(refresh, token.RefreshToken);
+                await HelperBase.TryTokenRefresh();
+                Assert.True(HelperBase.IsLoggedIn());
                 Assert.Equal(refresh, HelperBase.GetPersistedSMT().RefreshToken);
             }
             oAuthSettings.TokenUrl = tokenUrl;

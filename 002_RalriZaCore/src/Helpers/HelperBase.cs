@@ -174,7 +174,9 @@ namespace RalriZa.Core.Helpers
 				else
 				{
 					Messenger.Publish<AuthRefreshError>(new AuthRefreshError(response));
-					ForceLogout ();
+					// Only a refused refresh token logs out; with no reply or a server error it is kept.
+					if (SocialMediaToken.RefreshToken == null)
+						ForceLogout ();
 				}
 
 
