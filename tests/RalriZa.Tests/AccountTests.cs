@@ -199,6 +199,12 @@ namespace RalriZa.Tests
             phone.Do("tap My Details");
             var screen = phone.Do("tap gear");
             Assert.IsType<Pages.ReturningUserLoginPage>(phone.CurrentPage);
+            // The refused call reports its own error too, which may show above the logout alert.
+            if (!screen.Contains("-- alert: " + Resources.forceLogoutMessage))
+            {
+                Assert.Contains("-- alert: " + Resources.error + " (0) - " + Resources.unknownError, screen);
+                screen = phone.Do("answer");
+            }
             Assert.Contains("-- alert: " + Resources.forceLogoutMessage, screen);
             Assert.Null(HelperBase.SocialMediaToken);
         }
