@@ -301,7 +301,7 @@ namespace RalriZa.Tests
         {
             var phone = Harness.LaunchSignedIn("marie", registrationComplete: true);
             phone.Do("tap My Details");
-            SectionsTests.PointAt(Harness.Answering(500, SectionsTests.ServiceDown, late: true));
+            Harness.PointAt(Harness.Answering(500, SectionsTests.ServiceDown, late: true));
             Assert.Contains("-- alert: " + Resources.error + " (SCI_0500) - The service is down.", phone.Do("tap gear"));
             Assert.IsType<MyDetailsEditModePage>(phone.CurrentPage);
         }

@@ -81,6 +81,9 @@ namespace RalriZa.Tests
             return (url, BackEnd.StoreOf(app));
         }
 
+        /// <summary>Points the app's API address (the setting "Url") at that server.</summary>
+        public static void PointAt(string url) => MvvmCross.Platform.Mvx.Resolve<ISettings>().AddOrUpdateValue("Url", url);
+
         /// <summary>
         /// A server that answers every request with this status and body, as a failing gateway would;
         /// late: each answer comes half a second late, after the page has appeared.

@@ -4,7 +4,6 @@ using System.Collections.ObjectModel;
 using System.Globalization;
 using System.Linq;
 using System.Threading.Tasks;
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using MvvmCross.Platform;
 using MvvmCross.Plugins.File;
 using RalriZa.Core.Entities;
@@ -195,16 +194,15 @@ namespace RalriZa.Tests
             var (url, store) = Harness.NewServer();
             Harness.LaunchSignedIn("marie", true, url).Settle();
             var service = Mvx.Resolve<IOwnersManualService>();
-            var settings = Mvx.Resolve<ISettings>();
             foreach (var (status, body) in new[] { (200, "<html>ok</html>"), (502, "<html>bad gateway</html>"), (401, "{}") })
             {
-                settings.AddOrUpdateValue("Url", Harness.Answering(status, body));
+                Harness.PointAt(Harness.Answering(status, body));
                 var failures = new List<string>();
                 await service.GetOwnersManualsWithWebService(2016, "Aster", manuals => failures.Add("success"), (code, message) => failures.Add(code + " " + message))
                     .WaitAsync(TimeSpan.FromSeconds(10));
                 Assert.Equal(new[] { "0 " + Resources.unknownError }, failures);
             }
-            settings.AddOrUpdateValue("Url", url + "/api");
+            Harness.PointAt(url + "/api");
             store.Expire(HelperBase.SocialMediaToken.Token);
             var vehicle = Mvx.Resolve<IVehicleService>().VehicleList.Single(v => v.Vin == MarieAster);
             var found = await service.GetOwnersManuals(vehicle, failure => { }).WaitAsync(TimeSpan.FromSeconds(10));
@@ -237,8 +235,6 @@ namespace RalriZa.Tests
             }
         }
 
-        internal static void PointAt(string url) => Mvx.Resolve<ISettings>().AddOrUpdateValue("Url", url);
-
         internal const string ServiceDown = "{\"error\":{\"id\":\"SCI_0500\",\"error\":\"The service is down.\",\"description\":\"The service is down.\"}}";
 
         [Fact]
@@ -248,7 +244,7 @@ namespace RalriZa.Tests
             phone.Do("tap My Vehicle");
             foreach (var reply in new[] { "{\"dealer\":[]}", "{}" })
             {
-                PointAt(Harness.Answering(200, reply));
+                Harness.PointAt(Harness.Answering(200, reply));
                 var dealers = phone.Do("tap Dealership Information");
                 Assert.Contains("You do not have a service preference selected.", dealers);
                 Assert.Contains("You do not have a sales preference selected.", dealers);
@@ -263,12 +259,12 @@ namespace RalriZa.Tests
         {
             var phone = Harness.LaunchSignedIn("marie", true);
             phone.Do("tap My Vehicle");
-            PointAt(Harness.Answering(500, ServiceDown, late: true));
+            Harness.PointAt(Harness.Answering(500, ServiceDown, late: true));
             var dealers = phone.Do("tap Dealership Information");
             Assert.Contains("-- alert: " + Resources.error + " (SCI_0500) - The service is down.", dealers);
             Assert.Contains("You do not have a service preference selected.", dealers);
             phone.Do("answer");
-            PointAt(Harness.ServerUrl + "/api");
+            Harness.PointAt(Harness.ServerUrl + "/api");
             var page = (DealershipInformationViewModel)phone.CurrentPage.BindingContext;
             foreach (var map in new[] { page.PreferredServiceMap, page.PreferredSalesMap })
             {
@@ -285,7 +281,7 @@ namespace RalriZa.Tests
         {
             var phone = Harness.LaunchSignedIn("marie", true);
             phone.Do("tap My Vehicle");
-            PointAt(Harness.Answering(500, ServiceDown, late: true));
+            Harness.PointAt(Harness.Answering(500, ServiceDown, late: true));
             Assert.Contains("-- alert: " + Resources.error + " (SCI_0500) - The service is down.", phone.Do("tap Warranty & Recalls"));
         }
 

@@ -142,7 +142,7 @@ namespace RalriZa.Tests
             Harness.LaunchSignedIn("marie", registrationComplete: true);
             foreach (var status in new[] { 200, 502 })
             {
-                Mvx.Resolve<Cheesebaron.MvxPlugins.Settings.Interfaces.ISettings>().AddOrUpdateValue("Url", Harness.Answering(status, "<html>bad gateway</html>"));
+                Harness.PointAt(Harness.Answering(status, "<html>bad gateway</html>"));
                 Assert.Equal(EachFailedUnknown(), await CallEachWebService());
             }
         }
@@ -151,7 +151,7 @@ namespace RalriZa.Tests
         public async Task AnErrorReplyWithoutAnErrorObjectFailsEveryCall()
         {
             Harness.LaunchSignedIn("marie", registrationComplete: true);
-            Mvx.Resolve<Cheesebaron.MvxPlugins.Settings.Interfaces.ISettings>().AddOrUpdateValue("Url", Harness.Answering(400, "{}"));
+            Harness.PointAt(Harness.Answering(400, "{}"));
             Assert.Equal(EachFailedUnknown(), await CallEachWebService());
         }
 
@@ -159,12 +159,11 @@ namespace RalriZa.Tests
         public async Task ACallStillRefusedAfterATokenRefreshFailsInsteadOfRetryingAgain()
         {
             Harness.LaunchSignedIn("marie", registrationComplete: true);
-            var settings = Mvx.Resolve<Cheesebaron.MvxPlugins.Settings.Interfaces.ISettings>();
-            settings.AddOrUpdateValue("Url", Harness.Answering(401, "{}"));
+            Harness.PointAt(Harness.Answering(401, "{}"));
             Assert.Equal(EachFailedUnknown(), await CallEachWebService());
 
             // An update refused with SCI_0000 is refreshed and retried once, so it reports two failures and stops.
-            settings.AddOrUpdateValue("Url", Harness.Answering(400, "{\"error\":{\"id\":\"SCI_0000\",\"error\":\"expired\",\"description\":\"expired\"}}"));
+            Harness.PointAt(Harness.Answering(400, "{\"error\":{\"id\":\"SCI_0000\",\"error\":\"expired\",\"description\":\"expired\"}}"));
             var failures = 0;
             await Mvx.Resolve<ICustomerService>().UpdateCustomer(new User(), status => { }, (code, message) => Interlocked.Increment(ref failures));
             await Task.Delay(1000);
@@ -175,7 +174,7 @@ namespace RalriZa.Tests
         public async Task ARefreshThatFailsEndsEveryCallInAFailure()
         {
             Harness.LaunchSignedIn("marie", registrationComplete: true);
-            Mvx.Resolve<Cheesebaron.MvxPlugins.Settings.Interfaces.ISettings>().AddOrUpdateValue("Url", Harness.Answering(401, "{}"));
+            Harness.PointAt(Harness.Answering(401, "{}"));
             AzureADB2CAuthenticator.Instance.OAuthSettings.TokenUrl = Harness.Answering(400, "{\"error\":\"invalid_grant\"}");
             Assert.Equal(EachFailedUnknown(), await CallEachWebService());
         }

@@ -5,7 +5,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
-using Cheesebaron.MvxPlugins.Settings.Interfaces;
 using MvvmCross.Platform;
 using Plugin.Connectivity;
 using Plugin.Media.Abstractions;
@@ -251,10 +250,9 @@ namespace RalriZa.Tests
         {
             var (url, _) = Harness.NewServer();
             Harness.LaunchSignedIn("marie", registrationComplete: true, url).Settle();
-            var settings = Mvx.Resolve<ISettings>();
             foreach (var (status, body) in new[] { (502, "<html>bad gateway</html>"), (200, "<html>ok</html>"), (400, "{}"), (401, "{}") })
             {
-                settings.AddOrUpdateValue("Url", Harness.Answering(status, body));
+                Harness.PointAt(Harness.Answering(status, body));
                 var vehicle = new Vehicle { Vin = Aster, MileageIntervals = new ObservableCollection<ServiceInterval> { new ServiceInterval { Interval = 8000, Text = "8,000 km" } } };
                 var failures = new List<string>();
                 await Mvx.Resolve<IMileageService>().UpdateServerMileage(vehicle, failures.Add).WaitAsync(TimeSpan.FromSeconds(10));
@@ -272,15 +270,13 @@ namespace RalriZa.Tests
             var (url, store) = Harness.NewServer();
             var phone = Harness.LaunchSignedIn("marie", registrationComplete: true, url);
             phone.Run("tap My Vehicle", "tap gear", "answer Add a Vehicle", "tap I AM UNABLE", "type vinEntry " + Corvan, "tap Next", "type keyCodeEntry Z9Y8X", "tap Next", "pick mileagePicker 20,000 km");
-            var settings = Mvx.Resolve<ISettings>();
-            var api = settings.GetValue("Url", "");
-            settings.AddOrUpdateValue("Url", Harness.Answering(409, "{\"error\":{\"id\":\"MIL_0001\",\"error\":\"conflict\",\"description\":\"Mileage not saved\"}}"));
+            Harness.PointAt(Harness.Answering(409, "{\"error\":{\"id\":\"MIL_0001\",\"error\":\"conflict\",\"description\":\"Mileage not saved\"}}"));
             Assert.Contains("(MIL_0001) - Mileage not saved", phone.Do("tap Finish"));
             Assert.IsType<AddVehicleStep4Page>(phone.CurrentPage);
             Assert.DoesNotContain("\"mileage\":\"20000\"", Kept(store, Corvan));
 
             phone.Do("answer");
-            settings.AddOrUpdateValue("Url", api);
+            Harness.PointAt(url + "/api");
             Mvx.Resolve<IVehicleService>().VehicleList = null;
             Assert.DoesNotContain("[error]", phone.Do("tap Finish"));
             Assert.IsType<MyVehiclesPage>(phone.CurrentPage);
