@@ -72,6 +72,12 @@ namespace RalriZa.Tests
                 Assert.True(HelperBase.IsLoggedIn());
                 Assert.Equal(refresh, HelperBase.GetPersistedSMT().RefreshToken);
             }
+            // A logout while a refresh waits on a failing token server.
+            oAuthSettings.TokenUrl = Harness.Answering(502, "", late: true);
+            var refreshing = HelperBase.TryTokenRefresh();
+            HelperBase.SocialMediaToken = null;
+            await refreshing;
+            Assert.False(HelperBase.IsLoggedIn());
             oAuthSettings.TokenUrl = tokenUrl;
             store.Expire(refresh);
             Assert.False(await token.RefreshOAuthToken());

@@ -165,7 +165,8 @@ namespace RalriZa.Core.Helpers
 				if (SocialMediaToken == null)
 					SocialMediaToken = new SocialMediaToken();
 
-				var response = await SocialMediaToken.RefreshOAuthToken();
+				var token = SocialMediaToken;
+				var response = await token.RefreshOAuthToken();
 
 				if (response)
 				{
@@ -175,7 +176,8 @@ namespace RalriZa.Core.Helpers
 				{
 					Messenger.Publish<AuthRefreshError>(new AuthRefreshError(response));
 					// Only a refused refresh token logs out; with no reply or a server error it is kept.
-					if (SocialMediaToken.RefreshToken == null)
+					// The refreshed token is read, as a logout during the refresh leaves none.
+					if (token.RefreshToken == null)
 						ForceLogout ();
 				}
 
