@@ -1,5 +1,6 @@
 // Stand-in for MvvmCross 4's messenger plugin: typed publish/subscribe, delivered synchronously on the
-// publisher's thread; the hub holds subscriptions weakly and the returned token holds them strongly.
+// publisher's thread (or on the main thread); the hub holds subscriptions weakly and the returned token holds
+// them strongly.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -44,6 +45,8 @@ namespace MvvmCross.Plugins.Messenger
     {
         MvxSubscriptionToken Subscribe<TMessage>(Action<TMessage> deliveryAction) where TMessage : MvxMessage;
 
+        MvxSubscriptionToken SubscribeOnMainThread<TMessage>(Action<TMessage> deliveryAction) where TMessage : MvxMessage;
+
         void Unsubscribe<TMessage>(MvxSubscriptionToken subscriptionToken) where TMessage : MvxMessage;
 
         void Publish<TMessage>(TMessage message) where TMessage : MvxMessage;
@@ -85,6 +88,12 @@ namespace MvvmCross.Plugins.Messenger
                 list.Add(subscription);
             }
             return new MvxSubscriptionToken(subscription.Id, deliveryAction, () => Remove(subscription.Id));
+        }
+
+        /// <summary>As Subscribe, but each message is delivered on the main thread.</summary>
+        public MvxSubscriptionToken SubscribeOnMainThread<TMessage>(Action<TMessage> deliveryAction) where TMessage : MvxMessage
+        {
+            return Subscribe<TMessage>(message => MvvmCross.Core.ViewModels.MvxMainThread.Run(() => deliveryAction(message)));
         }
 
         public void Unsubscribe<TMessage>(MvxSubscriptionToken subscriptionToken) where TMessage : MvxMessage

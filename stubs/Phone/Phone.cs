@@ -124,7 +124,7 @@ namespace RalriZa.Stubs.Phone
         }
 
         /// <summary>
-        /// Waits until the app settles: no HTTP request of this process in flight and the screen unchanged for
+        /// Waits until the app settles: no HTTP request of this process in flight and the screen unchanged, both for
         /// 300 ms (100 ms while a dialog, the scanner or the camera waits for the user, 1 s while the loading
         /// indicator shows), and no busy indicator runs; at most 15 s.
         /// Meanwhile it does the renderer's part (appearing pages, dialogs, web views). Returns the screen.
@@ -142,12 +142,12 @@ namespace RalriZa.Stubs.Phone
             {
                 Ui.Drain();
                 var now = Ui.Invoke(() => { Sync(); return TextScreen.Render(Top()); });
-                if (now != last)
+                if (now != last || HttpWatch.InFlight > 0)
                 {
                     last = now;
                     since = clock.ElapsedMilliseconds;
                 }
-                else if (HttpWatch.InFlight == 0 && Volatile.Read(ref _signingIn) == 0 && !now.Contains("[busy]") && clock.ElapsedMilliseconds - since >= (Devices.Dialogs.Length > 0 ? 100 : Devices.Loading != null ? 1000 : 300))
+                else if (Volatile.Read(ref _signingIn) == 0 && !now.Contains("[busy]") && clock.ElapsedMilliseconds - since >= (Devices.Dialogs.Length > 0 ? 100 : Devices.Loading != null ? 1000 : 300))
                 {
                     return now;
                 }

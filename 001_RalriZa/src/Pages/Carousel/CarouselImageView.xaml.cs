@@ -42,7 +42,7 @@ namespace RalriZa.Pages.Carousel
 
 			// The token is held in a field because the MvvmCross messenger keeps subscribers
 			// weakly by default, and an unreferenced token lets the handler stop firing.
-			_imagesourceupdated = _messenger.Subscribe<ImageSourceUpdated>(Message =>
+			_imagesourceupdated = _messenger.SubscribeOnMainThread<ImageSourceUpdated>(Message =>
 			{
 				if (_vm != null && imageView != null)
 				{
