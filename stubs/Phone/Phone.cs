@@ -124,9 +124,10 @@ namespace RalriZa.Stubs.Phone
         }
 
         /// <summary>
-        /// Waits until the app settles: no HTTP request of this process in flight and the screen unchanged, both for
-        /// 300 ms (100 ms while a dialog, the scanner or the camera waits for the user, 1 s while the loading
-        /// indicator shows), and no busy indicator runs; at most 15 s.
+        /// Waits until the app settles: no HTTP request of this process in flight, no work waiting for a thread of the
+        /// pool (a request waits there before it starts) and the screen unchanged, all for 300 ms (100 ms while a
+        /// dialog, the scanner or the camera waits for the user, 1 s while the loading indicator shows), and no busy
+        /// indicator runs; at most 15 s.
         /// Meanwhile it does the renderer's part (appearing pages, dialogs, web views). Returns the screen.
         /// </summary>
         public string Settle()
@@ -142,7 +143,7 @@ namespace RalriZa.Stubs.Phone
             {
                 Ui.Drain();
                 var now = Ui.Invoke(() => { Sync(); return TextScreen.Render(Top()); });
-                if (now != last || HttpWatch.InFlight > 0)
+                if (now != last || HttpWatch.InFlight > 0 || ThreadPool.PendingWorkItemCount > 0)
                 {
                     last = now;
                     since = clock.ElapsedMilliseconds;
